@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace WebSupport.Encryption;
+
+public record Aes256EncryptedContent
+{
+    [JsonRequired]
+    public required string IV { get; init; }
+
+    [JsonRequired]
+    public required string Ciphertext { get; init; }
+}

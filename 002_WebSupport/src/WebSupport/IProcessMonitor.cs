@@ -1,0 +1,6 @@
+namespace WebSupport;
+
+public interface IProcessMonitor
+{
+    void Monitor(int processId, Action onProcessExited);
+}

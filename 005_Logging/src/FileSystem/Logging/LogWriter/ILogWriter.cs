@@ -1,0 +1,6 @@
+namespace Logging.LogWriter;
+
+public interface ILogWriter
+{
+    void WriteLine(string message);
+}

@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace FrameApi.Client;
+
+internal record RenameAssetRequest
+{
+    public required string Name { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? OriginalAssetId { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace FrameApi.Client;
+
+internal record SetLastModifiedAtRequest
+{
+    public required string LastModifiedAt { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace FrameApi.Client;
+
+internal record SetLastModifiedAtResponseJson
+{
+    public required AssetJson Data { get; init; }
+}

@@ -1,0 +1,7 @@
+namespace FrameApi.ExecuteHandler;
+
+public interface IExecuteContext
+{
+    void Abort();
+    string RequestId { get; }
+}

@@ -1,0 +1,6 @@
+namespace FrameApi;
+
+public interface IVersionInfo
+{
+    string Version { get; }
+}

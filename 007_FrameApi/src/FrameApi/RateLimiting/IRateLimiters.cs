@@ -1,0 +1,7 @@
+namespace FrameApi.RateLimiting;
+
+public interface IRateLimiters
+{
+    IRateLimiter DownloadRateLimiter { get; }
+    IRateLimiter UploadRateLimiter { get; }
+}

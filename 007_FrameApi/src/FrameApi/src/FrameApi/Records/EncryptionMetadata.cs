@@ -1,0 +1,8 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace FrameApi;
+
+public record EncryptionMetadata
+{
+    public required byte[] Key;
+}

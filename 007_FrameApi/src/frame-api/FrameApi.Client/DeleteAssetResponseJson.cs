@@ -1,0 +1,6 @@
+namespace FrameApi.Client;
+
+internal record DeleteAssetResponseJson
+{
+    public required AssetJson Data { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace SmbFileSystem.SmbSession;
+
+public interface IAsyncIdsRepository
+{
+    public ulong Next();
+}

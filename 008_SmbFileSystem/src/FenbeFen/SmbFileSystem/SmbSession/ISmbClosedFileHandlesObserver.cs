@@ -1,0 +1,6 @@
+namespace SmbFileSystem.SmbSession;
+
+public interface ISmbClosedFileHandlesObserver
+{
+    public Task OnFileHandleClosedAsync(SmbFileHandle handle);
+}

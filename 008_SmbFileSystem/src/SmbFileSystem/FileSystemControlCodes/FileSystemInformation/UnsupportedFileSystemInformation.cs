@@ -1,0 +1,11 @@
+using System;
+
+namespace SmbFileSystem.FileSystemControlCodes.FileSystemInformation;
+
+public record UnsupportedFileSystemInformation : IFileSystemInformation
+{
+    public ReadOnlyMemory<byte> ToBytes()
+    {
+        return Array.Empty<byte>();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Prelude;
+
+public class Unit
+{
+    public static readonly Unit Value = new();
+    public Unit()
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace FileSystemDataGateway.Chunks;
+
+public record EncryptableChunkKey(ChunkKey Key, byte[] EncryptionKey);

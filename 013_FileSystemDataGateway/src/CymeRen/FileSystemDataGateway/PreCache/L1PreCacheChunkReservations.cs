@@ -1,0 +1,5 @@
+namespace FileSystemDataGateway.PreCache;
+
+public class L1PreCacheChunkReservations : ChunkReservations, IL1PreCacheChunkReservations
+{
+}

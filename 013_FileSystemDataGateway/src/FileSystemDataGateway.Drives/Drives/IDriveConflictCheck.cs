@@ -1,0 +1,6 @@
+namespace FileSystemDataGateway.Drives;
+
+public interface IDriveConflictCheck
+{
+    Task<DriveConflictResult> DetectAsync(IDriveRepository driveRepository, DriveConfig config);
+}

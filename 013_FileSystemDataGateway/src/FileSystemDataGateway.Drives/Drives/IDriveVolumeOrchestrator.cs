@@ -1,0 +1,12 @@
+namespace FileSystemDataGateway.Drives;
+
+public interface IDriveVolumeOrchestrator
+{
+    MountStatus GetMountStatus();
+    
+    string GetMountPoint();
+
+    Task MountAsync();
+
+    Task UnmountAsync();
+}

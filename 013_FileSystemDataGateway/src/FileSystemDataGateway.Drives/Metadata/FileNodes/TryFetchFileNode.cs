@@ -1,0 +1,3 @@
+namespace FileSystemDataGateway.Metadata.FileNodes;
+
+public delegate Task<FileNode> TryFetchFileNode(IFileNodeIdentity identity, CancellationToken token);

@@ -1,0 +1,8 @@
+namespace FileSystemDataGateway.Metadata.Operations;
+
+public enum OperationStatus
+{
+    Pending,
+    Saved,
+    Failed
+}

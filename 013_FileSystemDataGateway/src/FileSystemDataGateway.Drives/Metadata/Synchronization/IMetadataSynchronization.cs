@@ -1,0 +1,8 @@
+namespace FileSystemDataGateway.Metadata.Synchronization;
+
+public interface IMetadataSynchronization
+{
+    void Start();
+
+    Task StopAsync();
+}

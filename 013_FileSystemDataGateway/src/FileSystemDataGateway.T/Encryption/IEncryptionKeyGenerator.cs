@@ -1,0 +1,6 @@
+namespace FileSystemDataGateway.Encryption;
+
+public interface IEncryptionKeyGenerator
+{
+    byte[] Generate();
+}

@@ -1,0 +1,5 @@
+using FileSystemDataGateway.Metadata;
+
+namespace FileSystemDataGateway.Chunks;
+
+public record PartKey(UploadingFile FileNodeIdentity, int PartIndex);

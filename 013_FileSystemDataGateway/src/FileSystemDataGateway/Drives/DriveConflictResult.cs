@@ -1,0 +1,6 @@
+namespace FileSystemDataGateway.Drives;
+
+public record DriveConflictResult
+{
+    public DriveConfig? Config { get; init; }
+}

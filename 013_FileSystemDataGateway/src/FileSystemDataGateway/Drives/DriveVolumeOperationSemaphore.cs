@@ -1,0 +1,6 @@
+namespace FileSystemDataGateway.Drives;
+
+public record DriveVolumeOperationSemaphore
+{
+    public SemaphoreSlim Semaphore { get; } = new (initialCount: 1);
+}

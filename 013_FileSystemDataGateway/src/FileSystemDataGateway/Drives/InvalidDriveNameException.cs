@@ -1,0 +1,6 @@
+namespace FileSystemDataGateway.Drives;
+
+public class InvalidDriveNameException : Exception
+{
+    public InvalidDriveNameException():base() { }
+}

@@ -1,0 +1,8 @@
+using FileSystemDataGateway.Metadata;
+
+namespace FileSystemDataGateway;
+
+public record HardEdgeDestination : IEdgeDestination
+{
+    public required IFileNodeIdentity FileNodeIdentity { get; init; }
+}

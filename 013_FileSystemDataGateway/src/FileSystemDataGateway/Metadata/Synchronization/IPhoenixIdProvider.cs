@@ -1,0 +1,7 @@
+#nullable enable
+namespace FileSystemDataGateway.Metadata.Synchronization;
+
+public interface IPhoenixIdProvider
+{
+    string NextId();
+}

@@ -1,0 +1,6 @@
+namespace FileSystemDataGateway.ResumableUploads;
+
+internal interface IResumablePart
+{
+    string PartId { get; }
+}

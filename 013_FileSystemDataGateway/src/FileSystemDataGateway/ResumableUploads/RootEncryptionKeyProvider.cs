@@ -1,0 +1,13 @@
+#nullable enable
+using FileSystemDataGateway.DataTypes;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System.Security.Cryptography;
+
+namespace FileSystemDataGateway.ResumableUploads;
+
+internal interface IRootEncryptionKeyProvider
+{
+    Task<RootEncryptionKey> GetOrCreateAsync(CancellationToken token);
+    RootEncryptionKey Get();
+}

@@ -1,0 +1,9 @@
+#nullable enable
+using FileSystemDataGateway.Metadata;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using Notifications.Transport;
+using System.Threading.Channels;
+
+namespace FileSystemDataGateway.ResumableUploads;

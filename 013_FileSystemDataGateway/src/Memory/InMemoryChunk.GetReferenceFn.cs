@@ -1,0 +1,6 @@
+namespace FileSystemDataGateway.Memory;
+
+public sealed partial class InMemoryChunk
+{
+    public delegate InMemoryChunk GetReferenceFn();
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace FileSystemDataGateway.Metadata.Synchronization;
+
+public class RandomGuidPhoenixIdProvider : IPhoenixIdProvider
+{
+    public string NextId()
+    {
+        return Guid.NewGuid().ToString();
+    }
+}

@@ -1,0 +1,26 @@
+using DiskSupport;
+using FileSystemDataGateway.Drives;
+using FileSystemSupport;
+
+namespace FileSystemDataGateway;
+
+public class MacOsMountPointLocation
+    : IMountPointLocation
+{
+    public string GetMountPoint(DriveConfig config)
+    {
+        return "/Volumes/"+config.MountPointName;
+    }
+
+    public bool MatchingFrameDriveMount(IDrive          drive,
+                                        DriveConfig config)
+    {
+        return drive.Config.MountPointName == config.MountPointName;
+    }
+
+    public bool MountInUse(IDiskOperations diskOperations, DriveConfig config)
+    {
+        // Not implemented on macOs at this time.
+        return false;
+    }
+}

@@ -1,0 +1,7 @@
+namespace FileSystemDataGateway;
+
+public struct ReadResult
+{
+    public ReadStatus Status           { get; init; }
+    public int        BytesTransferred { get; init; }
+}

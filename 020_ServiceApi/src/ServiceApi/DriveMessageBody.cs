@@ -1,0 +1,6 @@
+namespace ServiceApi;
+
+public record DriveMessageBody {
+    public required string AccountId { get; init; }
+    public required string ProjectId { get; init; }
+}

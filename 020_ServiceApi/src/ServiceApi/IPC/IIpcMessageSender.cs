@@ -1,0 +1,6 @@
+namespace ServiceApi.IPC;
+
+public interface IIpcMessageSender
+{
+    void SendMessage(IpcMessage message);
+}

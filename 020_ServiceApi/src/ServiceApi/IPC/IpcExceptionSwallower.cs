@@ -1,0 +1,8 @@
+namespace ServiceApi.IPC;
+
+public class IpcExceptionSwallower : IIpcExceptionHandler
+{
+    public void Handle(Exception ex)
+    {
+    }
+}

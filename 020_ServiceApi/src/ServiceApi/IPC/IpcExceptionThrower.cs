@@ -1,0 +1,9 @@
+namespace ServiceApi.IPC;
+
+public class IpcExceptionThrower: IIpcExceptionHandler
+{
+    public void Handle(Exception ex)
+    {
+        throw ex;
+    }
+}

@@ -1,0 +1,5 @@
+namespace ServiceApi;
+
+public record SetDiskCacheLocationMessageBody {
+    public required string Path { get; init; }
+}

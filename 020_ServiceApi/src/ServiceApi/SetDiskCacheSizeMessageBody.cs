@@ -1,0 +1,5 @@
+namespace ServiceApi;
+
+public record SetDiskCacheSizeMessageBody {
+    public required double SizeGB { get; init; }
+}
