@@ -30,7 +30,7 @@ public static class DateTimeOffsetExtensions
         return date.ToUniversalTime().ToString("yyyy.MM.dd-HH.mm.ss.fff", CultureInfo.InvariantCulture);
     }
 
-    public static bool TryParseLogFormat(string input, out DateTimeOffset result)
+    public static bool TryParseLogFormat(this string input, out DateTimeOffset result)
     {
         return DateTimeOffset.TryParseExact(
             input,

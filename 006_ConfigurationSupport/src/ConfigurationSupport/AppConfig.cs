@@ -4,6 +4,7 @@ using Prelude;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 
 namespace ConfigurationSupport;
@@ -40,6 +41,8 @@ public record AppConfig
     public required bool FuseAllowOther { get; init; }
     public required bool? MacOsSmbClientCaching { get; init; }
     public required LogLevel LogLevel { get; init; }
+    // Download URLs served by a CDN host: a 404 there means the file is not in the CDN (read by 007 FrameApiClient).
+    public Regex FrameCdnUrlRegex { get; init; } = new(@"^https?://[^/]*cdn[^/]*/", RegexOptions.IgnoreCase);
 
     private readonly Dictionary<Setting, List<Action>> _observersForSetting = new();
 
@@ -141,8 +144,8 @@ public class AppConfigFactory
         var fuseAllowOther = _settingsProvider.TryGetConfigValueAsBool(Settings.FuseAllowOther) ?? false;
         var macOsSmbClientCaching = _settingsProvider.TryGetConfigValueAsBool(Settings.MacOsSmbClientCaching);
         var logLevel = LogLevelParsing.TryParse(_settingsProvider.TryGetConfigValueAsString(Settings.RootLogLevel)) ?? LogLevel.Debug;
-        var prefetchMemoryCount = (ulong)_settingsProvider.TryGetConfigValueAsInt(Settings.ChunkPrefetchToMemoryCount, validate: true) ?? 2;
-        var prefetchDiskCount = (ulong)_settingsProvider.TryGetConfigValueAsInt(Settings.ChunkPrefetchToDiskCount, validate: true) ?? 15;
+        var prefetchMemoryCount = (ulong)(_settingsProvider.TryGetConfigValueAsInt(Settings.ChunkPrefetchToMemoryCount, validate: true) ?? 2);
+        var prefetchDiskCount = (ulong)(_settingsProvider.TryGetConfigValueAsInt(Settings.ChunkPrefetchToDiskCount, validate: true) ?? 15);
         var maxSuccessiveReadScore = _settingsProvider.TryGetConfigValueAsInt(Settings.MaxSuccessiveReadScore, validate: true) ?? 36;
         var successiveReadScoreThreshold = Math.Min(_settingsProvider.TryGetConfigValueAsInt(Settings.SuccessiveReadScoreThreshold, validate: true) ?? 30, maxSuccessiveReadScore);
 

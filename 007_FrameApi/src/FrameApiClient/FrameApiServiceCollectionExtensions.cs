@@ -4,7 +4,7 @@ using FrameApi.Client;
 using FrameApi.ExecuteHandler;
 using FrameApi.RateLimiting;
 using Microsoft.Extensions.DependencyInjection;
-using Prelude.Backoff;
+using static Prelude.Backoff;
 
 namespace FrameApi;
 

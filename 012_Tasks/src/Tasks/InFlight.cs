@@ -84,3 +84,17 @@ public sealed class InFlight<TResult>
         return nextCompletionSource.Task;
     }
 }
+
+public sealed class InFlight
+{
+    private readonly InFlight<bool> _base = new();
+
+    public Task GetOrStartAsync(Func<Task> startTaskAsync)
+    {
+        return _base.GetOrStartAsync(async () =>
+        {
+            await startTaskAsync();
+            return true;
+        });
+    }
+}

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
 
 namespace Concurrency;
 
@@ -26,5 +27,21 @@ public static class TaskExtensions
         task.Wait(token);
 
         return task.Result;
+    }
+
+    /// <summary>Awaits a fire-and-forget task and logs its failure; cancellation is not logged.</summary>
+    public static async Task LogFaultedAsync(this Task task, ILogger logger, string message)
+    {
+        try
+        {
+            await task;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception e)
+        {
+            logger.LogError(e, message);
+        }
     }
 }

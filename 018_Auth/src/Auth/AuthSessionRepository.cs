@@ -25,7 +25,7 @@ public class AuthSessionRepository : IAuthSessionRepository
     private readonly ITimeSource _timeSource;
     private readonly ILogger<AuthSessionRepository> _logger;
 
-    private readonly ObservableState<AuthSession?> _session = new(null);
+    private readonly ObservableState<AuthSession?> _session = new();
 
     private TaskCompletionSource? _refreshTokenTaskCompletionSource = null;
     private readonly TimeSpan _waitForTokenRefreshThreshold;

@@ -1,6 +1,6 @@
 using System.Net.Http.Json;
 using Microsoft.Extensions.Logging;
-using Prelude.Backoff;
+using static Prelude.Backoff;
 
 namespace FrameApi.ExecuteHandler;
 
@@ -134,4 +134,10 @@ public record ExecuteContext(string RequestId) : IExecuteContext
     {
         AbortRequested = true;
     }
+
+    public ExecuteMetrics Metrics { get; } = new();
+
+    public Dictionary<string, object> Values { get; } = new();
+
+    public void AddValue(string key, object value) => Values[key] = value;
 }

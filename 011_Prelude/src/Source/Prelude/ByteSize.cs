@@ -33,7 +33,7 @@ public static class ByteSize
         return ((double)bytes) / OneKiloByte;
     }
 
-    public static double ToMegaBytes(long bytes)
+    public static double ToMegaBytes(this long bytes)
     {
         return ((double)bytes) / OneMegaByte;
     }

@@ -59,7 +59,7 @@ public class L1CacheConfigProvider : IL1CacheConfigProvider
             _logger.LogError("Failed to update cache settings new location ({NewLocation}) is invalid", newCacheLocation);
             return IL1CacheConfigProvider.TryUpdateLocationResult.FailureLocationInvalid;
         }
-        if (_diskOperations.GetDriveFormat(newCacheLocation) == DriveFormat.ExFAT)
+        if (_diskOperations.GetDriveFormat(newCacheLocation) == DriveFormat.Exfat)
         {
             _logger.LogError("Failed to update cache settings new location ({NewLocation}) is formatted exfat", newCacheLocation);
             return IL1CacheConfigProvider.TryUpdateLocationResult.FailureDriveFormatExFat;

@@ -1,0 +1,81 @@
+using ConfigurationSupport;
+using DateTimeSupport;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Tests.Foundation;
+
+public sealed class ConfigurationTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("foundation-config-").FullName;
+    private readonly FakeEnvironment _env = new();
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private SettingsProvider NewProvider() => new(_dir, NullLogger.Instance, SystemTimeSource.Instance, _env);
+
+    [Fact]
+    public void Settings_AreWrittenToTheFileAndReadBack_AndTheEnvironmentOverridesThem()
+    {
+        var writer = NewProvider();
+        writer.TrySetConfigValue(Settings.FrameWebUrl, "http://127.0.0.1:1");
+        writer.TrySetConfigValue(Settings.ChunkPrefetchToMemoryCount, 5);
+
+        var reader = NewProvider();
+        Assert.True(File.Exists(Path.Combine(_dir, ".config.json")));
+        Assert.True(reader.TryLoadConfigFile());
+        Assert.Equal("http://127.0.0.1:1", reader.TryGetConfigValueAsString(Settings.FrameWebUrl));
+        Assert.Equal(5, reader.TryGetConfigValueAsInt(Settings.ChunkPrefetchToMemoryCount, validate: true));
+
+        _env.SetEnv(Settings.FrameWebUrl, "http://127.0.0.1:2");
+        Assert.Equal("http://127.0.0.1:2", reader.TryGetConfigValueAsString(Settings.FrameWebUrl));
+
+        writer.TrySetConfigValue<object?>(Settings.ChunkPrefetchToMemoryCount, null);
+        Assert.Null(reader.TryGetConfigValueAsInt(Settings.ChunkPrefetchToMemoryCount));
+    }
+
+    [Fact]
+    public void TryLoadConfigFile_SetsACorruptFileAside()
+    {
+        var provider = NewProvider();
+        File.WriteAllText(provider.SettingsFilePath, "{ not json");
+
+        Assert.False(provider.TryLoadConfigFile());
+
+        Assert.False(File.Exists(provider.SettingsFilePath));
+        var backup = Assert.Single(Directory.GetFiles(_dir, ".config.*.json"));
+        Assert.Equal("{ not json", File.ReadAllText(backup));
+    }
+
+    [Fact]
+    public void AppConfigFactory_BuildsFromTheEnvironment()
+    {
+        _env.SetEnv(Settings.ParentProcessId, "42");
+        _env.SetEnv(Settings.SocketPath, Path.Combine(_dir, "service.sock"));
+        _env.SetEnv(Settings.FrameApiUrl, "http://127.0.0.1:5000");
+        _env.SetEnv(Settings.RootLogLevel, "warning");
+        _env.SetEnv(Settings.ChunkPrefetchToDiskCount, "99999");
+        var factory = new AppConfigFactory(NewProvider(), _env, _dir, _dir, _dir, "key", SystemTimeSource.Instance);
+
+        var config = factory.Build();
+
+        Assert.Equal(42, config.ParentProcessId);
+        Assert.Equal("ws://127.0.0.1:5000/mounted-storage-ws/websocket", config.FrameApiWebsocketUrl);
+        Assert.Equal(LogLevel.Warning, config.LogLevel);
+        Assert.Equal(2UL, config.ChunkPrefetchToMemoryCount);
+        Assert.Equal(15UL, config.ChunkPrefetchToDiskCount); // out of range: the default applies
+
+        _env.SetEnv(Settings.ParentProcessId, "not a number");
+        Assert.Throws<ArgumentException>(() => factory.Build());
+    }
+
+    private sealed class FakeEnvironment : IEnvironmentDictionary
+    {
+        private readonly Dictionary<string, string> _values = new();
+
+        public void SetEnv(Setting setting, string value) => _values[setting.Name] = value;
+
+        public string? GetEnv(Setting setting) => _values.GetValueOrDefault(setting.Name);
+    }
+}
