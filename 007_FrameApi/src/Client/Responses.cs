@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using FrameApi.Client.Json;
 using Newtonsoft.Json;
 
 namespace FrameApi.Client;
@@ -57,10 +56,13 @@ internal record CreateOpaqueMetadataResponseJson
   public required AssetJson Data { get; init; }
 }
 
+internal static partial class ExternalApiModels
+{
 internal record CreateShareLinkRequest
 {
   [JsonPropertyName("assetIds")]
   public required string[] AssetIds { get; init; }
+}
 }
 
 public record CreateShareLinkResponse

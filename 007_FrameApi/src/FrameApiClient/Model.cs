@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using DateTimeSupport;
 
 #pragma warning disable S3903, MA0049
 
@@ -40,6 +41,24 @@ public record FrameAsset
     {
         return LockFilePredicate.IsLockFile(Name);
     }
+
+    /// <summary>Stands for "no original asset at the destination" (no asset has this id).</summary>
+    public const string RootVersionAssetId = "";
+
+    public Client.AssetJson ToAssetJson() => new()
+    {
+        Id = Id,
+        ParentFolderId = ParentFolderId,
+        Name = Name.Replace(':', '/'),
+        Type = Type.Name,
+        Size = Size,
+        CreatedAt = CreatedAt.ToIsoString(),
+        UpdatedAt = UpdatedAt.ToIsoString(),
+        LastModifiedAt = LastModifiedAt?.ToIsoString(),
+        DeletedAt = DeletedAt?.ToIsoString(),
+        Status = Status,
+        OpaqueMetadata = (OpaqueMetadata as OpaqueMetadataWrapper.Parsed)?.Serialize()
+    };
 }
 
 #pragma warning restore CA1720

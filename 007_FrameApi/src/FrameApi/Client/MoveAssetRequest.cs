@@ -6,12 +6,15 @@ namespace FrameApi.Client;
 
 // DestinationParentId: When a project root folder ID is used to move an asset,
 // the new parent folder will be the root folder.
+internal static partial class ExternalApiModels
+{
 internal record MoveAssetRequest
 {
     public required string DestinationParentId { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? OriginalAssetId { get; init; }
+}
 }
 
 #endregion

@@ -45,7 +45,7 @@ internal class HeadVersionResolver : IHeadVersionResolver
         var address = new AssetAddress(
             accountId,
             projectId,
-            originalAssetParentId ?? newerVersion.Parent?.Id,
+            originalAssetParentId ?? newerVersion.ParentFolderId,
             newerVersion.Id
         );
 

@@ -1,6 +1,9 @@
 namespace FrameApi.Client;
 
+internal static partial class ExternalApiModels
+{
 internal record SetLastModifiedAtRequest
 {
     public required string LastModifiedAt { get; init; }
+}
 }

@@ -4,4 +4,6 @@ public interface IExecuteContext
 {
     void Abort();
     string RequestId { get; }
+    ExecuteMetrics Metrics { get; }
+    void AddValue(string key, object value);
 }

@@ -20,10 +20,11 @@ public record BatchGetAssetByIdsResponse
     {
         public required string Id { get; init; }
         [Newtonsoft.Json.JsonProperty(Required = Newtonsoft.Json.Required.AllowNull)]
-        public required Asset Value { get; init; }
+        public required AssetJson Value { get; init; }
     }
+}
 
-    public record Asset
+public partial record AssetJson
     {
         public required string Id { get; init; }
         [Newtonsoft.Json.JsonProperty(Required = Newtonsoft.Json.Required.AllowNull)]
@@ -42,7 +43,6 @@ public record BatchGetAssetByIdsResponse
         [Newtonsoft.Json.JsonProperty(Required = Newtonsoft.Json.Required.Default)]
         public required string OpaqueMetadata { get; init; }
     }
-}
 
 public record CompleteBatchRequest
 {

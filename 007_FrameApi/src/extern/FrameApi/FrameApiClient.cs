@@ -13,7 +13,6 @@ using FrameApi.ExecuteHandler;
 using JsonSupport;
 using Microsoft.Extensions.Logging;
 using Prelude;
-using Version;
 
 namespace FrameApi.Client;
 
@@ -63,7 +62,7 @@ public sealed class FrameApiClient : IFrameApiClient
 			var response = await _executeHandler.ExecuteAsync(
 				async (context, innerToken) => await MakeHttpRequestAsync<BatchGetAssetByIdsResponse>(requestMethod,
 					requestUri, requestBody, context.RequestId, token: innerToken),
-				() => $"{requestMethod} {requestUri}; assetIds: {string.Join(", ", assetIds)}", token: token);
+				() => $"{requestMethod} {requestUri}; assetIds: {string.Join(", ", assetIds)}", callerCancellationToken: token);
 
 			allAssets.AddRange(response.data.SelectMany(IEnumerable<FrameAssetWithId> (item) =>
 			{
@@ -153,7 +152,8 @@ public sealed class FrameApiClient : IFrameApiClient
 				using var client = _httpClientFactory.CreateClient(ContentUploadHttpClientName);
 
 				var requestMessage = new HttpRequestMessage(HttpMethod.Put, powPart.CopyUrl);
-				requestMessage.Headers.Range = new RangeHeaderValue(powPart.CopySourceRange.Start,
+				if (powPart.CopySourceRange != null)
+					requestMessage.Headers.Range = new RangeHeaderValue(powPart.CopySourceRange.Start,
 					powPart.CopySourceRange.End - 1);
 
 				using var response = await client.SendAsync(requestMessage, innerToken);
@@ -163,7 +163,7 @@ public sealed class FrameApiClient : IFrameApiClient
 					var responseContent = await TryReadErrorContent(response, token: innerToken);
 					throw new HttpRequestException(
 						$"Response status code does not indicate success: {(int)response.StatusCode} ({response.ReasonPhrase}). Response body: {responseContent}",
-						statusCode: response.StatusCode);
+						inner: null, statusCode: response.StatusCode);
 				}
 
 				var responseBodyStream = await response.Content.ReadAsStreamAsync();
@@ -314,8 +314,19 @@ public sealed class FrameApiClient : IFrameApiClient
 		var requestData = new DataWrapper<string>() { Data = serializedData };
 		var response = await _executeHandler.ExecuteAsync<CreateOpaqueMetadataResponseJson>(
 			async (retryCtx, innerToken) =>
-				await MakeHttpRequestAsync<CreateOpaqueMetadataResponseJson>(requestMethod, requestUri, requestData,
-					retryCtx.RequestId, token: innerToken),
+			{
+				try
+				{
+					return await MakeHttpRequestAsync<CreateOpaqueMetadataResponseJson>(requestMethod, requestUri, requestData,
+						retryCtx.RequestId, token: innerToken);
+				}
+				catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.Conflict)
+				{
+					// Already has metadata: the caller reads it instead.
+					retryCtx.Abort();
+					throw;
+				}
+			},
 			() => $"{requestMethod} {requestUri}");
 		return response;
 	}
@@ -376,7 +387,7 @@ public sealed class FrameApiClient : IFrameApiClient
 							CopyUrl = part.CopyUrl,
 							UploadUrl = part.UploadUrl!,
 							DownloadUrl = part.DownloadUrl!,
-							CopySourceRange = part.CopySourceRange
+							CopySourceRange = CopySourceRange.Parse(part.CopySourceRange)
 						});
 						break;
 					case { CopySourceRange: not null }:
@@ -386,7 +397,7 @@ public sealed class FrameApiClient : IFrameApiClient
 							ExpiresAt = part.ExpiresAt,
 							CopySource = part.CopySource,
 							CopyUrl = part.CopyUrl,
-							CopySourceRange = part.CopySourceRange
+							CopySourceRange = CopySourceRange.Parse(part.CopySourceRange)
 						});
 						break;
 					default:
@@ -514,7 +525,7 @@ public sealed class FrameApiClient : IFrameApiClient
 			var responseContent = await TryReadErrorContent(response, token: token);
 			throw new HttpRequestException(
 				$"Response status code does not indicate success: {(int)response.StatusCode} ({response.ReasonPhrase}). Response body: {responseContent}",
-				statusCode: response.StatusCode);
+				inner: null, statusCode: response.StatusCode);
 		}
 
 		if (typeof(TResult) == typeof(Unit))
@@ -568,12 +579,12 @@ public sealed class FrameApiClient : IFrameApiClient
 				try
 				{
 					// Use the api to get the content URLs for this call.
-					var downloadUrl = await getUrl(context);
+					var downloadUrl = await getUrl(false);
 					using var downloadHttpClient = _httpClientFactory.CreateClient(ContentDownloadHttpClientName);
 					// Set up the request.
 					var requestMessage = new HttpRequestMessage(HttpMethod.Get, downloadUrl.Url)
 					{
-						Headers = { IfNoneMatch = { new EntityTagHeaderValue("*") } }
+						Headers = { IfNoneMatch = { EntityTagHeaderValue.Any } }
 					};
 					if (range != null) requestMessage.Headers.Range = range;
 					var response = await downloadHttpClient.SendAsync(requestMessage, innerToken);
@@ -634,7 +645,7 @@ public sealed class FrameApiClient : IFrameApiClient
 					var responseContent = await TryReadErrorContent(response, token: innerToken);
 					throw new HttpRequestException(
 						$"Response status code does not indicate success: {(int)response.StatusCode} ({response.ReasonPhrase}). Response body: {responseContent}",
-						statusCode: response.StatusCode);
+						inner: null, statusCode: response.StatusCode);
 				}
 
 				var responseBodyStream = await response.Content.ReadAsStreamAsync(innerToken);
@@ -1002,6 +1013,8 @@ public sealed class FrameApiClient : IFrameApiClient
 			// Using a named client with a request handler instance makes it take in charge the lifetime of the connection for us and avoid issues like DNS caching (we don't have a DNS, but might in the future).
 			using var httpClient = _httpClientFactory.CreateClient(ContentUploadHttpClientName);
 
+			// A retry must send the content from its start again, not the rest a failed attempt left.
+			if (contents.CanSeek) contents.Position = 0;
 			var putUrl = await fetchPutUrl();
 			using var response = await httpClient.PutAsync(putUrl,
 				new StreamContent(contents)
@@ -1017,7 +1030,7 @@ public sealed class FrameApiClient : IFrameApiClient
 				if (notRetryableCodes.Contains(response.StatusCode))
 					throw new HttpRequestException(
 						$"Response status code does not indicate success: {(int)response.StatusCode} ({response.ReasonPhrase}). Response body: {responseContent}",
-						statusCode: response.StatusCode);
+						inner: null, statusCode: response.StatusCode);
 
 				throw new RetrySameTargetException(
 					$"Response status code does not indicate success: {(int)response.StatusCode} ({response.ReasonPhrase}). Response body: {responseContent}");

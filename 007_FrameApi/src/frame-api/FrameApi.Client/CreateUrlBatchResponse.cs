@@ -14,7 +14,7 @@ public record CreateUrlBatchResponse
 
         public required string CopyUrl { get; init; }
 
-        public required string CopySourceRange { get; init; }
+        public required CopySourceRange? CopySourceRange { get; init; }
     }
 
     public record PartWithUrls : Part
