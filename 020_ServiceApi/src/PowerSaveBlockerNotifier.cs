@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 using Concurrency;
 using FileSystemDataGateway.Drives;
-using FileSystemDataGateway.FileSystemStatusCheck;
+using static FileSystemDataGateway.FileSystemStatusCheck;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ServiceApi.IPC;
@@ -81,7 +81,7 @@ public class PowerSaveBlockerNotifier : IHostedService, IDisposable
 	private bool IsAnyDriveUploading()
 	{
 		return _driveRepository.GetAllDrives()
-			.Any(drive => drive.FileSystemStatusCheck.GetStatus().UploadStatus == UploadStatus.Uploading);
+			.Any(drive => drive.FileSystemStatusCheck.GetStatus().UploadStatus == UploadStatus.Busy);
 	}
 
 	private void SendMessage(bool isUploading)

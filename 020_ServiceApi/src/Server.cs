@@ -1,5 +1,6 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Autofac.Features.AttributeFilters;
 using Auth;
 using ConfigurationSupport;
 using FileSystemDataGateway;

@@ -67,7 +67,7 @@ public class IoCtl(MacOsSmbVolumeConfig volumeConfig, ISmbFileHandlesRepository 
     private async Task<ISmbCommandResponse> HandleSetReparsePointAsync(IoCtlRequest request, SmbFileHandleId fileHandleId, SymbolicLinkReparseData data)
     {
         IFileHandle? fileHandle = fileHandles.RequireFileHandle(fileHandleId);
-        string absoluteSubstitutionPath = data.SubstituteName.ToSystemPath();
+        string absoluteSubstitutionPath = SmbPath.ToSystemPath(data.SubstituteName);
         
         bool isRootedAtMountPoint = absoluteSubstitutionPath.StartsWith(volumeConfig.MountPoint);
         if (isRootedAtMountPoint)

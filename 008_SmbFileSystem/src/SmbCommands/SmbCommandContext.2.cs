@@ -13,7 +13,7 @@ public record SessionSetupResponse(
     SmbHeaderSupport.SmbStatus SmbStatus)
     : ISmbCommandResponse
 {
-    public Smb2SessionFlags SessionFlags { init; get; } = Smb2SessionFlags.Null;
+    public Smb2SessionFlags SessionFlags { init; get; } = Smb2SessionFlags.None;
     public NtlmPayloads.Response? NtlmResponse { init; get; }
     public SmbCommandContext? UpdatedContext { init; get; }
 

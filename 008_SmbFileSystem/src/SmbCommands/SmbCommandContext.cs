@@ -1,5 +1,4 @@
 using System.Threading;
-using SmbFileSystem.FileSystemControlCodes.FsControlCommands;
 using SmbFileSystem.SmbSession;
 
 namespace SmbFileSystem.SmbCommands;

@@ -2,11 +2,9 @@ using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
 using SmbFileSystem.SmbSupport;
 using static SmbFileSystem.BinarySupport.SpanBinaryExtensions;
-using SmbFileSystem.SmbCommands.Support;
 using FileSystemDataGateway.Metadata;
 using SmbFileSystem.SmbSession;
 using System.Buffers.Binary;
-using FileSystemDataGateway.Search;
 using SmbFileSystem.SmbHeaderSupport;
 using SmbFileSystem.BinarySupport;
 using FileSystemDataGateway;
@@ -14,7 +12,6 @@ using SmbFileSystem.FileSystemControlCodes;
 using SmbFileSystem.FileSystemControlCodes.FileSystemInformation;
 using DateTimeSupport;
 using System.Numerics;
-using static FileSystemDataGateway.DateTimeExtension;
 
 
 namespace SmbFileSystem.SmbCommands;

@@ -1,17 +1,14 @@
 using System.Buffers.Binary;
 using FileSystemDataGateway;
 using FileSystemDataGateway.Metadata;
-using FileSystemDataGateway.Search;
 using SmbFileSystem.FileSystemControlCodes;
 using SmbFileSystem.FileSystemControlCodes.FileSystemInformation;
 using SmbFileSystem.SmbHeaderSupport;
 using SmbFileSystem.SmbSession;
 using DateTimeSupport;
 using Microsoft.Extensions.Logging;
-using SmbFileSystem.SmbCommands.Support;
 using SmbFileSystem.SmbSupport;
 using SmbFileSystem.FileSystemControlCodes.Security;
-using static FileSystemDataGateway.DateTimeExtension;
 
 namespace SmbFileSystem.SmbCommands;
 

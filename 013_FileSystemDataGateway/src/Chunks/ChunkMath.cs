@@ -2,7 +2,7 @@ namespace FileSystemDataGateway.Chunks;
 
 public static class ChunkMath
 {
-    public static int ChunksNeededToStore(ChunkConfig chunkConfig, ulong sizeToStore)
+    public static int ChunksNeededToStore(this ChunkConfig chunkConfig, ulong sizeToStore)
     {
         var fullChunkCount = sizeToStore / (ulong)chunkConfig.MaxByteSize;
         var missingBytes = sizeToStore % (ulong)chunkConfig.MaxByteSize != 0 ? 1 : 0;

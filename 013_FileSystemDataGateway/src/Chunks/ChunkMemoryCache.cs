@@ -104,7 +104,7 @@ public sealed class ChunkMemoryCache : IChunkMemoryCache, IDisposable
 
     public bool TryRemoveEntryFromCache(KeyValuePair<ChunkKey, CacheEntry> kvp)
     {
-        if (!_cache.TryRemove(kvp)) return false;
+        if (!_cache.TryRemove(kvp) && !_cache.TryRemove(KeyValuePair.Create(kvp.Key.WithoutPartInfo(), kvp.Value))) return false;
         kvp.Value.Content.Dispose();
         kvp.Value.Slot.Dispose();
         return true;
@@ -128,7 +128,9 @@ public sealed class ChunkMemoryCache : IChunkMemoryCache, IDisposable
 
         var withoutPartInfo = chunkKey.WithoutPartInfo();
 
-        _cache.TryAdd(withoutPartInfo, value);
-        _cache.TryRemove(new KeyValuePair<ChunkKey, CacheEntry>(chunkKey, value));
+        if (_cache.TryAdd(withoutPartInfo, value))
+            _cache.TryRemove(new KeyValuePair<ChunkKey, CacheEntry>(chunkKey, value));
+        else
+            TryRemoveEntryFromCache(new KeyValuePair<ChunkKey, CacheEntry>(chunkKey, value));
     }
 }

@@ -22,8 +22,8 @@ public interface IFileMetadata
         CancellationToken token = default);
 
     Task<FileNode?> TryGetFileNodeByPathAsync(string path, CancellationToken token = default);
-    Task<(MetadataOperationResult, FileNode?, IHardFileHandle?)> TryCreateFileAsync(string path);
-    Task<(MetadataOperationResult, FileNode?, IHardFileHandle?)> TryCreateDirectoryAsync(string path);
+    Task<(MetadataOperationResult result, FileNode? fileNode, IHardFileHandle? fileHandle)> TryCreateFileAsync(string path);
+    Task<(MetadataOperationResult result, FileNode? fileNode, IHardFileHandle? fileHandle)> TryCreateDirectoryAsync(string path);
 
     Task<MetadataOperationResult> TryCreateSymLinkAsync(SymlinkSource source, string pathToSymlink);
     Task<IDictionary<IFileNodeIdentity, FileNode>> TryGetFileNodesAsync(HashSet<IFileNodeIdentity> fileNodeIdentities);

@@ -287,10 +287,10 @@ public sealed partial class InMemoryChunk : IChunk
         )
     {
         InMemoryChunkDisposedException.ThrowIf(IsDisposed);
-        var expectedLength = _memory.Capacity + AesGcmSupport.HeaderLength;
+        var expectedLength = _memory.Capacity + AesGcmSupport.TrailerLengthBytes;
         
         // We read data in until we have reached the end of the stream
-        var payloadLength = streamLength - AesGcmSupport.HeaderLength;
+        var payloadLength = streamLength - AesGcmSupport.TrailerLengthBytes;
 
         if (streamLength > expectedLength)
         {
@@ -315,11 +315,11 @@ public sealed partial class InMemoryChunk : IChunk
             token: token
             );
 
-        var tag = new Memory<byte>(new byte[AesGcmSupport.TagLength]);
+        var tag = new Memory<byte>(new byte[AesGcmSupport.TagLengthBytes]);
         await encryptedStream.ReadExactlyAsync(tag, token);
         readMonitor?.RecordRead(tag.Length);
 
-        var nonce = new Memory<byte>(new byte[AesGcmSupport.NonceLength]);
+        var nonce = new Memory<byte>(new byte[AesGcmSupport.NonceLengthBytes]);
         await encryptedStream.ReadExactlyAsync(nonce, token);
         readMonitor?.RecordRead(nonce.Length);
 
@@ -389,7 +389,7 @@ public sealed partial class InMemoryChunk : IChunk
             sourceCiphertext.Length
             );
         
-        using var aes = new System.Security.Cryptography.AesGcm(key, AesGcmSupport.TagLength);
+        using var aes = new System.Security.Cryptography.AesGcm(key, AesGcmSupport.TagLengthBytes);
         aes.Decrypt(
             sourceNonce,
             sourceCiphertext,
@@ -459,23 +459,23 @@ public sealed partial class InMemoryChunk : IChunk
 
     private async Task<(IntPtr Pointer, int Length)> WriteToEncryptedMemoryWithRetryAsync(byte[] key)
     {
-        var payloadLength = Length + AesGcmSupport.HeaderLength;
+        var payloadLength = Length + AesGcmSupport.TrailerLengthBytes;
         var pointer = await InMemoryChunkFactory.RetryUntilMemoryAvailableAsync(
-            getPointer: () => DefaultAllocateMemory(payloadLength),
+            allocate: () => DefaultAllocateMemory(payloadLength),
             logger: NullLogger.Instance,
-            minTotalRetryTime: TimeSpan.FromMinutes(1)
+            onOutOfMemory: null, outOfMemoryRetryTimeout: TimeSpan.FromMinutes(1)
             );
             
         var payloadTagPtr = pointer + Length;
-        var noncePtr = payloadTagPtr + AesGcmSupport.TagLength;
+        var noncePtr = payloadTagPtr + AesGcmSupport.TagLengthBytes;
         
         unsafe
         {
             WriteToEncryptedMemory(
                 key,
                 new Span<byte>(pointer.ToPointer(), Length),
-                new Span<byte>(payloadTagPtr.ToPointer(), AesGcmSupport.TagLength),
-                new Span<byte>(noncePtr.ToPointer(), AesGcmSupport.NonceLength)
+                new Span<byte>(payloadTagPtr.ToPointer(), AesGcmSupport.TagLengthBytes),
+                new Span<byte>(noncePtr.ToPointer(), AesGcmSupport.NonceLengthBytes)
                 );
         }
 
@@ -496,7 +496,7 @@ public sealed partial class InMemoryChunk : IChunk
             destinationCiphertext.Length
             );
         
-        using var aes = new System.Security.Cryptography.AesGcm(key, AesGcmSupport.TagLength);
+        using var aes = new System.Security.Cryptography.AesGcm(key, AesGcmSupport.TagLengthBytes);
         aes.Encrypt(
             nonce,
             sourceCiphertext,

@@ -1,24 +1,10 @@
 #region
 
 using FileSystemDataGateway.Metadata.Operations;
-using FileSystemDataGateway.PathResolver;
 
 #endregion
 
 namespace FileSystemDataGateway.Metadata;
-
-/// <summary>
-///     Optional metadata captured when a pending rename/delete is queued, so a future mount can
-///     re-resolve the operation's endpoints instead of echoing frozen synthetic file-node IDs
-///     (which are discarded across restarts). Rename ops carry exactly one <c>From</c>/<c>To</c>
-///     pair; delete ops carry one or more <c>From</c> entries (one per deletion batch item) and
-///     no <c>To</c>. Create file/dir ops carry exactly one <c>To</c> and no <c>From</c>.
-/// </summary>
-public sealed record PendingOpReplayInfo(
-    RelativePath? From,
-    RelativePath? To,
-    ProjectId ProjectId,
-    bool IsDirectory);
 
 public interface IPendingOperations
 {

@@ -60,7 +60,7 @@ public class IpcLivenessCheck(
                 new
                 {
                     id = pingId.ToString(),
-                    route = "ping",
+                    type = "ping",
                     body = new { },
                 }
             );

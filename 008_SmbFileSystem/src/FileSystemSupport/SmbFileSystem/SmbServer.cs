@@ -98,6 +98,7 @@ public sealed class SmbServer : IDisposable
     
     public async Task StopAsync() {
         AssertNotDisposed();
+        var run = _serverCancellationTokenSource;
         _listener.Stop();
         _logger.LogInformation("[localhost:{}] waiting on connections to stop", Port());
         var stopWatch = Stopwatch.StartNew();
@@ -108,7 +109,7 @@ public sealed class SmbServer : IDisposable
         if (_connections.IsEmpty == false) {
             _logger.LogWarning("[localhost:{}] timed out waiting on connections, stopping anyway", Port());
         }
-        Stop();
+        if (run == _serverCancellationTokenSource) Stop(); // not a later run, started while this stop waited
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]

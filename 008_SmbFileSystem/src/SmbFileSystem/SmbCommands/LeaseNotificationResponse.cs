@@ -13,7 +13,7 @@ public record LeaseBreakNotificationResponse
 	{
 		return BinaryBuilder.LittleEndian()
 			.Append16Bits(SMB.LeaseBreakNotificationStructureSize)
-			.Append16Bits(0u)
+			.Append16Bits(0)
 			.Append32Bits(1u)
 			.AppendGuid(LeaseKey)
 			.Append32Bits((uint)CurrentLeaseState)

@@ -25,7 +25,7 @@ public record LockResponse : ISmbCommandResponse
 	{
 		return BinarySupport.BinaryBuilder.LittleEndian()
 			.Append16Bits(SMB.LockResponseStructureSize)
-			.Append16Bits(0u) // Reserved
+			.Append16Bits(0) // Reserved
 			.Build();
 	}
 }

@@ -8,11 +8,6 @@ using ConfigurationSupport;
 
 namespace SmbFileSystem.SmbCommands;
 
-public record NegotiateRequest
-{
-	public required List<ushort> Dialects { get; init; }
-}
-
 public class Negotiate : ISmbCommandExecutor<NegotiateRequest>
 {
 	public const int MaxReadOrWriteSize = 16 * 1024 * 1024 - 82;

@@ -96,7 +96,7 @@ namespace SmbFileSystem.SmbCommands
                 {
                     var fetchedFileNodes = await fileMetadata.ListDirectoryChildrenAsync(
                         parentFileNodeIdentity,
-                        cancellationToken: default
+                        token: default
                     );
                     fileHandle = fileHandles.Update(
                         fileHandle,
@@ -104,6 +104,9 @@ namespace SmbFileSystem.SmbCommands
                     );
                     return fetchedFileNodes;
                 }))();
+
+            if (request.FileNamePattern is not ("" or "*"))
+                fileNodesAndEdges = [.. fileNodesAndEdges.Where(it => System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(request.FileNamePattern, it.FileName))];
 
             if (request.OutputBufferLength > int.MaxValue)
             {

@@ -8,7 +8,7 @@ public record SetInfoResponse : ISmbCommandResponse
     public ReadOnlyMemory<byte> ToBytes()
     {
         return BinaryBuilder.LittleEndian()
-            .Append16Bits(structureSize: 2)
+            .Append16Bits(2)
             .Build();
     }
 }

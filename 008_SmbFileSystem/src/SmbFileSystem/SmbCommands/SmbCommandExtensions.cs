@@ -1,7 +1,7 @@
 using FileSystemDataGateway;
 using FileSystemDataGateway.FileHandles;
 using FileSystemDataGateway.Metadata;
-using SmbFileSystem.Model;
+using SmbFileSystem.SmbSession;
 using SmbFileSystem.SmbHeaderSupport;
 using SmbFileSystem.SmbSupport;
 
@@ -59,8 +59,8 @@ public static class SmbCommandExtensions
     {
         return result.Status switch
         {
-            WriteStatus.Ok => producer(),
-            WriteStatus.Failure => throw new SmbException(SmbStatus.STATUS_ACCESS_DENIED),
+            WriteStatus.Success => producer(),
+            WriteStatus.FileHandleInFailedState => throw new SmbException(SmbStatus.STATUS_ACCESS_DENIED),
             WriteStatus.NotSupported => throw new SmbException(SmbStatus.STATUS_NOT_SUPPORTED),
             _ => throw new SmbException(SmbStatus.STATUS_UNSUCCESSFUL)
         };
@@ -70,12 +70,11 @@ public static class SmbCommandExtensions
     {
         return result switch
         {
-            MetadataOperationResult.Ok => producer(),
+            MetadataOperationResult.Success => producer(),
             MetadataOperationResult.InvalidPath => throw new SmbException(SmbStatus.STATUS_OBJECT_PATH_INVALID),
-            MetadataOperationResult.NotFound => throw new SmbException(SmbStatus.STATUS_NO_SUCH_FILE),
-            MetadataOperationResult.ReadOnly => throw new SmbException(SmbStatus.STATUS_ACCESS_DENIED),
-            MetadataOperationResult.Failure => throw new SmbException(SmbStatus.STATUS_UNSUCCESSFUL),
-            MetadataOperationResult.NotSupported => throw new SmbException(SmbStatus.STATUS_UNSUCCESSFUL),
+            MetadataOperationResult.ParentDirectoryDoesNotExist => throw new SmbException(SmbStatus.STATUS_NO_SUCH_FILE),
+            MetadataOperationResult.AccessDenied => throw new SmbException(SmbStatus.STATUS_ACCESS_DENIED),
+            MetadataOperationResult.Exception => throw new SmbException(SmbStatus.STATUS_UNSUCCESSFUL),
             _ => throw new SmbException(SmbStatus.STATUS_UNSUCCESSFUL)
         };
     }

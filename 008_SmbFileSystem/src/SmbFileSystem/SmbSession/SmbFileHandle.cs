@@ -49,6 +49,8 @@ public record SmbFileHandle
 
     public int QueryDirectoryOffset { get; init; } = 0;
 
+    public bool DeleteOnClose { get; init; }
+
     public IReadOnlyList<FileNode>? MemoizedFileNodes { get; init; }
 
     public Task CloseAsync() => UnderlyingHandle.CloseAsync();

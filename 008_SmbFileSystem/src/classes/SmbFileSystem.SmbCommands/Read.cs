@@ -132,13 +132,11 @@ public class Read(
         var result = await fileReader.ReadAsync(fileHandle, request.Offset, request.Length, outputBuffer);
         switch (result.Status)
         {
-            case ReadStatus.InvalidParameter:
-                throw new SmbException(SmbStatus.STATUS_INVALID_PARAMETER);
             case ReadStatus.NotFound:
                 throw new SmbException(SmbStatus.STATUS_NOT_FOUND);
-            case ReadStatus.PermissionDenied:
+            case ReadStatus.AccessDenied:
                 throw new SmbException(SmbStatus.STATUS_ACCESS_DENIED);
-            case ReadStatus.EndOfFile:
+            case ReadStatus.EndOfSource:
                 response.Status = SmbStatus.STATUS_END_OF_FILE;
                 Read.WriteBaseFieldsForResponse(response, dataLength: 0);
                 return;

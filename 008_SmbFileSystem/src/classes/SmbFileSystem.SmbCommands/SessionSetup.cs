@@ -3,7 +3,7 @@ namespace SmbFileSystem.SmbCommands;
 using System.Buffers.Binary;
 using DateTimeSupport;
 using SmbFileSystem.Ntlm;
-using SmbFileSystem.Ntlm.NtlmPayloads;
+using static SmbFileSystem.Ntlm.NtlmPayloads;
 using SmbFileSystem.SmbHeaderSupport;
 using SmbFileSystem.SmbSupport;
 

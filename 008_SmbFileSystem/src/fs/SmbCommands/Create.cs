@@ -123,6 +123,8 @@ public class Create : ISmbCommandParse<CreateRequest>
 		};
 
 		ctx = ctx with { FileHandleId = response.FileHandleId };
+		if (request.CreateOptions.HasFlag(CreateOptions.FILE_DELETE_ON_CLOSE) && request.AttributeName == null)
+			_fileHandlesRepo.Update(_fileHandlesRepo.RequireSmbFileHandle(response.FileHandleId), it => it with { DeleteOnClose = true });
 		if (response.TryFindLeaseResponse(out var leaseResponse) && !response.IsReconnectResponse())
 		{
 			await _leaseMonitor.SubscribeAsync(ctx, requestHeader, leaseResponse);
@@ -215,11 +217,11 @@ public class Create : ISmbCommandParse<CreateRequest>
 		{
 			case MetadataOperationResult.Success when createdFileNode is { } fileNode && createdFileHandle is { } hardFileHandle:
 				return CreateFileHandleForNewFileAndBuildResponse(CreateAction.FILE_CREATED, fileNode, hardFileHandle, request);
-			case MetadataOperationResult.FileNotFound:
+			case MetadataOperationResult.InvalidPath:
 				throw new SmbException(SmbStatus.STATUS_NO_SUCH_FILE);
-			case MetadataOperationResult.ParentNodeNotFound:
+			case MetadataOperationResult.ParentDirectoryDoesNotExist:
 				throw new SmbException(SmbStatus.STATUS_OBJECT_PATH_INVALID);
-			case MetadataOperationResult.PathConstraintViolation:
+			case MetadataOperationResult.FileAlreadyExists:
 				throw new SmbException(SmbStatus.STATUS_OBJECT_NAME_COLLISION);
 			default:
 				throw new SmbException(SmbStatus.STATUS_UNSUCCESSFUL);
@@ -425,7 +427,7 @@ public class Create : ISmbCommandParse<CreateRequest>
 		{
 			return FileTargetType.Directory;
 		}
-		if (request.FileAttributes.HasFlag(FileAttributes.FILE_ATTRIBUTE_NORMAL))
+		if (request.FileAttributes.HasFlag(FileAttributes.FILE_ATTRIBUTE_NORMAL) || request.CreateOptions.HasFlag(CreateOptions.FILE_NON_DIRECTORY_FILE))
 		{
 			return FileTargetType.File;
 		}

@@ -92,9 +92,9 @@ public class FileNodeChangeQueueRepository : IFileNodeChangeQueueRepository, IDi
             initialFileNodeIdentity,
             parentFolderIdentity,
             fileName,
-            originalFileCreationTimestamp: null,
-            shouldUpdateModifiedTimeWhenComplete: false,
-            completionSource: null);
+            originalFileNodeIdentity: null,
+            originalAssetIdIsZeroBytes: false,
+            replayOptions: null);
 
         // Immediately return the change queue for the newly created file: this creates the change queue in the queue
         // chain cache on the calling thread instead of a new task
@@ -125,7 +125,7 @@ public class FileNodeChangeQueueRepository : IFileNodeChangeQueueRepository, IDi
             initialFileNodeIdentity,
             parentFolderIdentity,
             directoryName,
-            completionSource: null);
+            replayInfo: null);
 
         // Immediately return the change queue for the newly created file: this creates the change queue in the queue
         // chain cache on the calling thread instead of a new task

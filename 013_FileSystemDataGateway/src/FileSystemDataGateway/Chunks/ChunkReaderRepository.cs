@@ -178,8 +178,8 @@ public class ChunkReaderRepository : IChunkReaderRepository
         ITimedRequestMonitor? timedRequestMonitor)
     {
         await _l1Cache.FillOrAddAsync(
-            key: chunk.Key,
-            chunkToFill: chunk,
+            chunkKey: chunk.Key,
+            chunk: chunk,
             TryGetEncryptionKey,
             async newChunk =>
             {

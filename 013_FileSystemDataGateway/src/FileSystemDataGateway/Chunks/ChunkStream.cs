@@ -104,7 +104,7 @@ public class ChunkStream : Stream
                 var bytesWritten = await currentChunk.CopyToAsync(
                     CurrentPositionInChunk,
                     buffer.AsMemory(positionInDestination),
-                    amountLeftToRead);
+                    amountLeftToRead, cancellationToken);
 
                 totalAmountRead += bytesWritten;
                 positionInDestination += bytesWritten;

@@ -7,7 +7,7 @@ using FileSystemDataGateway.Metadata;
 using FileSystemDataGateway.Parts;
 using FileSystemDataGateway.Chunks.Upload;
 using FrameApi;
-using FrameApi.Checksum;
+using static FrameApi.Checksum;
 using FrameApi.Client;
 using FrameApi.RateLimiting;
 using Microsoft.Extensions.Logging;
@@ -400,7 +400,7 @@ public sealed class FlushablePartRepository : IFlushablePartRepository, IDisposa
                     uploadContentStream = await _flushablePartStreamFactory.CreateAsync(part);
                 }
                 await using (uploadContentStream)
-                await using (var hashingStream = new HashingStream(uploadContentStream, HashAlgorithm.Md5, _logger))
+                await using (var hashingStream = new HashingStream(uploadContentStream, HashAlgorithm.MD5, _logger))
                 await using (var rateLimitedStream = new RateLimitedStream(hashingStream, _rateLimiters.UploadRateLimiter))
                 {
                     await _persistRegulator.MonitorRequestAsync(() =>

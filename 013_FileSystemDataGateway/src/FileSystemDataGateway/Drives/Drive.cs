@@ -103,7 +103,6 @@ public class Drive : IDrive, IAsyncDisposable
         await DriveVolumeOrchestrator.UnmountAsync();
         await AccessCheckRunner.TryStopAndWaitAsync();
         AccessCheckRunner.Dispose();
-        await VolumeLifetimeScope.DisposeAsync();
         await _resumeCts.CancelAsync();
         var resumeTask = _resumeTask;
         if (resumeTask != null)
@@ -111,6 +110,7 @@ public class Drive : IDrive, IAsyncDisposable
             try { await resumeTask; }
             catch (Exception ex) { _logger.LogWarning(ex, "Background resume task threw during shutdown"); }
         }
+        await VolumeLifetimeScope.DisposeAsync();
         _resumeCts.Dispose();
     }
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 using DiskSupport;
-using FileSystemDataGateway.Drives.Startup;
 
 namespace FileSystemDataGateway.Drives;
 

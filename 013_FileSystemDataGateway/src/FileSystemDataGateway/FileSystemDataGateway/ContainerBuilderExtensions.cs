@@ -73,7 +73,14 @@ public static class ContainerBuilderExtensions
         builder.RegisterType<FileNodeIdentityRepository>().SingleInstance().As<IFileNodeIdentityRepository>();
 
         builder.RegisterType<MetadataStreamClientFactory>().SingleInstance().As<IMetadataStreamClientFactory>();
-        builder.RegisterType<AssetCacheLifecycleConfig>().SingleInstance().As<IAssetCacheLifecycleConfig>();
+        builder.Register(c => new AssetCacheLifecycleConfig(c.Resolve<ITimeSource>())
+        {
+            StreamingDisabledMaxAge = TimeSpan.FromMinutes(1),
+            StreamingDisabledRefreshInterval = TimeSpan.FromSeconds(30),
+            StreamingEnabledMaxAge = TimeSpan.FromMinutes(10),
+            StreamingEnabledRefreshInterval = TimeSpan.FromMinutes(5),
+            StreamingEnabledLastAccessedWindow = TimeSpan.FromMinutes(2),
+        }).SingleInstance().As<IAssetCacheLifecycleConfig>();
         builder.Register(it => TieredPartMath.BuildInstance(it.Resolve<ChunkConfig>()))
             .As<IPartMath>()
             .SingleInstance();

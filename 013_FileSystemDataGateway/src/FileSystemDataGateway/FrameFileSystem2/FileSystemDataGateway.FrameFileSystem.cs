@@ -16,8 +16,6 @@ using FileSystemSupport;
 using FrameApi;
 using Microsoft.Extensions.Logging;
 using Prelude;
-using IFileReader = FileSystemDataGateway.Files.IFileReader;
-using IFileWriter = FileSystemDataGateway.Files.IFileWriter;
 
 namespace FileSystemDataGateway;
 
@@ -601,12 +599,13 @@ public class FrameFileSystem(
 
         if (asset.IsFolder)
         {
-            return new FileNode(ParentFileNodeIdentity: parentNodeIdentity,
-                FileNodeIdentity: selfNodeIdentity,
-                FileName: asset.Name,
-                CreatedAt: asset.CreatedAt,
-                UpdatedAt: asset.UpdatedAt)
+            return new FileNode
             {
+                ParentFileNodeIdentity = parentNodeIdentity,
+                FileNodeIdentity = selfNodeIdentity,
+                FileName = asset.Name,
+                CreatedAt = asset.CreatedAt,
+                UpdatedAt = asset.UpdatedAt,
                 LastModifiedAt = asset.LastModifiedAt ?? asset.UpdatedAt,
                 IsRemoteUploading = asset.IsUploading(),
                 IsDirectory = true
@@ -624,14 +623,13 @@ public class FrameFileSystem(
             encryptionKeyRepository.SetOrEnqueueGenerationForIdentity(selfNodeIdentity, asset.EncryptionMetadata?.Key);
         }
 
-        var fileNode = new FileNode(
-            ParentFileNodeIdentity: parentNodeIdentity,
-            FileNodeIdentity: selfNodeIdentity,
-            FileName: asset.Name,
-            CreatedAt: asset.CreatedAt,
-            UpdatedAt: asset.UpdatedAt
-        )
+        var fileNode = new FileNode
         {
+            ParentFileNodeIdentity = parentNodeIdentity,
+            FileNodeIdentity = selfNodeIdentity,
+            FileName = asset.Name,
+            CreatedAt = asset.CreatedAt,
+            UpdatedAt = asset.UpdatedAt,
             LastModifiedAt = asset.LastModifiedAt ?? asset.UpdatedAt,
             FileSize = asset.Size,
             IsRemoteUploading = asset.IsUploading(),

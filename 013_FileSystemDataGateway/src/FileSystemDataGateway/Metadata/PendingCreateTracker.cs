@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using FileNode = FileSystemSupport.FileNode;
 
 namespace FileSystemDataGateway.Metadata;
 

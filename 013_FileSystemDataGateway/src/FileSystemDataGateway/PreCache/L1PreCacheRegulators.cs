@@ -18,13 +18,13 @@ public record L1PreCacheRegulators
         {
             ChunksRequestRegulator = chunksRequestRegulator ?? TimedRequestRegulator.ForChunks
             (
-                name: $"L1PreCacheWriter (chunks)",
+                regulatorNameToLog: $"L1PreCacheWriter (chunks)",
                 logger: loggerFactory.CreateLogger<TimedRequestRegulator>()
             ),
             MetadataRequestRegulator = metadataRequestRegulator ?? TimedRequestRegulator.ForCustomDuration
             (
-                delayInMilliseconds: 10000,
-                name: $"L1PreCacheWriter (metadata)",
+                targetRequestDurationMillis: 10000,
+                regulatorNameToLog: $"L1PreCacheWriter (metadata)",
                 logger: loggerFactory.CreateLogger<TimedRequestRegulator>()
             )
         };

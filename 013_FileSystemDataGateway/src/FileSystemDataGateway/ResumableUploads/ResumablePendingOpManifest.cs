@@ -1,5 +1,4 @@
 #nullable enable
-using FileSystemDataGateway.DataTypes;
 
 namespace FileSystemDataGateway.ResumableUploads;
 

@@ -1,6 +1,5 @@
 using FileSystemDataGateway.Metadata;
 using FileSystemDataGateway.Metadata.FileNodes;
-using FileSystemDataGateway.Metadata.Persistence;
 using FileSystemDataGateway.PreCache;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

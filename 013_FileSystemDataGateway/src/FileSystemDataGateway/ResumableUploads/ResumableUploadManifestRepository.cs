@@ -1,4 +1,3 @@
-using FileSystemDataGateway.DriveSetup;
 using FileSystemDataGateway.Drives;
 using FileSystemDataGateway.Chunks.DiskCache;
 using FileSystemDataGateway.Metadata.FileNodes;

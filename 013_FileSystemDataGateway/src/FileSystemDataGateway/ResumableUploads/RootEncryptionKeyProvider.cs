@@ -1,5 +1,4 @@
 #nullable enable
-using FileSystemDataGateway.DataTypes;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;

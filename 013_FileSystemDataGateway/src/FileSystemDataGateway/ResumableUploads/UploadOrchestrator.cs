@@ -3,7 +3,6 @@ using FileSystemDataGateway.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Notifications.Transport;
 using System.Threading.Channels;
 
 namespace FileSystemDataGateway.ResumableUploads;

@@ -184,7 +184,7 @@ public class PendingOperations : IPendingOperations, IAsyncDisposable
             _assetIdMappingRepository,
             originalAssetIdIsZeroBytes,
             _logger,
-            id: replayOptions?.Id ?? _opIdGenerator.GenerateOpId(),
+            Id: replayOptions?.Id ?? _opIdGenerator.GenerateOpId(),
             antecedent);
         EnqueueOperation(operation, timestamp,
             originalFileNodeIdentity is null ? [parentFileNodeIdentity] : []);
@@ -210,7 +210,7 @@ public class PendingOperations : IPendingOperations, IAsyncDisposable
             _assetIdMappingRepository,
             _uploadCancellationCleaner,
             _logger,
-            id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId(),
+            Id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId(),
             antecedent);
         EnqueueOperation(operation, timestamp, [parentFileNodeIdentity]);
         _createTracker.Track(fileNodeIdentity, operation.FileNode);
@@ -239,13 +239,13 @@ public class PendingOperations : IPendingOperations, IAsyncDisposable
         var originalAntecedent = PendingOperationsExtensions.FindAntecedent(_operations, [destinationParentIdentity, originalFileNodeIdentity]);
         var timestamp = replayInfo?.Timestamp ?? _timeSource.UtcNow();
         var renameOperation = new RenameOperation(pathWhenOpened,
-            fileNodeIdentity: fileNodeIdentity, sourceParentIdentity: sourceParentIdentity,
-            oldName: oldName,
-            destinationParentIdentity: destinationParentIdentity, newName: newName,
-            originalFileNodeIdentity: originalFileNodeIdentity,
-            timestamp: timestamp,
+            FileNodeIdentity: fileNodeIdentity, SourceParentIdentity: sourceParentIdentity,
+            OldName: oldName,
+            DestinationParentIdentity: destinationParentIdentity, NewName: newName,
+            OriginalFileNodeIdentity: originalFileNodeIdentity,
+            Timestamp: timestamp,
             antecedent, originalAntecedent,
-            id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId());
+            Id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId());
         _renameTracker.Track(fileNodeIdentity, destinationParentIdentity, newName, renameOperation);
         EnqueueOperation(renameOperation, timestamp, [sourceParentIdentity, destinationParentIdentity]);
     }
@@ -264,7 +264,7 @@ public class PendingOperations : IPendingOperations, IAsyncDisposable
         var deleteOperation = new DeleteOperation(
             pathWhenOpened, fileNodeIdentity, parentFileNodeIdentity, fileName, isDirectory, timestamp, antecedent, _timeSource,
             () => _operationCompletedEvents.Writer.WriteAsync(true).AsTask(),
-            id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId(),
+            opId: replayInfo?.Id ?? _opIdGenerator.GenerateOpId(),
             _deleteTimeout);
         _deleteTracker.Track(deleteOperation);
         EnqueueOperation(deleteOperation, timestamp, [parentFileNodeIdentity]);
@@ -287,7 +287,7 @@ public class PendingOperations : IPendingOperations, IAsyncDisposable
         var op = new CreateSymlinkOperation(source, fileNodeIdentity, parentFileNodeIdentity, fileName,
             timestamp,
             _fileNodeIdentityRepository, _assetIdMappingRepository, _uploadCancellationCleaner,
-            pathToSymlink, antecedent, _statusWatcher, id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId());
+            pathToSymlink, antecedent, _statusWatcher, Id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId());
         EnqueueOperation(op, timestamp, [parentFileNodeIdentity]);
         _createTracker.Track(fileNodeIdentity, op.FileNode);
         _pendingCreatesWithoutChangeQueueCount++;
@@ -310,7 +310,7 @@ public class PendingOperations : IPendingOperations, IAsyncDisposable
                 timestamp,
                 pathWhenOpened,
                 antecedent,
-                id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId()),
+                Id: replayInfo?.Id ?? _opIdGenerator.GenerateOpId()),
             timestamp,
             []);
         _setLastModifiedIdentityTimestamps.AddOrUpdate(fileNodeIdentity, lastModifiedAt);
@@ -354,9 +354,9 @@ public class PendingOperations : IPendingOperations, IAsyncDisposable
     /// Returned list is treated as the authoritative children set before op-overlay applies.</param>
     /// <param name="token">Caller's cancellation token. Forwarded to the version stack lookups
     /// used for asset-id merging.</param>
-    public async Task<List<(string Name, IFileNodeIdentity Identity)>> ApplyPendingChangesToChildrenAsync(
+    public async Task<List<(string Name, IFileNodeIdentity FileNodeIdentity)>> ApplyPendingChangesToChildrenAsync(
         IFileNodeIdentity parentFileNodeIdentity,
-        Func<Task<List<(string Name, IFileNodeIdentity Identity)>>> fetchChildrenAsync,
+        Func<Task<List<(string Name, IFileNodeIdentity FileNodeIdentity)>>> fetchChildrenAsync,
         CancellationToken token)
     {
         var operationsCopy = _operations.Reverse();

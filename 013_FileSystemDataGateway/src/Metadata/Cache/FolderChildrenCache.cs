@@ -63,15 +63,15 @@ public class FolderChildrenCache(ITimeSource timeSource) : IFolderChildrenCache
     }
 
 	[MethodImpl(MethodImplOptions.Synchronized)]
-	public IReadOnlyList<string> GetRecentlyAccessedParentAssetIds((DateTimeOffset notBefore, int count)?
+	public IReadOnlyList<string> GetRecentlyAccessedParentAssetIds((DateTimeOffset LastAccessedAfter, int Count)?
 		limits)
     {
 		if (limits != null)
         {
 			return _childrenByParentAssetId
-        .Where(pair => limits.Value.notBefore <= pair.Value.LastAccessedAt)
+        .Where(pair => limits.Value.LastAccessedAfter <= pair.Value.LastAccessedAt)
         .OrderByDescending(pair => pair.Value.LastAccessedAt)
-        .Take(limits.Value.count)
+        .Take(limits.Value.Count)
 				.Select(pair => pair.Key)
         .ToList();
         }

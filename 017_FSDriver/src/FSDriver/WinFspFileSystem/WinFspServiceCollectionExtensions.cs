@@ -9,6 +9,7 @@ namespace WinFspFileSystem
             services.AddSingleton<FileSystemDataGateway.IVolume, WinFspVolume>();
             services.AddSingleton<WinFspVolumeConfig>();
             services.AddSingleton<VolumeMountPointRepository>();
+            services.AddSingleton<WindowsDriveSupport>();
         }
     }
 }

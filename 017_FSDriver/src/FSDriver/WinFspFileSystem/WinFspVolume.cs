@@ -25,7 +25,7 @@ namespace WinFspFileSystem
             IFileOpener fileOpener,
             IFileReader fileReader,
             IFileWriter fileWriter,
-            FileHandles.IFileHandlesRepository fileHandlesRepository,
+            FileSystemDataGateway.FileHandles.IFileHandlesRepository fileHandlesRepository,
             VolumeMountPointRepository mountPointRepo,
             IExtendedAttributesRepository extendedAttributesRepository,
             Func<WinFspFileSystem, IFileSystemHost>? testFileSystemHostBuilder = null)
@@ -52,7 +52,7 @@ namespace WinFspFileSystem
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public Task MountAsync(TimeSpan? timeout = null)
         {
-            if (Status != MountStatus.NotMounted) return Task.CompletedTask;
+            if (Status != MountStatus.Unmounted) return Task.CompletedTask;
 
             _logger.LogInformation("Mounting file system...");
             Status = MountStatus.Mounting;
@@ -65,7 +65,7 @@ namespace WinFspFileSystem
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error mounting file system");
-                Status = MountStatus.NotMounted;
+                Status = MountStatus.Unmounted;
                 throw;
             }
 
@@ -93,7 +93,7 @@ namespace WinFspFileSystem
             }
 
             _volumeMountPointRepository.SetMountPoint(null);
-            Status = MountStatus.NotMounted;
+            Status = MountStatus.Unmounted;
 
             _logger.LogInformation("Successfully unmounted file system from {MountPoint}", mountPoint);
 

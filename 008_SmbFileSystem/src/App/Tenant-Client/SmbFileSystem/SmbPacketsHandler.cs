@@ -88,7 +88,7 @@ public sealed class SmbPacketsHandler : ISmbPacketsHandler, ILogoffObservable, I
 
     public async Task OnNotification(LeaseNotification notification)
     {
-        var (subscription, response) = notification;
+        var subscription = notification.Subscription; var response = notification.Response;
         _logger.LogInformation("[#{}] LeaseBreak notification ({}, fh: {})", subscription.RequestHeader.MessageId, response.Log,
             subscription.FileHandle.Id.StringValue);
 
@@ -112,7 +112,7 @@ public sealed class SmbPacketsHandler : ISmbPacketsHandler, ILogoffObservable, I
 
     public async Task OnNotification(ChangeNotification notification)
     {
-        var (subscription, response) = notification;
+        var subscription = notification.Subscription; var response = notification.Response;
         _logger.LogInformation("[#{}] ChangeNotify notification ({}, {})", subscription.RequestHeader.MessageId,
             response.SmbStatus, response.Log);
         var responseBytes = response.ToBytes();

@@ -7,8 +7,8 @@ namespace SmbFileSystem.SmbSession;
 
 public interface ISmbFileHandlesRepository
 {
-    public SmbFileHandle CreateForExistingFile(IFileNodeIdentity fileNodeIdentity, FilePath filePath, AttributeName? attributeName = null);
-    public SmbFileHandle CreateForExistingSymlink(SymlinkPath symlinkPath);
+    public SmbFileHandle CreateForExistingFile(IFileNodeIdentity fileNodeIdentity, string filePath, string? attributeName = null);
+    public SmbFileHandle CreateForExistingSymlink(string symlinkPath);
     public SmbFileHandle CreateFromHardFileHandle(IHardFileHandle underlyingHandle);
     public void RegisterObserver(ISmbClosedFileHandlesObserver observer);
     public bool TryGetSmbHandle(SmbFileHandleId id, [NotNullWhen(true)] out SmbFileHandle? handle);

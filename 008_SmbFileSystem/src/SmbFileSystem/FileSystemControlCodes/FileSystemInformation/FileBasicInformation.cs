@@ -20,7 +20,7 @@ public record FileBasicInformation : IFileSystemInformation
             .Append64Bits(LastWriteTime ?? 0UL)
             .Append64Bits(ChangeTime ?? 0UL)
             .Append32Bits((UInt32)FileAttributes)
-            .AppendPadding(Size: 4)
+            .AppendPadding(4)
             .Build();
 
     public static FileBasicInformation Parse(ReadOnlySpan<Byte> bytes) =>

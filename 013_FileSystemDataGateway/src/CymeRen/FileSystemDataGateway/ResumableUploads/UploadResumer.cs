@@ -5,7 +5,6 @@ using FileSystemDataGateway.Metadata;
 using FileSystemDataGateway.Metadata.Cache;
 using FileSystemDataGateway.Parts;
 using FrameApi;
-using FrameApi.FilesAndFolders;
 using Microsoft.Extensions.Logging;
 
 namespace FileSystemDataGateway.ResumableUploads;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using FileSystemDataGateway.Drives;
-using FileSystemDataGateway.FileNodes;
 using FileSystemDataGateway.Metadata;
 using FileSystemDataGateway.Metadata.FileNodes;
 using Microsoft.Extensions.Logging;

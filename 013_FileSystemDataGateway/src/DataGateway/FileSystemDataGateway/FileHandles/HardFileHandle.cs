@@ -14,7 +14,7 @@ public interface IHardFileHandle : IFileHandle
     bool IsFailed { get; }
     Task UpdateLastModifiedAtAsync(DateTimeOffset updatedAt);
 
-    Task<(AssetContentUpdates, DateTimeOffset lastModifiedAt)> UpdateFileNodeAsync(IFileNodeIdentity parentFileNodeIdentity, string fileName, FileNodeUpdatesRequest updates);
+    Task<(AssetContentUpdates AssetContentUpdates, DateTimeOffset LastModifiedAt)> UpdateFileNodeAsync(IFileNodeIdentity parentFileNodeIdentity, string fileName, FileNodeUpdatesRequest updates);
     
     Task SetFailedAsync(FileSystemErrorType errorType);
 
@@ -45,7 +45,7 @@ public class HardFileHandle : IHardFileHandle
         _onClose = onClose;
     }
 
-    public Task<(AssetContentUpdates, DateTimeOffset lastModifiedAt)> UpdateFileNodeAsync(IFileNodeIdentity parentFileNodeIdentity, string fileName, FileNodeUpdatesRequest updates)
+    public Task<(AssetContentUpdates AssetContentUpdates, DateTimeOffset LastModifiedAt)> UpdateFileNodeAsync(IFileNodeIdentity parentFileNodeIdentity, string fileName, FileNodeUpdatesRequest updates)
     {
         return EnsureWritable().UpdateAssetContentsAsync(FileHandleId, parentFileNodeIdentity, fileName, updates, PathWhenOpened);
     }

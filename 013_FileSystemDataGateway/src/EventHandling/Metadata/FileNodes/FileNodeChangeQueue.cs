@@ -317,7 +317,7 @@ public class FileNodeChangeQueue : IFileNodeChangeQueue
 
             var createOp = _pendingOperations.EnqueueCreateFile(
                 pathWhenOpened, newIdentity, parentFileNodeIdentity, fileName, originalFileNodeIdentity,
-                originalFsIdIsZeroBytes, replayInfo: null);
+                originalFsIdIsZeroBytes, replayOptions: null);
 
             _associatedFileNodeIdentities.Add(newIdentity);
             _associateFileNodeToChangeQueue?.Invoke(newIdentity, this);

@@ -3,9 +3,7 @@ using System.Runtime.CompilerServices;
 using FileSystemDataGateway.Drives;
 using FileSystemDataGateway.Metadata.Cache;
 using FileSystemDataGateway.Metadata.FileNodes;
-using FileSystemDataGateway.Metadata.FileSystemOperations.ResumableUploads;
 using FileSystemDataGateway.ResumableUploads;
-using FileSystemDataGateway.ResumableUploads.OperationManifests;
 using FrameApi;
 
 namespace FileSystemDataGateway.Metadata.Operations
@@ -120,10 +118,10 @@ namespace FileSystemDataGateway.Metadata.Operations
                 emptyContentStream
             );
         }
-        public Task ApplyPendingChangesToChildrenAsync(IFileNodeIdentity parentFileNodeIdentity, List<(string name, IFileNodeIdentity identity)> children, Func<IFileNodeIdentity, Task<HashSet<IFileNodeIdentity>>> getVersionStack)
+        public Task ApplyPendingChangesToChildrenAsync(IFileNodeIdentity parentFileNodeIdentity, List<(string Name, IFileNodeIdentity FileNodeIdentity)> children, Func<IFileNodeIdentity, Task<HashSet<IFileNodeIdentity>>> getVersionStack)
         {
             if (!Equals(parentFileNodeIdentity, ParentFileNodeIdentity)) return Task.CompletedTask;
-            children.RemoveAll(it=>it.name == FileName);
+            children.RemoveAll(it=>it.Name == FileName);
             children.Add((FileName, FileIdentity));
             return Task.CompletedTask;
         }

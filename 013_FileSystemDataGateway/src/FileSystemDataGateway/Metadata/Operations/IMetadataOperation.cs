@@ -21,7 +21,7 @@ public interface IMetadataOperation
     IFileNodeIdentity[] ParentIdentitiesForTimestampUpdates { get; }
     Task PersistAsync(IFrameApiClient frameApiClient, IMetadataReadCache readCache, DriveConfig driveConfig, CancellationToken token = default);
 
-    Task ApplyPendingChangesToChildrenAsync(IFileNodeIdentity parentFileNodeIdentity, List<(string, IFileNodeIdentity)> children,
+    Task ApplyPendingChangesToChildrenAsync(IFileNodeIdentity parentFileNodeIdentity, List<(string Name, IFileNodeIdentity FileNodeIdentity)> children,
         Func<IFileNodeIdentity, Task<HashSet<IFileNodeIdentity>>> getVersionStack);
 
     bool IsAntecedentOf(IFileNodeIdentity fileNodeIdentity);

@@ -1,7 +1,6 @@
 using FileSystemDataGateway.Drives;
 using FileSystemDataGateway.Errors;
 using FileSystemDataGateway.Metadata.Cache;
-using FileSystemDataGateway.Metadata.Identities;
 using FileSystemDataGateway.ResumableUploads;
 using FrameApi;
 using System;
@@ -76,7 +75,7 @@ public record RenameOperation(
 	{
 		get
 		{
-			if (Status != OperationStatus.NotSaved) return false;
+			if (Status != OperationStatus.Pending) return false;
 
 			if (SourceAntecedent is not null && SourceAntecedent.Status != OperationStatus.Saved) return false;
 			if (DestinationAntecedent is not null && DestinationAntecedent.Status != OperationStatus.Saved) return false;
@@ -87,7 +86,7 @@ public record RenameOperation(
 
 	public async Task PersistAsync(IFrameApiClient frameApiClient, IMetadataReadCache readCache, DriveConfig driveConfig, CancellationToken token = default)
 	{
-		if (Status != OperationStatus.NotSaved) return;
+		if (Status != OperationStatus.Pending) return;
 
 		try
 		{

@@ -81,7 +81,7 @@ public record SetLastModifiedAtOperation(
   }
 
   public Task ApplyPendingChangesToChildrenAsync(IFileNodeIdentity parentFileNodeIdentity,
-    List<(string Name, IFileNodeIdentity ChildId)> children,
+    List<(string Name, IFileNodeIdentity FileNodeIdentity)> children,
     Func<IFileNodeIdentity, Task<HashSet<IFileNodeIdentity>>> getVersionStack)
   {
     return Task.CompletedTask;

@@ -1,6 +1,5 @@
 #nullable enable
 using FileSystemDataGateway.Metadata;
-using Notifications.Streaming;
 using Newtonsoft.Json;
 
 namespace FileSystemDataGateway.ResumableUploads;

@@ -1,9 +1,8 @@
 using System.Net.Http.Headers;
 using FrameApi;
 using FrameApi.Client;
-using FrameApi.OpaqueMetadataWrapper;
+using static FrameApi.OpaqueMetadataWrapper;
 using FileSystemDataGateway.Drives;
-using static FrameApi.FrameApiClient;
 
 namespace FileSystemDataGateway;
 

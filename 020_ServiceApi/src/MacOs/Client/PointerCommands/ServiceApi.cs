@@ -4,7 +4,6 @@ using FileSystemDataGateway;
 using FileSystemDataGateway.Chunks.DiskCache;
 using FileSystemDataGateway.Drives;
 using FileSystemDataGateway.Errors;
-using FileSystemDataGateway.FileSystemStatusCheck;
 using FileSystemDataGateway.PreCache;
 using FileSystemSupport;
 using FrameApi;
@@ -35,6 +34,19 @@ public class MessageHandler : IMessageHandler
     }
 
     public async Task<IPC.IpcMessage> HandleMessage(IPC.IpcMessage message)
+    {
+        try
+        {
+            return await HandleMessageByType(message);
+        }
+        catch (Exception e)
+        {
+            _logger.LogError(e, "Failed to handle {Type} message", message.type);
+            return NotOkMessage(message.id, e is JsonException ? ErrorCode.InvalidRequest : ErrorCode.UnhandledException);
+        }
+    }
+
+    private async Task<IPC.IpcMessage> HandleMessageByType(IPC.IpcMessage message)
     {
         return message.type switch
         {
@@ -112,13 +124,13 @@ public class MessageHandler : IMessageHandler
         catch (NotAuthorizedException)
         {
             _logger.LogInformation("Mount failed, not authorized");
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_Authorization_NotAuthorized);
+            return NotOkMessage(message.id, ErrorCode.NotAuthorized);
         }
 
         if (PlatformSupport.Instance.IsMacOs && _platformMajorVersion() <= 12)
         {
             _logger.LogInformation("Mount failed, MacOS version too old");
-            return NotOkMessage(message.id, ErrorCode.Mount_MacOsVersionTooOld);
+            return NotOkMessage(message.id, ErrorCode.OsVersionUnsupported);
         }
 
         var json = message.body?.ToJsonString() ?? "";
@@ -128,7 +140,7 @@ public class MessageHandler : IMessageHandler
         if (mountPointDriveLetter != null && (mountPointDriveLetter.Length != 1 || mountPointDriveLetter[0] is < 'A' or > 'Z'))
         {
             _logger.LogError("Invalid drive letter");
-            return NotOkMessage(message.id, ErrorCode.Mount_InvalidDriveLetter);
+            return NotOkMessage(message.id, ErrorCode.InvalidDriveLetter);
         }
 
         try
@@ -140,17 +152,17 @@ public class MessageHandler : IMessageHandler
         catch (ProxyAuthenticationException)
         {
             _logger.LogError("Mount failed, proxy authentication required");
-            return NotOkMessage(message.id, ErrorCode.Proxy_Authentication_Required);
+            return NotOkMessage(message.id, ErrorCode.ProxyAuthFailed);
         }
         catch (InvalidDriveNameException)
         {
             _logger.LogError("Mount failed, invalid drive name");
-            return NotOkMessage(message.id, ErrorCode.Mount_DriveName_Invalid);
+            return NotOkMessage(message.id, ErrorCode.InvalidDriveName);
         }
         catch (Exception e)
         {
             _logger.LogError(e, "Failed to mount drive");
-            return NotOkMessage(message.id, ErrorCode.Mount_GeneralFatalError);
+            return NotOkMessage(message.id, ErrorCode.MountFailed);
         }
     }
 
@@ -163,7 +175,7 @@ public class MessageHandler : IMessageHandler
         catch (NotAuthorizedException)
         {
             _logger.LogInformation("Unmount failed, not authorized");
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_Authorization_NotAuthorized);
+            return NotOkMessage(message.id, ErrorCode.NotAuthorized);
         }
 
         var json = message.body?.ToJsonString() ?? "";
@@ -202,7 +214,7 @@ public class MessageHandler : IMessageHandler
         catch (Exception e)
         {
             _logger.LogError(e.Message);
-            response = new ErrorResponse { Code = (int)ErrorCode.ServiceApi_GetStatus_Error, Reason = ErrorCode.ServiceApi_GetStatus_Error.Reason() };
+            response = new ErrorResponse { Code = (int)ErrorCode.DriveNotFound, Reason = ErrorCode.DriveNotFound.Reason() };
         }
 
         var node = ToJsonNode(response);
@@ -237,7 +249,7 @@ public class MessageHandler : IMessageHandler
         object resultObj;
         if (drive is null)
         {
-            resultObj = new ErrorResponse { Code = (int)ErrorCode.ServiceApi_GetStatus_Error, Reason = ErrorCode.ServiceApi_GetStatus_Error.Reason() };
+            resultObj = new ErrorResponse { Code = (int)ErrorCode.DriveNotFound, Reason = ErrorCode.DriveNotFound.Reason() };
         }
         else
         {
@@ -255,7 +267,7 @@ public class MessageHandler : IMessageHandler
         var drive = _driveRepository.GetDrive(request.Drive.AccountId, request.Drive.ProjectId);
         if (drive is null)
         {
-            return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = NotOkBody(ErrorCode.ServiceApi_GetStatus_Error) };
+            return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = NotOkBody(ErrorCode.DriveNotFound) };
         }
 
         drive.FileSystemStatusCheck.ClearErrors(request.BeforeEpochMillis);
@@ -268,7 +280,7 @@ public class MessageHandler : IMessageHandler
         var pathsMaybe = await _preCacheEntryRepository.TryGetAllAsync();
         if (pathsMaybe is not { } paths)
         {
-            return new IPC.IpcMessage { id = message.id, type = "getPreCacheStatusResponse", body = NotOkBody(ErrorCode.ServiceApi_GetPreCacheEntryFromFileSystem_Error) };
+            return new IPC.IpcMessage { id = message.id, type = "getPreCacheStatusResponse", body = NotOkBody(ErrorCode.PreCacheStatusFailed) };
         }
 
         PreCacheEntryStatus PreCacheStatusFactory(string path)
@@ -294,12 +306,12 @@ public class MessageHandler : IMessageHandler
         catch (NotAuthorizedException)
         {
             _logger.LogInformation("Get cache status failed, not authorized");
-            return new IPC.IpcMessage { id = message.id, type = "getCacheStatusResponse", body = NotOkBody(ErrorCode.ServiceApi_Authorization_NotAuthorized) };
+            return new IPC.IpcMessage { id = message.id, type = "getCacheStatusResponse", body = NotOkBody(ErrorCode.NotAuthorized) };
         }
 
         if (!_cacheConfigProvider.TryGetOrCreateMaxDiskUsageBytes(out var maxDiskUsageBytes))
         {
-            return new IPC.IpcMessage { id = message.id, type = "getCacheStatusResponse", body = NotOkBody(ErrorCode.ServiceApi_GetCacheStatus_Error) };
+            return new IPC.IpcMessage { id = message.id, type = "getCacheStatusResponse", body = NotOkBody(ErrorCode.CacheStatusFailed) };
         }
 
         var maxDiskUsageGb = ByteSize.ToGigaBytes(maxDiskUsageBytes.Value);
@@ -326,12 +338,12 @@ public class MessageHandler : IMessageHandler
         var request = Json.Parse<SetDiskCacheSizeMessageBody>(json);
 
         var result = _cacheConfigProvider.TryUpdateSize(request.SizeGB);
-        var isOk = result == IL1CacheConfigProvider.TryUpdateSizeResult.Ok;
+        var isOk = result == IL1CacheConfigProvider.TryUpdateSizeResult.Success;
         return new IPC.IpcMessage
         {
             id = message.id,
             type = "booleanResponse",
-            body = isOk ? SimpleOkResponse : NotOkBody(ErrorCode.ServiceApi_SetDiskCacheSize_Error),
+            body = isOk ? SimpleOkResponse : NotOkBody(ErrorCode.SetCacheSizeFailed),
         };
     }
 
@@ -347,7 +359,7 @@ public class MessageHandler : IMessageHandler
             if (!preCacheEntrySuccess)
             {
                 _logger.LogError("Failed to add pre cache entry: \"{Path}\"", relativePath);
-                return NotOkMessage(message.id, ErrorCode.ServiceApi_AddPreCacheEntry_Error);
+                return NotOkMessage(message.id, ErrorCode.AddPreCacheFailed);
             }
         }
         return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = SimpleOkResponse };
@@ -364,7 +376,7 @@ public class MessageHandler : IMessageHandler
         if (!preCacheEntrySuccess)
         {
             _logger.LogError("Failed to remove pre cache entry: \"{Path}\"", relativePath);
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_RemovePreCacheEntry_Error);
+            return NotOkMessage(message.id, ErrorCode.RemovePreCacheFailed);
         }
         return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = SimpleOkResponse };
     }
@@ -377,12 +389,12 @@ public class MessageHandler : IMessageHandler
         var mountedDrivesToAvoid = _driveRepository.GetAllMountPoints();
 
         var result = _cacheConfigProvider.TryUpdateLocation(request.Path, mountedDrivesToAvoid);
-        var isOk = result == IL1CacheConfigProvider.TryUpdateLocationResult.Ok;
+        var isOk = result == IL1CacheConfigProvider.TryUpdateLocationResult.Success;
         return new IPC.IpcMessage
         {
             id = message.id,
             type = "booleanResponse",
-            body = isOk ? SimpleOkResponse : NotOkBody(ErrorCode.ServiceApi_SetDiskCacheLocation_Error),
+            body = isOk ? SimpleOkResponse : NotOkBody(ErrorCode.SetCacheLocationFailed),
         };
     }
 
@@ -392,12 +404,12 @@ public class MessageHandler : IMessageHandler
         {
             var json = message.body?.ToJsonString() ?? "";
             var request = Json.Parse<SetMaxUploadMegabitsPerSecondMessageBody>(json);
-            _ = _appConfig.TrySetConfigValue(ConfigurationSupport.Settings.MaxUploadMegabitsPerSecond, request.LimitMbps);
+            _appConfig.TrySetConfigValue(ConfigurationSupport.Settings.MaxUploadMegabitsPerSecond, request.LimitMbps);
             return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = SimpleOkResponse };
         }
         catch
         {
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_SetMaxUploadRate_Error);
+            return NotOkMessage(message.id, ErrorCode.SetUploadLimitFailed);
         }
     }
 
@@ -407,12 +419,12 @@ public class MessageHandler : IMessageHandler
         {
             var json = message.body?.ToJsonString() ?? "";
             var request = Json.Parse<SetMaxDownloadMegabitsPerSecondMessageBody>(json);
-            _ = _appConfig.TrySetConfigValue(ConfigurationSupport.Settings.MaxDownloadMegabitsPerSecond, request.LimitMbps);
+            _appConfig.TrySetConfigValue(ConfigurationSupport.Settings.MaxDownloadMegabitsPerSecond, request.LimitMbps);
             return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = SimpleOkResponse };
         }
         catch
         {
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_SetMaxDownloadRate_Error);
+            return NotOkMessage(message.id, ErrorCode.SetDownloadLimitFailed);
         }
     }
 
@@ -427,7 +439,7 @@ public class MessageHandler : IMessageHandler
         }
         catch
         {
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_SetProxySettings_Error);
+            return NotOkMessage(message.id, ErrorCode.SetProxySettingsFailed);
         }
     }
 
@@ -440,7 +452,7 @@ public class MessageHandler : IMessageHandler
         }
         catch
         {
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_ClearProxySettings_Error);
+            return NotOkMessage(message.id, ErrorCode.ClearProxySettingsFailed);
         }
     }
 
@@ -453,7 +465,7 @@ public class MessageHandler : IMessageHandler
             var assetPath = await _assetPathResolver.GetPathForAssetAsync(request.Drive.AccountId, request.Drive.ProjectId, request.AssetId);
             if (assetPath is null)
             {
-                return NotOkMessage(message.id, ErrorCode.ServiceApi_OpenFileOrFolder_Error);
+                return NotOkMessage(message.id, ErrorCode.OpenFileFailed);
             }
 
             var response = new OpenFileOrFolderResponse { Path = assetPath };
@@ -466,7 +478,7 @@ public class MessageHandler : IMessageHandler
         }
         catch
         {
-            return NotOkMessage(message.id, ErrorCode.ServiceApi_OpenFileOrFolder_Error);
+            return NotOkMessage(message.id, ErrorCode.OpenFileFailed);
         }
     }
 
@@ -478,7 +490,7 @@ public class MessageHandler : IMessageHandler
         var drive = _driveRepository.GetDrive(request.AccountId, request.ProjectId);
         if (drive is null)
         {
-            return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = ToJsonNode(new ErrorResponse { Code = (int)ErrorCode.ServiceApi_GetStatus_Error, Reason = ErrorCode.ServiceApi_GetStatus_Error.Reason() }) };
+            return new IPC.IpcMessage { id = message.id, type = "booleanResponse", body = ToJsonNode(new ErrorResponse { Code = (int)ErrorCode.DriveNotFound, Reason = ErrorCode.DriveNotFound.Reason() }) };
         }
 
         drive.FileSystemStatusCheck.SuppressErrors();
@@ -497,9 +509,9 @@ public class MessageHandler : IMessageHandler
         var config = await _driveConfigFactory.GetDriveConfigAsync(
             accountId: accountId,
             projectId: projectId,
-            isWindowsCompatabilityRequested: isWindowsCompatabilityRequested);
+            requestsWindowsCompatability: isWindowsCompatabilityRequested);
 
-        var mountedDrive = await _driveRepository.MountDriveAsync(config with { MountPointLetter = driveLetter }, collectTelemetry: false);
+        var mountedDrive = await _driveRepository.MountDriveAsync(config with { MountPointLetter = driveLetter });
         _l1CacheOrchestrator.OnDriveMounted();
         return mountedDrive;
     }

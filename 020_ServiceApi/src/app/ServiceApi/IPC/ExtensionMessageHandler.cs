@@ -1,11 +1,7 @@
-using FileSystemDataGateway.Assets;
 using FileSystemDataGateway.Chunks.DiskCache;
 using FileSystemDataGateway.Drives;
 using FileSystemDataGateway.Errors;
-using FileSystemDataGateway.Errors.Exceptions;
 using FileSystemDataGateway.PreCache;
-using FileSystemDataGateway.Projects;
-using FileSystemDataGateway.Volumes;
 using FrameApi;
 using JsonSupport;
 using Microsoft.Extensions.Logging;
@@ -14,7 +10,6 @@ using Newtonsoft.Json.Serialization;
 using Prelude;
 using System.Linq;
 using System.Text.Json.Nodes;
-using WebSupport.Services;
 
 namespace ServiceApi.IPC;
 
@@ -78,7 +73,7 @@ public class ExtensionMessageHandler : IMessageHandler
         catch (Exception ex)
         {
             _logger.LogError(ex.Message);
-            return BuildExtErrorResponse(message, ErrorCode.GenericError);
+            return BuildExtErrorResponse(message, ErrorCode.UnhandledException);
         }
     }
 
@@ -143,18 +138,18 @@ public class ExtensionMessageHandler : IMessageHandler
         var drives = _driveRepository.GetAllDrives();
         if (drives.Length == 0)
         {
-            return BuildExtErrorResponse(message, ErrorCode.NoConnectedDrives);
+            return BuildExtErrorResponse(message, ErrorCode.NoDrivesConfigured);
         }
 
         if (request?.Paths is null || request.Paths.Length == 0)
         {
-            return BuildExtErrorResponse(message, ErrorCode.MalformedExtensionInput);
+            return BuildExtErrorResponse(message, ErrorCode.InvalidRequest);
         }
 
         var drive = drives.FirstOrDefault(drive => request.Paths.First().IsUnderMountPoint(drive.Volume.MountPoint));
         if (drive == null)
         {
-            return BuildExtErrorResponse(message, ErrorCode.PathNotInSyncedFolder);
+            return BuildExtErrorResponse(message, ErrorCode.PathNotUnderAnyDrive);
         }
 
         var mountPoint = drive.Volume.MountPoint;
@@ -163,7 +158,7 @@ public class ExtensionMessageHandler : IMessageHandler
         {
             if (!path.IsUnderMountPoint(mountPoint))
             {
-                return BuildExtErrorResponse(message, ErrorCode.MultiplePathsFromDifferentDrives);
+                return BuildExtErrorResponse(message, ErrorCode.PathsSpanMultipleDrives);
             }
 
             var relativePath = path[mountPoint.Length..];
@@ -171,7 +166,7 @@ public class ExtensionMessageHandler : IMessageHandler
             var fileNode = await drive.FileMetadata.TryGetFileNodeByPathAsync(normalizedPath);
             if (fileNode == null || !fileNode.FileNodeIdentity.TryGetAssetId(out var assetId))
             {
-                return BuildExtErrorResponse(message, ErrorCode.PathNotFound);
+                return BuildExtErrorResponse(message, ErrorCode.AssetNotFound);
             }
             assetIds.Add(assetId!);
         }
@@ -213,18 +208,18 @@ public class ExtensionMessageHandler : IMessageHandler
         var drives = _driveRepository.GetAllDrives();
         if (drives.Length == 0)
         {
-            return BuildExtErrorResponse(message, ErrorCode.NoConnectedDrives);
+            return BuildExtErrorResponse(message, ErrorCode.NoDrivesConfigured);
         }
 
         if (request?.FilePath == null)
         {
-            return BuildExtErrorResponse(message, ErrorCode.MalformedExtensionInput);
+            return BuildExtErrorResponse(message, ErrorCode.InvalidRequest);
         }
 
         var drive = drives.FirstOrDefault(drive => request.FilePath.IsUnderMountPoint(drive.Volume.MountPoint));
         if (drive == null)
         {
-            return BuildExtErrorResponse(message, ErrorCode.PathNotInSyncedFolder);
+            return BuildExtErrorResponse(message, ErrorCode.PathNotUnderAnyDrive);
         }
 
         var mountPoint = drive.Volume.MountPoint;
@@ -233,7 +228,7 @@ public class ExtensionMessageHandler : IMessageHandler
         var fileNode = await drive.FileMetadata.TryGetFileNodeByPathAsync(normalizedPath);
         if (fileNode == null || !fileNode.FileNodeIdentity.TryGetAssetId(out var assetId))
         {
-            return BuildExtErrorResponse(message, ErrorCode.PathNotFound);
+            return BuildExtErrorResponse(message, ErrorCode.AssetNotFound);
         }
 
         var frameWebUrl = _appConfig.FrameWebUrl;
@@ -263,12 +258,12 @@ public class ExtensionMessageHandler : IMessageHandler
         var drives = _driveRepository.GetAllDrives();
         if (drives.Length == 0)
         {
-            return BuildExtErrorResponse(message, ErrorCode.NoConnectedDrives);
+            return BuildExtErrorResponse(message, ErrorCode.NoDrivesConfigured);
         }
 
         if (request?.Paths == null)
         {
-            return BuildExtErrorResponse(message, ErrorCode.MalformedExtensionInput);
+            return BuildExtErrorResponse(message, ErrorCode.InvalidRequest);
         }
 
         foreach (var path in request.Paths)
@@ -276,7 +271,7 @@ public class ExtensionMessageHandler : IMessageHandler
             var drive = drives.FirstOrDefault(drive => path.IsUnderMountPoint(drive.Volume.MountPoint));
             if (drive == null)
             {
-                return BuildExtErrorResponse(message, ErrorCode.PathNotInSyncedFolder);
+                return BuildExtErrorResponse(message, ErrorCode.PathNotUnderAnyDrive);
             }
 
             var mountPoint = drive.Volume.MountPoint;
@@ -284,7 +279,7 @@ public class ExtensionMessageHandler : IMessageHandler
             
             if (!normPath.TryGetRelativePathFrom(mountPoint, out var normRelativePath))
             {
-                return BuildExtErrorResponse(message, ErrorCode.FailedResolvingFileNodeFromPathOnDisk);
+                return BuildExtErrorResponse(message, ErrorCode.RelativePathResolutionFailed);
             }
 
             await _preCacheOrchestrator.TryAddAsync(normRelativePath);
@@ -305,12 +300,12 @@ public class ExtensionMessageHandler : IMessageHandler
         var drives = _driveRepository.GetAllDrives();
         if (drives.Length == 0)
         {
-            return BuildExtErrorResponse(message, ErrorCode.NoConnectedDrives);
+            return BuildExtErrorResponse(message, ErrorCode.NoDrivesConfigured);
         }
 
         if (request?.Paths == null)
         {
-            return BuildExtErrorResponse(message, ErrorCode.MalformedExtensionInput);
+            return BuildExtErrorResponse(message, ErrorCode.InvalidRequest);
         }
 
         foreach (var path in request.Paths)
@@ -318,14 +313,14 @@ public class ExtensionMessageHandler : IMessageHandler
             var drive = drives.FirstOrDefault(drive => path.IsUnderMountPoint(drive.Volume.MountPoint));
             if (drive == null)
             {
-                return BuildExtErrorResponse(message, ErrorCode.PathNotInSyncedFolder);
+                return BuildExtErrorResponse(message, ErrorCode.PathNotUnderAnyDrive);
             }
 
             var mountPoint = drive.Volume.MountPoint;
             var normPath = PlatformSupport.Instance.IsWindows ? FileSystemSupport.PathHelper.NormalizedFilePath(path) : '/' + FileSystemSupport.PathHelper.NormalizedFilePath(path);
             if (!normPath.TryGetRelativePathFrom(mountPoint, out var normRelativePath))
             {
-                return BuildExtErrorResponse(message, ErrorCode.FailedResolvingFileNodeFromPathOnDisk);
+                return BuildExtErrorResponse(message, ErrorCode.RelativePathResolutionFailed);
             }
 
             await _preCacheOrchestrator.TryRemoveAsync(normRelativePath);
@@ -343,7 +338,7 @@ public class ExtensionMessageHandler : IMessageHandler
     {
         if (await _preCacheEntryRepository.TryGetAllAsync() is not { } preCachePathsRaw)
         {
-            return BuildExtErrorResponse(message, ErrorCode.RepositoryFailure);
+            return BuildExtErrorResponse(message, ErrorCode.PreCacheStatusFailed);
         }
 
         var preCachePathStatuses = preCachePathsRaw.Select(ToPreCacheEntryStatus).ToList();

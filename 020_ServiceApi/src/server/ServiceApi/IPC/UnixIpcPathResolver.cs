@@ -16,6 +16,10 @@ namespace ServiceApi.Ipc
         public virtual string Resolve(AppConfig config)
         {
             logger.LogDebug("Resolving Unix Socket for IPC to {{{SocketPath}}}", config.SocketPath);
+            if (File.Exists(config.SocketPath))
+            {
+                File.Delete(config.SocketPath);
+            }
             return config.SocketPath;
         }
 

@@ -17,7 +17,7 @@ public record AppleFileDirectoryInformation : IFileSystemDirectoryInformation
     public required ulong EndOfFile { get; init; }
     public required ulong AllocationSize { get; init; }
     public required FileAttributes FileAttributes { get; init; }
-    public FsControlOutput.ReparseTags? ReparseTag { get; init; }
+    public FileSystemControlCodes.FsControlOutput.ReparseTags? ReparseTag { get; init; }
     public required AppleReadDirFlags Flags { get; init; }
     public required ulong ResourceForkLength { get; init; }
     public required ICompressedFinderInfo CompressedFinderInfo { get; init; }

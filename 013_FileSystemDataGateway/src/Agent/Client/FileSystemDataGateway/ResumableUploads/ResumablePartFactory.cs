@@ -1,4 +1,3 @@
-using Milero.ClientCore.Notifications;
 using FileSystemDataGateway.Chunks;
 using FileSystemDataGateway.Chunks.DiskCache;
 using FileSystemDataGateway.Memory;

@@ -321,7 +321,7 @@ public class MetadataReadCache : IMetadataReadCache
   }
 
   public async Task<HashSet<string>> RefreshForPollingAsync(
-    (DateTimeOffset OldestAllowed, int Limit)? limits, CancellationToken token)
+    (DateTimeOffset LastAccessedAfter, int Count)? limits, CancellationToken token)
   {
     _logger.LogInformation("Starting RefreshForPollingAsync");
     var changedAssetIds = new HashSet<string>();

@@ -18,7 +18,6 @@ using static FileSystemDataGateway.WriteStatus;
 using static FileSystemDataGateway.MetadataOperationResult;
 using static FileSystemSupport.PathHelper;
 using static Prelude.ByteSize;
-using static Prelude.TryCatch;
 using static System.IO.Path;
 using static System.IO.FileAttributes;
 using static System.Threading.Tasks.Task;
@@ -27,7 +26,6 @@ using FileSystemBase = WinFspFileSystem.WinFspSource.FileSystemBase;
 using static System.BitConverter;
 using static System.Security.Cryptography.SHA256;
 using static Concurrency.TaskExtensions;
-using static Prelude.Lambda;
 
 namespace WinFspFileSystem;
 
@@ -734,16 +732,16 @@ public class WinFspFileSystem(
                                 _host?.SendReadResponse(operationRequestHint, STATUS_SUCCESS,
                                     (uint)result.BytesTransferred);
                                 break;
-                            case ReadStatus.PermissionDenied:
+                            case ReadStatus.AccessDenied:
                                 _host?.SendReadResponse(operationRequestHint, STATUS_ACCESS_DENIED, 0);
                                 break;
-                            case ReadStatus.Unsupported:
+                            case ReadStatus.NotSupported:
                                 _host?.SendReadResponse(operationRequestHint, STATUS_NOT_SUPPORTED, 0);
                                 break;
-                            case ReadStatus.NonExistentFile:
+                            case ReadStatus.NotFound:
                                 _host?.SendReadResponse(operationRequestHint, STATUS_NOT_FOUND, 0);
                                 break;
-                            case EndOfFile:
+                            case EndOfSource:
                                 _host?.SendReadResponse(operationRequestHint, STATUS_END_OF_FILE, 0);
                                 break;
                             default:
@@ -875,14 +873,13 @@ public class WinFspFileSystem(
                             (uint)result.BytesTransferred,
                             ref returnFileInfo);
                         break;
-                    case WriteStatus.PermissionDenied:
+                    case WriteStatus.AccessDenied:
                         _host?.SendWriteResponse(operationRequestHint, STATUS_ACCESS_DENIED, 0, ref returnFileInfo);
                         break;
-                    case WriteStatus.Unsupported:
+                    case WriteStatus.NotSupported:
                         _host?.SendWriteResponse(operationRequestHint, STATUS_NOT_SUPPORTED, 0, ref returnFileInfo);
                         break;
-                    case WriteStatus.UnhandledErrorOccurred:
-                    case WriteStatus.NonExistentFile:
+                    case WriteStatus.FileHandleInFailedState:
                     default:
                         _host?.SendWriteResponse(operationRequestHint, STATUS_UNHANDLED_EXCEPTION, 0,
                             ref returnFileInfo);
@@ -1105,7 +1102,7 @@ public class WinFspFileSystem(
                 case InvalidPath:
                     fileInfo = new FileInfo();
                     return STATUS_OBJECT_PATH_INVALID;
-                case AccessDenied:
+                case MetadataOperationResult.AccessDenied:
                     fileInfo = new FileInfo();
                     return STATUS_ACCESS_DENIED;
                 default:
@@ -1177,7 +1174,7 @@ public class WinFspFileSystem(
             return truncateResult.Status switch
             {
                 WriteStatus.Success => STATUS_SUCCESS,
-                WriteStatus.PermissionDenied => STATUS_ACCESS_DENIED,
+                WriteStatus.AccessDenied => STATUS_ACCESS_DENIED,
                 _ => STATUS_UNHANDLED_EXCEPTION
             };
         }
@@ -1234,8 +1231,8 @@ public class WinFspFileSystem(
             return truncateResult.Status switch
             {
                 WriteStatus.Success => STATUS_SUCCESS,
-                WriteStatus.PermissionDenied => STATUS_ACCESS_DENIED,
-                WriteStatus.Unsupported => STATUS_NOT_SUPPORTED,
+                WriteStatus.AccessDenied => STATUS_ACCESS_DENIED,
+                WriteStatus.NotSupported => STATUS_NOT_SUPPORTED,
                 _ => STATUS_UNHANDLED_EXCEPTION,
             };
         }
@@ -1299,7 +1296,7 @@ public class WinFspFileSystem(
                     logger.LogInformation("Rename \"{FilePath}\" -> \"{NewFilePath}\"; invalid path",
                         filePath, newFilePath);
                     return STATUS_OBJECT_PATH_INVALID;
-                case AccessDenied:
+                case MetadataOperationResult.AccessDenied:
                     logger.LogInformation("Rename \"{FilePath}\" -> \"{NewFilePath}\"; access denied",
                         filePath, newFilePath);
                     return STATUS_ACCESS_DENIED;

@@ -38,6 +38,8 @@ public class Close : ISmbCommandExecutor<CloseRequest>, ISmbCommandParse<CloseRe
     {
         var fileHandleId = ctx.FileHandleId ?? request.FileHandleId;
         var fileHandle = _fileHandlesRepo.RequireFileHandle(fileHandleId);
+        if (_fileHandlesRepo.RequireSmbFileHandle(fileHandleId) is { DeleteOnClose: true } toDelete && (toDelete.FileNodeIdentity == null || (await _fileMetadata.ListDirectoryChildrenAsync(toDelete.FileNodeIdentity)).Count == 0))
+            await _fileMetadata.DeleteAsync(toDelete.HandlePath);
 
         _ = Task.Run(async () =>
         {

@@ -105,7 +105,7 @@ public sealed class MetadataStreaming(
             }
 
             metadataReadCache.ExpireOlderThan(assetCacheLifecycleConfig.StreamingDisabledMaxAge);
-            await metadataReadCache.RefreshForPollingAsync(token: token);
+            await metadataReadCache.RefreshForPollingAsync(null, token);
 
             logger.LogInformation("Started metadata streaming");
             return true;

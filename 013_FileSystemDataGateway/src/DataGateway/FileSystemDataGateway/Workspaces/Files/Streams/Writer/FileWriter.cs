@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using FileSystemSupport;
 using FileSystemDataGateway.Chunks;
-using FileSystemDataGateway.Directories;
 using FileSystemDataGateway.Errors;
 using FileSystemDataGateway.FileHandles;
 using FileSystemDataGateway.Metadata.FileNodes;
@@ -279,16 +278,15 @@ public class FileWriter
             var totalRequired = _chunkConfig.ChunksNeededToStore(size);
             manifest = manifest.Padded(totalRequired);
 
-            var (partIndexForByteOffset, _, byteOffsetIntoPart) = _partMath.GetByteOffsetIntoPart(size);
+            var (partIndexForByteOffset, byteOffsetIntoPart, _) = _partMath.GetByteOffsetIntoPart(size);
             var partKey = new PartKey(assetContentUpdates.FileNodeIdentity, partIndexForByteOffset);
             var partIndexForMaxChunkSize = (int)maxChunkIndex;
             
             var oldByteContent = partIndexForMaxChunkSize < manifest.Count ? manifest.ChunkKeys[partIndexForMaxChunkSize].PartId : null;
 
-            var truncatedSizeUnderCurrentPart = size - (ulong)((partIndexForByteOffset) * _chunkConfig.MaxByteSize);
             
             var writeResult = await _partWriter.TruncateAsync(fileHandle, partKey, manifest, oldByteContent,
-                (int)truncatedSizeUnderCurrentPart);
+                byteOffsetIntoPart);
 
             manifest = manifest.Truncate(totalRequired);
             

@@ -539,7 +539,7 @@ public class L1Cache : IDisposable, IL1Cache
         {
             var isFlushCacheEntry = _flushCacheEntries.ContainsKey(encryptableChunkKey.Key);
             return DoTryAddEntryAsync(encryptableChunkKey, content, isFlushCacheEntry);
-        }).ContinueWith(_ =>
+        }).ContinueWith(addTask =>
         {
             _chunksBeingPersisted.TryRemove(encryptableChunkKey.Key, out _);
             content.Dispose();

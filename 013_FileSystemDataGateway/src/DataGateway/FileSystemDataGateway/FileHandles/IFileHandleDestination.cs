@@ -1,0 +1,5 @@
+namespace FileSystemDataGateway.FileHandles;
+
+public interface IFileHandleDestination
+{
+}

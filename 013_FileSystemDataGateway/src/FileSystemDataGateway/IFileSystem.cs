@@ -1,0 +1,5 @@
+namespace FileSystemDataGateway;
+
+public interface IFileSystem : IFileMetadata, IFileOpener, IFileReader, IFileWriter
+{
+}

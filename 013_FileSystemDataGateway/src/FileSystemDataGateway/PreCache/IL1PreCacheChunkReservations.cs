@@ -1,0 +1,5 @@
+namespace FileSystemDataGateway.PreCache;
+
+public interface IL1PreCacheChunkReservations : IChunkReservations
+{
+}

@@ -1,0 +1,5 @@
+using DiskSupport;
+
+namespace VoyagerWindows;
+
+public class WindowsDiskOperations : DiskOperations;

@@ -1,0 +1,90 @@
+using Autofac;
+using ConfigurationSupport;
+using DateTimeSupport;
+using DiskSupport;
+using FileSystemDataGateway;
+using FileSystemDataGateway.Drives;
+using Logging;
+using Logging.LogWriter;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using WebSupport;
+
+namespace ServiceApi;
+
+/// <summary>
+/// The global services both starts (macOS/Linux lanleriofs, Windows fentalia) hand to <see cref="Server"/>.
+/// Takes instances so that 020 needs no reference to the volume projects.
+/// </summary>
+public sealed class GlobalServicesModule(AppConfig appConfig, IMountPointLocation mountPointLocation, IDriveServiceConfiguration driveServiceConfiguration) : Module
+{
+	protected override void Load(ContainerBuilder builder)
+	{
+		builder.AddGlobalScopedFrameFileSystemServices(appConfig);
+		builder.RegisterInstance(mountPointLocation).As<IMountPointLocation>();
+		builder.RegisterInstance(driveServiceConfiguration).As<IDriveServiceConfiguration>();
+	}
+}
+
+/// <summary>
+/// What both starts do alike once the AES key is read and the folders are chosen:
+/// settings, app config, logging, log cleaning, then the <see cref="Server"/>.
+/// </summary>
+public sealed class ServiceStart : IAsyncDisposable
+{
+	public AppConfig AppConfig { get; }
+	public Server Server { get; }
+	public ILogger Logger { get; }
+	private readonly BufferedLogWriter _logWriter;
+
+	private ServiceStart(AppConfig appConfig, Server server, ILogger logger, BufferedLogWriter logWriter)
+	{
+		AppConfig = appConfig;
+		Server = server;
+		Logger = logger;
+		_logWriter = logWriter;
+	}
+
+	public static ServiceStart Create(
+		string aesKey,
+		string userAppDir,
+		string driveStateDir,
+		string logDir,
+		string cacheDir,
+		IMountPointLocation mountPointLocation,
+		IDriveServiceConfiguration driveServiceConfiguration,
+		IEnumerable<Module>? extraModules = null,
+		IProcessMonitor? processMonitor = null,
+		IEnvironmentDictionary? environment = null)
+	{
+		environment ??= EnvironmentDictionary.Instance;
+		var settings = new SettingsProvider(userAppDir, NullLogger.Instance, SystemTimeSource.Instance, environment);
+		var settingsLoaded = settings.TryLoadConfigFile();
+		var appConfig = new AppConfigFactory(settings, environment, driveStateDir, logDir, cacheDir, aesKey).Build();
+
+		var logWriter = new BufferedLogWriter(DiskOperations.Instance, new LogConfig(appConfig.CurrentRunLogDirectoryPath), SystemTimeSource.Instance);
+		var loggerProvider = new AppLoggerProvider(logWriter);
+		var logger = loggerProvider.CreateLogger("Startup");
+		if (!settingsLoaded)
+		{
+			logger.LogWarning("Settings file {SettingsFilePath} was corrupt and has been set aside", settings.SettingsFilePath);
+		}
+		LogCleaner.CleanOldLogDirectories(appConfig.LogDirectoryRootPath, appConfig.CurrentRunLogDirectoryPath, SystemTimeSource.Instance, logger);
+
+		var server = new Server(
+			appConfig,
+			loggerProvider,
+			null,
+			[new GlobalServicesModule(appConfig, mountPointLocation, driveServiceConfiguration), .. extraModules ?? []],
+			processMonitor);
+		return new ServiceStart(appConfig, server, logger, logWriter);
+	}
+
+	public Task RunAsync(CancellationToken cancellationToken = default) => Server.RunAsync(cancellationToken);
+
+	public async ValueTask DisposeAsync()
+	{
+		await Server.DisposeAsync();
+		await _logWriter.DisposeAsync();
+	}
+}

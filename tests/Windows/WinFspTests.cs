@@ -1,0 +1,105 @@
+using System.Diagnostics.CodeAnalysis;
+using FileSystemDataGateway;
+using FileSystemDataGateway.Drives;
+using Microsoft.Extensions.Logging.Abstractions;
+using WinFspFileSystem;
+using Xunit;
+using FileInfo = WinFspFileSystem.WinFspSource.Interop.FileInfo;
+
+namespace Tests.Windows;
+
+// WinFspFileSystem's static security descriptor uses Windows-only ACL APIs, so a volume can only be built there.
+public sealed class WindowsFactAttribute : FactAttribute
+{
+    public WindowsFactAttribute()
+    {
+        if (!OperatingSystem.IsWindows()) Skip = "needs Windows (ACL APIs)";
+    }
+}
+
+public class WinFspTests
+{
+    [WindowsFact]
+    public async Task VolumeMountsOnTheFirstLetterWinFspAcceptsThenUnmounts()
+    {
+        var host = new FakeHost(refused: "Q:");
+        var mountPoints = new VolumeMountPointRepository();
+        var config = new WinFspVolumeConfig(new DriveConfig
+        {
+            AccountId = "a", ProjectId = "p", MountPointName = "Project", RootAssetId = "r",
+            IsWindowsCompatabilityEnabled = true, MountPointLetter = "q"
+        });
+        var volume = new WinFspVolume(NullLoggerFactory.Instance, config, new WindowsDriveSupport(new LettersInUse()),
+            null!, null!, null!, null!, null!, mountPoints, null!, _ => host);
+
+        await volume.MountAsync();
+        Assert.Equal(["Q:", "Y:"], host.Attempts);
+        Assert.Equal((MountStatus.Mounted, "Y:", "Y:"), (volume.Status, volume.MountPoint, mountPoints.GetMountPoint()));
+
+        await volume.UnmountAsync();
+        Assert.Equal(MountStatus.Unmounted, volume.Status);
+        Assert.Null(volume.MountPoint);
+        Assert.Null(mountPoints.GetMountPoint());
+    }
+
+    [Fact]
+    public void SymlinkReparseDataRoundTrips()
+    {
+        var bytes = new ReparseData(@"\??\F:\dir\target", @"F:\dir\target", isRelative: false).ToByteArray();
+        var read = ReparseData.FromByteArray(bytes)!;
+        Assert.Equal((@"\??\F:\dir\target", @"F:\dir\target", false), (read.PrintName, read.SubstituteName, read.IsRelative));
+        Assert.True(ReparseData.FromByteArray(new ReparseData("a", "a", true).ToByteArray())!.IsRelative);
+
+        bytes[0] = 0x03; // IO_REPARSE_TAG_MOUNT_POINT: not a symlink
+        Assert.Null(ReparseData.FromByteArray(bytes));
+    }
+
+    private sealed class LettersInUse : IVolumeInfoSupport
+    {
+        public bool TryGetFreeSpace(string location, [NotNullWhen(true)] out long? freeSpaceBytes)
+        {
+            freeSpaceBytes = 0;
+            return true;
+        }
+
+        public char[] GetDriveLettersInUseForCurrentUser() => ['C', 'Z'];
+    }
+
+    private sealed class FakeHost(string refused) : IFileSystemHost
+    {
+        private string? _mountPoint;
+        public List<string> Attempts { get; } = [];
+        public uint SectorSize { get; set; }
+        public ushort SectorsPerAllocationUnit { get; set; }
+        public uint FileInfoTimeout { get; set; }
+        public bool CaseSensitiveSearch { get; set; }
+        public bool CasePreservedNames { get; set; }
+        public bool UnicodeOnDisk { get; set; }
+        public bool PostCleanupWhenModifiedOnly { get; set; }
+        public bool FlushAndPurgeOnCleanup { get; set; }
+        public bool PersistentAcls { get; set; }
+        public bool ExtendedAttributes { get; set; }
+        public bool NamedStreams { get; set; }
+        public bool ReparsePoints { get; set; }
+        public bool ReparsePointsAccessCheck { get; set; }
+        public bool WslFeatures { get; set; }
+        public ulong VolumeCreationTime { get; set; }
+        public uint VolumeSerialNumber { get; set; }
+
+        public int Mount(string mountPoint)
+        {
+            Attempts.Add(mountPoint);
+            if (mountPoint == refused) return unchecked((int)0xC0000035);
+            _mountPoint = mountPoint;
+            return 0;
+        }
+
+        public string? MountPoint() => _mountPoint;
+        public void Unmount() => _mountPoint = null;
+        public ulong GetOperationRequestHint() => 0;
+        public void SendReadResponse(ulong requestHint, int status, uint bytesTransferred) { }
+        public void SendWriteResponse(ulong requestHint, int status, uint bytesTransferred, ref FileInfo fileInfo) { }
+        public void SendReadDirectoryResponse(ulong requestHint, int status, uint bytesTransferred) { }
+        public void Dispose() { }
+    }
+}
