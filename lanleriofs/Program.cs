@@ -27,9 +27,6 @@ public static class Program
             return 1;
         }
 
-        var appDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-            "Lanlerio");
         IMountPointLocation mountPointLocation = PlatformSupport.Instance.IsMacOs
             ? new MacOsMountPointLocation()
             : new LinuxMountPointLocation();
@@ -39,10 +36,7 @@ public static class Program
         {
             start = ServiceStart.Create(
                 aesKey,
-                userAppDir: appDir,
-                driveStateDir: Path.Combine(appDir, "DriveState"),
-                logDir: Path.Combine(appDir, "Logs"),
-                cacheDir: Path.Combine(appDir, "Cache"),
+                ServiceStart.DefaultAppDir,
                 mountPointLocation,
                 new SmbDriveServiceConfiguration());
         }

@@ -45,12 +45,14 @@ public sealed class ServiceStart : IAsyncDisposable
 		_logWriter = logWriter;
 	}
 
+	/// <summary>The service's own folder: settings, drive state, logs and cache live under it.</summary>
+	public static string DefaultAppDir => Path.Combine(
+		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+		"Lanlerio");
+
 	public static ServiceStart Create(
 		string aesKey,
 		string userAppDir,
-		string driveStateDir,
-		string logDir,
-		string cacheDir,
 		IMountPointLocation mountPointLocation,
 		IDriveServiceConfiguration driveServiceConfiguration,
 		IEnumerable<Module>? extraModules = null,
@@ -60,7 +62,8 @@ public sealed class ServiceStart : IAsyncDisposable
 		environment ??= EnvironmentDictionary.Instance;
 		var settings = new SettingsProvider(userAppDir, NullLogger.Instance, SystemTimeSource.Instance, environment);
 		var settingsLoaded = settings.TryLoadConfigFile();
-		var appConfig = new AppConfigFactory(settings, environment, driveStateDir, logDir, cacheDir, aesKey).Build();
+		var appConfig = new AppConfigFactory(settings, environment, Path.Combine(userAppDir, "DriveState"),
+			Path.Combine(userAppDir, "Logs"), Path.Combine(userAppDir, "Cache"), aesKey).Build();
 
 		var logWriter = new BufferedLogWriter(DiskOperations.Instance, new LogConfig(appConfig.CurrentRunLogDirectoryPath), SystemTimeSource.Instance);
 		var loggerProvider = new AppLoggerProvider(logWriter);

@@ -101,8 +101,7 @@ public class LauncherTests
             ["PARENT_PROCESS_ID"] = Environment.ProcessId.ToString(), ["FRAME_API_URL"] = "http://127.0.0.1:9",
             ["SOCKET_PATH"] = $@"\\.\pipe\lanlerio-{Guid.NewGuid():N}"
         };
-        await using (var start = ServiceStart.Create(aesKey, dir, Path.Combine(dir, "state"), Path.Combine(dir, "logs"),
-                         Path.Combine(dir, "cache"), new WindowsMountPointLocation(), new WinFspDriveServiceConfiguration(),
+        await using (var start = ServiceStart.Create(aesKey, dir, new WindowsMountPointLocation(), new WinFspDriveServiceConfiguration(),
                          [new NamedPipeModule()], new NoProcessMonitor(), env))
         {
             _ = start.RunAsync();

@@ -22,10 +22,8 @@ public class LanlerioWinFspService() : WinFspSource.Service("fentalia")
             }
         }
 
-        var appDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
-            Environment.SpecialFolderOption.Create), "Lanlerio");
-        _start = ServiceStart.Create(aesKey, appDir, Path.Combine(appDir, "DriveState"), Path.Combine(appDir, "Logs"),
-            Path.Combine(appDir, "Cache"), new WindowsMountPointLocation(), new WinFspDriveServiceConfiguration());
+        _start = ServiceStart.Create(aesKey, ServiceStart.DefaultAppDir, new WindowsMountPointLocation(),
+            new WinFspDriveServiceConfiguration());
         _start.RunAsync().ContinueWith(_ => Stop());
     }
 

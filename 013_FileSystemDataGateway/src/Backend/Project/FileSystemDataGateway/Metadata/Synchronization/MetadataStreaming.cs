@@ -306,7 +306,7 @@ public sealed class MetadataStreaming(
         try
         {
             client = await phoenixConnectionFactory.ConnectAsync(connectionInfo, onMessage, token);
-            await client.SendMessageAsync(Channel, "phx_join", "{}", token);
+            await client.SendMessageAsync(Channel, "phx_join", new { }, token);
 
             var subscribed = await subscribedTcs.Task.WaitAsync(_subscribeTimeout, token);
             if (subscribed)
