@@ -27,6 +27,6 @@ await using var standIn = await FrameStandIn.StartAsync(int.Parse(Opt("port") ??
     Verbose = Opt("verbose") == "true",
 });
 Console.WriteLine($"Frame API stand-in on {standIn.BaseUrl}  account {standIn.AccountId}  project {standIn.ProjectId}  root {standIn.RootAssetId}");
-Console.WriteLine($"  FRAME_API_URL={standIn.BaseUrl} FRAME_WEB_URL={standIn.BaseUrl} FRAME_CDN_URL_REGEX='^http://127\\.0\\.0\\.1:\\d+/cdn/'");
+Console.WriteLine($"  FRAME_API_URL={standIn.BaseUrl} FRAME_WEB_URL={standIn.BaseUrl}");
 await standIn.WaitForShutdownAsync();
 return 0;
