@@ -9,7 +9,7 @@ namespace Tests.Foundation;
 public sealed class ConfigurationTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("foundation-config-").FullName;
-    private readonly FakeEnvironment _env = new();
+    private readonly TestEnv _env = new();
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
@@ -68,14 +68,5 @@ public sealed class ConfigurationTests : IDisposable
 
         _env.SetEnv(Settings.ParentProcessId, "not a number");
         Assert.Throws<ArgumentException>(() => factory.Build());
-    }
-
-    private sealed class FakeEnvironment : IEnvironmentDictionary
-    {
-        private readonly Dictionary<string, string> _values = new();
-
-        public void SetEnv(Setting setting, string value) => _values[setting.Name] = value;
-
-        public string? GetEnv(Setting setting) => _values.GetValueOrDefault(setting.Name);
     }
 }

@@ -1,13 +1,8 @@
 using Auth;
 using ConfigurationSupport;
-using DateTimeSupport;
 using FrameApi;
 using FrameApi.RateLimiting;
-using FrameApiStandIn;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using System.Text.RegularExpressions;
-using Xunit;
 
 namespace Tests.FrameApi;
 
@@ -16,40 +11,22 @@ namespace Tests.FrameApi;
 /// (AddFrameApiServices, RateLimiters, IHttpClientFactory decorated by ProxyHttpClientFactory).
 /// Every request the client sends passes <see cref="Requests"/>, which records it and can fail it once.
 /// </summary>
-public sealed class FrameApiFixture : IAsyncLifetime
+public sealed class FrameApiFixture : StandInHarness
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("frameapi-tests-").FullName;
     private ServiceProvider _provider = null!;
-    private AuthSessionRepository _auth = null!;
 
-    public FrameStandIn Frame { get; private set; } = null!;
-    public AppConfig AppConfig { get; private set; } = null!;
     public IServiceProvider Services => _provider;
     public IFrameApiClient Client => _provider.GetRequiredService<IFrameApiClient>();
     public RequestRecorder Requests { get; } = new();
 
-    public async Task InitializeAsync()
+    protected override async Task BootAsync()
     {
-        Frame = await FrameStandIn.StartAsync(0, new StandInOptions { Token = "test-token" });
-        var env = new Env();
-        env.SetEnv(Settings.ParentProcessId, "1");
-        env.SetEnv(Settings.SocketPath, Path.Combine(_dir, "s.sock"));
-        env.SetEnv(Settings.FrameApiUrl, Frame.BaseUrl);
-        env.SetEnv(Settings.FrameWebUrl, Frame.BaseUrl);
-        env.SetEnv(Settings.FrameApiMaxRetries, "1");
-        var settings = new SettingsProvider(_dir, NullLogger.Instance, SystemTimeSource.Instance, env);
-        AppConfig = new AppConfigFactory(settings, env, _dir, _dir, _dir, "key").Build() with
-        {
-            FrameCdnUrlRegex = new Regex(@"^http://127\.0\.0\.1:\d+/cdn/")
-        };
-
-        _auth = new AuthSessionRepository(new NullSessionRefreshNotifier(), SystemTimeSource.Instance, NullLogger<AuthSessionRepository>.Instance);
-        SetToken("test-token");
-
+        await base.BootAsync();
+        Env.SetEnv(Settings.FrameApiMaxRetries, "1");
         var services = new ServiceCollection().AddFrameApiServices();
         services.AddLogging();
         services.AddSingleton(AppConfig);
-        services.AddSingleton<IAuthSessionRepository>(_auth);
+        services.AddSingleton<IAuthSessionRepository>(Auth);
         services.AddSingleton<IRateLimiters, RateLimiters>();
         services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler(() => new RecordingHandler(Requests)));
         var inner = services.Single(d => d.ServiceType == typeof(IHttpClientFactory));
@@ -59,28 +36,13 @@ public sealed class FrameApiFixture : IAsyncLifetime
         _provider = services.BuildServiceProvider();
     }
 
-    public void SetToken(string token) => _auth.SetAuthSession(new AuthSession
-    {
-        AccessToken = token, RefreshToken = "r", UserId = "u",
-        LastRefreshedAtEpochSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-        ExpiresAtEpochSeconds = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(),
-    });
-
     public AssetAddress Address(string assetId) => new(Frame.AccountId, Frame.ProjectId, null, assetId);
 
-    public async Task DisposeAsync()
+    public override async ValueTask DisposeAsync()
     {
         await _provider.DisposeAsync();
-        await _auth.DisposeAsync();
-        await Frame.DisposeAsync();
-        Directory.Delete(_dir, recursive: true);
-    }
-
-    private sealed class Env : IEnvironmentDictionary
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public void SetEnv(Setting setting, string value) => _values[setting.Name] = value;
-        public string? GetEnv(Setting setting) => _values.GetValueOrDefault(setting.Name);
+        await Auth.DisposeAsync();
+        await base.DisposeAsync();
     }
 
     public sealed class RequestRecorder

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -210,13 +209,13 @@ public sealed class ServiceTests
         using var parent = System.Diagnostics.Process.Start("sleep", "120");
         var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;   // the program from its own output folder
-        var start = new System.Diagnostics.ProcessStartInfo(ServiceUnderTest.Repo($"lanleriofs/bin/{configuration}/net10.0/lanleriofs")) { RedirectStandardInput = true };
+        var start = new System.Diagnostics.ProcessStartInfo(DriveHarness.Repo($"lanleriofs/bin/{configuration}/net10.0/lanleriofs")) { RedirectStandardInput = true };
         start.Environment["PARENT_PROCESS_ID"] = parent.Id.ToString();
         start.Environment["SOCKET_PATH"] = Path.Combine(dir, "ui.sock");
         start.Environment["FRAME_API_URL"] = start.Environment["FRAME_WEB_URL"] = frame.BaseUrl;
         start.Environment["XDG_DATA_HOME"] = dir;
         start.Environment["LANLERIO_MOUNT_STATE"] = Path.Combine(dir, "mounts");
-        start.Environment["PATH"] = ServiceUnderTest.Repo("stubs/mount") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        start.Environment["PATH"] = DriveHarness.Repo("stubs/mount") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         using (var crashed = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
         {
             crashed.Bind(new UnixDomainSocketEndPoint(start.Environment["SOCKET_PATH"] + ".old"));
@@ -285,15 +284,10 @@ internal sealed class ServiceUnderTest : IAsyncDisposable
 
     public static async Task<ServiceUnderTest> StartAsync(params Module[] modules)
     {
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(Path.PathSeparator).Contains(Repo("stubs/mount")))
-        {
-            Environment.SetEnvironmentVariable("PATH", Repo("stubs/mount") + Path.PathSeparator + path);
-        }
-
         var svc = new ServiceUnderTest();
+        DriveHarness.UseMountStandIns(Path.Combine(svc.Dir, "mounts"));
         svc.Frame = await FrameStandIn.StartAsync(0, new StandInOptions { ProjectName = svc._project });
-        var env = new Env
+        var env = new TestEnv
         {
             ["PARENT_PROCESS_ID"] = Environment.ProcessId.ToString(), ["SOCKET_PATH"] = Path.Combine(svc.Dir, "ui.sock"),
             ["FRAME_API_URL"] = svc.Frame.BaseUrl, ["FRAME_WEB_URL"] = svc.Frame.BaseUrl,
@@ -323,10 +317,6 @@ internal sealed class ServiceUnderTest : IAsyncDisposable
         expiresAtEpochSeconds = DateTimeOffset.UtcNow.Add(expiresIn).ToUnixTimeSeconds(),
     };
 
-    /// <summary>A path in the repository, found from this file's place in the tree.</summary>
-    public static string Repo(string relativePath, [CallerFilePath] string thisFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile)!, "../..", relativePath));
-
     public static async Task<IpcClient> ConnectWhenListeningAsync(string socketPath, string key, CancellationToken token)
     {
         while (true)
@@ -351,11 +341,5 @@ internal sealed class ServiceUnderTest : IAsyncDisposable
         await Frame.DisposeAsync();
         _timeout.Dispose();
         Directory.Delete(Dir, true);
-    }
-
-    private sealed class Env : Dictionary<string, string>, IEnvironmentDictionary
-    {
-        public void SetEnv(Setting setting, string value) => this[setting.Name] = value;
-        public string? GetEnv(Setting setting) => TryGetValue(setting.Name, out var value) ? value : null;
     }
 }

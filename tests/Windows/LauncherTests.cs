@@ -2,7 +2,6 @@ using System.CommandLine.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Autofac;
-using ConfigurationSupport;
 using DateTimeSupport;
 using FileSystemDataGateway;
 using Prelude;
@@ -96,7 +95,7 @@ public class LauncherTests
     {
         var dir = Directory.CreateTempSubdirectory("lanlerio-windows-").FullName;
         var aesKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-        var env = new FakeEnvironment
+        var env = new TestEnv
         {
             ["PARENT_PROCESS_ID"] = Environment.ProcessId.ToString(), ["FRAME_API_URL"] = "http://127.0.0.1:9",
             ["SOCKET_PATH"] = $@"\\.\pipe\lanlerio-{Guid.NewGuid():N}"
@@ -135,16 +134,10 @@ public class LauncherTests
         SocketPath = @"\\.\pipe\ui"
     };
 
-    private static FakeEnvironment Env() => new()
+    private static TestEnv Env() => new()
     {
         ["PARENT_PROCESS_ID"] = "4242", ["SOCKET_PATH"] = @"\\.\pipe\ui", ["FRAME_API_URL"] = "http://127.0.0.1:9"
     };
-
-    private sealed class FakeEnvironment : Dictionary<string, string>, IEnvironmentDictionary
-    {
-        public void SetEnv(Setting setting, string value) => this[setting.Name] = value;
-        public string? GetEnv(Setting setting) => TryGetValue(setting.Name, out var value) ? value : null;
-    }
 
     private sealed class StdinConsole(string stdin) : TestConsole, IConsoleReadWriter
     {

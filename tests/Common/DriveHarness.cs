@@ -1,4 +1,4 @@
-using System.Text.RegularExpressions;
+using System.Runtime.CompilerServices;
 using Auth;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
@@ -11,84 +11,58 @@ using FileSystemDataGateway.Drives;
 using FileSystemDataGateway.Encryption;
 using FileSystemDataGateway.FileHandles;
 using FileSystemSupport;
-using FrameApiStandIn;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Prelude;
+using ServiceApi;
 using Xunit;
 
-namespace Tests.GatewayJobs;
+namespace Tests;
 
 /// <summary>
 /// The service's 013 wiring over the Frame stand-in: global scope (AddGlobalFileSystemDataGatewayService +
-/// AddGlobalScopedFrameFileSystemServices), drives mounted through DriveRepository into a drive scope from
-/// AddDriveScopedFrameFileSystemServices, as 020's setAuthSession/mount handlers run them. The volume is a folder
-/// (no OS mount here). <see cref="RestartAsync"/> quits and starts again on the same folders.
+/// 020's GlobalServicesModule), drives mounted through DriveRepository into a drive scope from
+/// <see cref="DriveServices"/>, as 020's setAuthSession/mount handlers run them. By default the drive scope is
+/// AddDriveScopedFrameFileSystemServices and the volume a folder (no OS mount here); without <paramref name="mount"/>
+/// the drive scope is only begun (no volume, no synchronization). <see cref="RestartAsync"/> quits and starts again
+/// on the same folders.
 /// </summary>
-public sealed class DriveHarness : IAsyncDisposable
+public class DriveHarness(bool mount = true) : StandInHarness
 {
-    private readonly Action<ContainerBuilder>? _driveScope;
-    private readonly Func<AppConfig, AppConfig>? _config;
     private IContainer _container = null!;
 
-    public string Dir { get; } = Directory.CreateTempSubdirectory("gatewayjobs-").FullName;
-    public FrameStandIn Frame { get; private set; } = null!;
     public Drive Drive { get; private set; } = null!;
-    public AppConfig AppConfig { get; private set; } = null!;
-    public ILifetimeScope Scope => Drive.VolumeLifetimeScope;
+    public ILifetimeScope Scope { get; private set; } = null!;
     public IFileSystem Fs => Scope.Resolve<IFileSystem>();
     public T Global<T>() where T : notnull => _container.Resolve<T>();
+    /// <summary>Extra drive-scope registrations (test timings) for the default drive scope.</summary>
+    public Action<ContainerBuilder>? DriveScope { get; init; }
+    protected IDriveServiceConfiguration? DriveServices { get; init; }
 
-    private DriveHarness(Action<ContainerBuilder>? driveScope, Func<AppConfig, AppConfig>? config) =>
-        (_driveScope, _config) = (driveScope, config);
-
-    /// <param name="driveScope">extra drive-scope registrations (test timings)</param>
-    /// <param name="config">changes to the app config (e.g. an unreachable websocket)</param>
     public static async Task<DriveHarness> StartAsync(Action<ContainerBuilder>? driveScope = null, Func<AppConfig, AppConfig>? config = null)
     {
-        var harness = new DriveHarness(driveScope, config);
-        harness.Frame = await FrameStandIn.StartAsync(0, new StandInOptions { Token = "test-token" });
-        await harness.BootAsync();
+        var harness = new DriveHarness { DriveScope = driveScope, Config = config };
+        await harness.InitializeAsync();
         return harness;
     }
 
-    private async Task BootAsync()
+    protected override async Task BootAsync()
     {
-        var env = new Env();
-        env.SetEnv(Settings.ParentProcessId, "1");
-        env.SetEnv(Settings.SocketPath, Path.Combine(Dir, "s.sock"));
-        env.SetEnv(Settings.FrameApiUrl, Frame.BaseUrl);
-        env.SetEnv(Settings.FrameWebUrl, Frame.BaseUrl);
-        var settings = new SettingsProvider(Dir, NullLogger.Instance, SystemTimeSource.Instance, env);
-        AppConfig = new AppConfigFactory(settings, env, Path.Combine(Dir, "state"), Path.Combine(Dir, "logs"), Path.Combine(Dir, "cache"), "key").Build() with
-        {
-            FrameCdnUrlRegex = new Regex(@"^http://127\.0\.0\.1:\d+/cdn/"),
-        };
-        AppConfig = _config?.Invoke(AppConfig) ?? AppConfig;
-        var auth = new AuthSessionRepository(new NullSessionRefreshNotifier(), SystemTimeSource.Instance, NullLogger<AuthSessionRepository>.Instance);
-
+        await base.BootAsync();
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton(AppConfig);
         services.AddSingleton<IDiskOperations>(DiskOperations.Instance);
         services.AddSingleton<ITimeSource>(SystemTimeSource.Instance);
-        services.AddSingleton<IEnvironmentDictionary>(env);
-        services.AddSingleton<IAuthSessionRepository>(auth);
+        services.AddSingleton<IEnvironmentDictionary>(Env);
+        services.AddSingleton<IAuthSessionRepository>(Auth);
+        services.AddSingleton<ICommandRunner, CommandRunner>();
         services.AddGlobalFileSystemDataGatewayService();
         var builder = new ContainerBuilder();
         builder.Populate(services);
-        builder.AddGlobalScopedFrameFileSystemServices(AppConfig);
-        builder.RegisterType<LinuxMountPointLocation>().As<IMountPointLocation>();
-        builder.RegisterInstance(new FolderDriveConfiguration(Path.Combine(Dir, "mnt"), _driveScope)).As<IDriveServiceConfiguration>();
+        builder.RegisterModule(new GlobalServicesModule(AppConfig, new LinuxMountPointLocation(), DriveServices ?? new FolderDriveConfiguration(Path.Combine(Dir, "mnt"), DriveScope)));
         _container = builder.Build();
 
         // 020 setAuthSession, then mount.
-        auth.SetAuthSession(new AuthSession
-        {
-            AccessToken = "test-token", RefreshToken = "r", UserId = "u",
-            LastRefreshedAtEpochSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            ExpiresAtEpochSeconds = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(),
-        });
         Global<IL1CacheOrchestrator>().OnAuthenticated();
         await MountAsync();
     }
@@ -97,7 +71,13 @@ public sealed class DriveHarness : IAsyncDisposable
     public async Task MountAsync()
     {
         var config = await Global<IDriveConfigFactory>().GetDriveConfigAsync(Frame.AccountId, Frame.ProjectId);
+        if (!mount)
+        {
+            Scope = _container.BeginLifetimeScope(b => b.AddDriveScopedFrameFileSystemServices(config));
+            return;
+        }
         Drive = (Drive)await Global<IDriveRepository>().MountDriveAsync(config);
+        Scope = Drive.VolumeLifetimeScope;
         Global<IL1CacheOrchestrator>().OnDriveMounted();
         Drive.StartUploadResume();
     }
@@ -111,11 +91,11 @@ public sealed class DriveHarness : IAsyncDisposable
         await BootAsync();
     }
 
-    public async ValueTask DisposeAsync()
+    public override async ValueTask DisposeAsync()
     {
+        if (!mount) await Scope.DisposeAsync();
         await _container.DisposeAsync();
-        await Frame.DisposeAsync();
-        try { Directory.Delete(Dir, recursive: true); } catch (IOException) { }
+        await base.DisposeAsync();
     }
 
     /// <summary>Polls until <paramref name="condition"/> holds (persists, uploads and caching run in the background).</summary>
@@ -164,6 +144,25 @@ public sealed class DriveHarness : IAsyncDisposable
         return result.FileNode;
     }
 
+    /// <summary>A path in the repository, found from this file's place in the tree.</summary>
+    public static string Repo(string relativePath) => Path.GetFullPath(Path.Combine(Here(), "../..", relativePath));
+
+    private static string Here([CallerFilePath] string thisFile = "") => Path.GetDirectoryName(thisFile)!;
+
+    /// <summary>
+    /// Puts stubs/mount (the mount_smbfs and umount stand-ins) first on PATH, once, recording mounts in
+    /// <paramref name="state"/>; process-wide, so tests mounting through them must not run at the same time.
+    /// </summary>
+    public static void UseMountStandIns(string state)
+    {
+        Environment.SetEnvironmentVariable("LANLERIO_MOUNT_STATE", state);
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.Split(Path.PathSeparator).Contains(Repo("stubs/mount")))
+        {
+            Environment.SetEnvironmentVariable("PATH", Repo("stubs/mount") + Path.PathSeparator + path);
+        }
+    }
+
     private sealed class FolderDriveConfiguration(string mountRoot, Action<ContainerBuilder>? extra) : IDriveServiceConfiguration
     {
         public void Configure(DriveConfig driveConfig, ContainerBuilder builder)
@@ -181,12 +180,5 @@ public sealed class DriveHarness : IAsyncDisposable
         public MountStatus Status { get; private set; }
         public Task MountAsync(TimeSpan? timeout = null) { Directory.CreateDirectory(mountPoint); Status = MountStatus.Mounted; return Task.CompletedTask; }
         public Task UnmountAsync(TimeSpan? timeout = null) { Status = MountStatus.Unmounted; return Task.CompletedTask; }
-    }
-
-    private sealed class Env : IEnvironmentDictionary
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public void SetEnv(Setting setting, string value) => _values[setting.Name] = value;
-        public string? GetEnv(Setting setting) => _values.GetValueOrDefault(setting.Name);
     }
 }
