@@ -1,4 +1,5 @@
 using Autofac;
+using Autofac.Extensions.DependencyInjection;
 using ConfigurationSupport;
 using DateTimeSupport;
 using DiskSupport;
@@ -6,6 +7,7 @@ using FileSystemDataGateway;
 using FileSystemDataGateway.Drives;
 using Logging;
 using Logging.LogWriter;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using WebSupport;
@@ -27,6 +29,21 @@ public sealed class GlobalServicesModule(AppConfig appConfig, IMountPointLocatio
 }
 
 /// <summary>
+/// A drive's scope in both starts: the Frame file system plus the platform's volume services (SMB or WinFsp), given by
+/// the start so that 020 needs no reference to the volume projects.
+/// </summary>
+public class DriveServiceConfiguration(Action<IServiceCollection> addVolumeServices) : IDriveServiceConfiguration
+{
+	public void Configure(DriveConfig driveConfig, ContainerBuilder builder)
+	{
+		builder.AddDriveScopedFrameFileSystemServices(driveConfig);
+		var services = new ServiceCollection();
+		addVolumeServices(services);
+		builder.Populate(services);
+	}
+}
+
+/// <summary>
 /// What both starts do alike once the AES key is read and the folders are chosen:
 /// settings, app config, logging, log cleaning, then the <see cref="Server"/>.
 /// </summary>
@@ -34,14 +51,12 @@ public sealed class ServiceStart : IAsyncDisposable
 {
 	public AppConfig AppConfig { get; }
 	public Server Server { get; }
-	public ILogger Logger { get; }
 	private readonly BufferedLogWriter _logWriter;
 
-	private ServiceStart(AppConfig appConfig, Server server, ILogger logger, BufferedLogWriter logWriter)
+	private ServiceStart(AppConfig appConfig, Server server, BufferedLogWriter logWriter)
 	{
 		AppConfig = appConfig;
 		Server = server;
-		Logger = logger;
 		_logWriter = logWriter;
 	}
 
@@ -80,7 +95,7 @@ public sealed class ServiceStart : IAsyncDisposable
 			null,
 			[new GlobalServicesModule(appConfig, mountPointLocation, driveServiceConfiguration), .. extraModules ?? []],
 			processMonitor);
-		return new ServiceStart(appConfig, server, logger, logWriter);
+		return new ServiceStart(appConfig, server, logWriter);
 	}
 
 	public Task RunAsync(CancellationToken cancellationToken = default) => Server.RunAsync(cancellationToken);

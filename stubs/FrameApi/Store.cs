@@ -189,8 +189,6 @@ public sealed class Store : IDisposable
     /// <summary>The content object an id serves: its own, or its stack's head's.</summary>
     public string? ContentBlob(string id) => Read(() => Head(Get(id)).Blob);
 
-    public string? ContentTypeOf(string id) => Read(() => _assets.TryGetValue(id, out var a) ? a.ContentType : null);
-
     // ---- REST: changes ----
     public object Create(string parentId, string? name, string? type, string? originalId, bool? zeroBytes, string? opaque, bool v2, string baseUrl) => Mutate(ch =>
     {
@@ -444,10 +442,13 @@ public sealed class Store : IDisposable
                     ? c.Blob : throw new ApiError(400, $"part {p.Number}: no copied part with etag {p.Etag}")).ToList();
         });
         if (blobs.Count != parts.Select(p => p.Number).Distinct().Count()) throw new ApiError(400, "duplicate part numbers");
-        var streams = blobs.Select(b => (Stream)File.OpenRead(BlobPath(b))).ToList();
-        (string Blob, long Length, string Md5) content;
-        try { content = await WriteBlobAsync(new ConcatStream(streams), ct: ct); }
-        finally { streams.ForEach(s => s.Dispose()); }
+        var content = (Blob: Guid.NewGuid().ToString("N"), Length: 0L);
+        await using (var file = File.Create(BlobPath(content.Blob)))
+        {
+            foreach (var b in blobs)
+                await using (var part = File.OpenRead(BlobPath(b))) await part.CopyToAsync(file, ct);
+            content.Length = file.Length;
+        }
         if (filesize != null && content.Length != filesize)
         {
             DropBlob(content.Blob);
@@ -528,25 +529,4 @@ public sealed class Store : IDisposable
     });
 
     public byte[]? ReadContent(string id) => ContentBlob(id) is { } b ? File.ReadAllBytes(BlobPath(b)) : null;
-
-    private sealed class ConcatStream(List<Stream> parts) : Stream
-    {
-        private int _i;
-        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count).GetAwaiter().GetResult();
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
-        {
-            for (; _i < parts.Count; _i++)
-                if (await parts[_i].ReadAsync(buffer, ct) is var n and > 0) return n;
-            return 0;
-        }
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-    }
 }

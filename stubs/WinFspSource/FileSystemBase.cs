@@ -12,7 +12,7 @@ public abstract class FileSystemBase
     public const int STATUS_SUCCESS = 0;
     public const int STATUS_PENDING = 0x103;
     public const int STATUS_REPARSE = 0x104;
-    public const int STATUS_INVALID_DEVICE_REQUEST = unchecked((int)0xC0000010);
+    private const int STATUS_INVALID_DEVICE_REQUEST = unchecked((int)0xC0000010);
     public const int STATUS_NO_SUCH_FILE = unchecked((int)0xC000000F);
     public const int STATUS_END_OF_FILE = unchecked((int)0xC0000011);
     public const int STATUS_ACCESS_DENIED = unchecked((int)0xC0000022);
@@ -27,7 +27,7 @@ public abstract class FileSystemBase
     public const int STATUS_UNHANDLED_EXCEPTION = unchecked((int)0xC0000144);
     public const int STATUS_NOT_FOUND = unchecked((int)0xC0000225);
     public const int STATUS_NOT_A_REPARSE_POINT = unchecked((int)0xC0000275);
-    public const int STATUS_IO_REPARSE_TAG_MISMATCH = unchecked((int)0xC0000277);
+    private const int STATUS_IO_REPARSE_TAG_MISMATCH = unchecked((int)0xC0000277);
     public const int FILE_OPEN_REMOTE_INSTANCE = 0x400;
     public const uint CleanupDelete = 0x01;
 

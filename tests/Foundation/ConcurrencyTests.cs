@@ -36,7 +36,7 @@ public class ConcurrencyTests
     }
 
     [Fact]
-    public async Task ConcurrentQueueChannel_ConsumesInOrder_AndCountsTheRunningItem()
+    public async Task ConcurrentQueueChannel_ConsumesInOrder_CountsTheRunningItem_AndEmptiesOnDispose()
     {
         var consumed = new List<int>();
         var firstStarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -65,6 +65,21 @@ public class ConcurrencyTests
 
         Assert.Equal(0, queue.Count);
         Assert.Equal([1, 2, 3], consumed);
+
+        // Dispose empties the queue at once; DisposalCompleteAsync waits for the running item, the rest are dropped.
+        releaseFirst = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        firstStarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        queue.Enqueue(1);
+        queue.Enqueue(4);
+        await firstStarted.Task.WaitAsync(Timeout);
+        queue.Dispose();
+        queue.Enqueue(5);
+        Assert.Equal(0, queue.Count);
+        Assert.True(queue.WaitUntilEmptyAsync().IsCompleted);
+        Assert.False(queue.DisposalCompleteAsync.IsCompleted);
+        releaseFirst.SetResult();
+        await queue.DisposalCompleteAsync.WaitAsync(Timeout);
+        Assert.Equal([1, 2, 3, 1], consumed);
     }
 
     [Fact]

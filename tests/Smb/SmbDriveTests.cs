@@ -25,8 +25,9 @@ public class SmbDriveTests(SmbDriveFixture fx) : IClassFixture<SmbDriveFixture>
         byte[] uploaded = [.. Enumerable.Range(0, 300_000).Select(i => (byte)(i * 7))];
         await File.WriteAllBytesAsync(Path.Combine(fx.LocalDir, "up.bin"), uploaded);
         await File.WriteAllTextAsync(Path.Combine(fx.LocalDir, "over.txt"), "overwritten");
-        (code, output) = await fx.SmbclientAsync("put up.bin new.bin; put over.txt a.txt; mkdir made");
+        (code, output) = await fx.SmbclientAsync("put up.bin new.bin; put over.txt a.txt; mkdir made; put over.txt new.bin:user.note; get new.bin:user.note note.txt");
         Assert.True(code == 0, output);
+        Assert.Equal("overwritten", await File.ReadAllTextAsync(Path.Combine(fx.LocalDir, "note.txt"))); // a named stream is an xattr
         await SmbDriveFixture.EventuallyAsync(() => store.FindId("new.bin") is { } id && store.ReadContent(id)?.SequenceEqual(uploaded) == true, "new.bin uploaded");
         await SmbDriveFixture.EventuallyAsync(() => store.FindId("a.txt") is { } id && store.ReadContent(id)?.SequenceEqual("overwritten"u8.ToArray()) == true, "a.txt overwritten");
         await SmbDriveFixture.EventuallyAsync(() => store.FindId("made") != null, "made created");

@@ -1,4 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using FileSystemDataGateway;
 using FileSystemDataGateway.Drives;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -8,18 +10,9 @@ using FileInfo = WinFspFileSystem.WinFspSource.Interop.FileInfo;
 
 namespace Tests.Windows;
 
-// WinFspFileSystem's static security descriptor uses Windows-only ACL APIs, so a volume can only be built there.
-public sealed class WindowsFactAttribute : FactAttribute
-{
-    public WindowsFactAttribute()
-    {
-        if (!OperatingSystem.IsWindows()) Skip = "needs Windows (ACL APIs)";
-    }
-}
-
 public class WinFspTests
 {
-    [WindowsFact]
+    [Fact]
     public async Task VolumeMountsOnTheFirstLetterWinFspAcceptsThenUnmounts()
     {
         var host = new FakeHost(refused: "Q:");
@@ -29,8 +22,10 @@ public class WinFspTests
             AccountId = "a", ProjectId = "p", MountPointName = "Project", RootAssetId = "r",
             IsWindowsCompatabilityEnabled = true, MountPointLetter = "q"
         });
-        var volume = new WinFspVolume(NullLoggerFactory.Instance, config, new WindowsDriveSupport(new LettersInUse()),
-            null!, null!, null!, null!, null!, mountPoints, null!, _ => host);
+        var driveSupport = new WindowsDriveSupport(new LettersInUse());
+        var volume = OperatingSystem.IsWindows()
+            ? new WinFspVolume(NullLoggerFactory.Instance, config, driveSupport, null!, null!, null!, null!, null!, mountPoints, null!, _ => host)
+            : VolumeWithoutFileSystem(config, driveSupport, mountPoints, host);
 
         await volume.MountAsync();
         Assert.Equal(["Q:", "Y:"], host.Attempts);
@@ -52,6 +47,24 @@ public class WinFspTests
 
         bytes[0] = 0x03; // IO_REPARSE_TAG_MOUNT_POINT: not a symlink
         Assert.Null(ReparseData.FromByteArray(bytes));
+    }
+
+    // Off Windows the file system the constructor builds can't be had (its static security descriptor uses Windows-only
+    // ACL APIs): the volume gets what its constructor sets, with the fake host.
+    private static WinFspVolume VolumeWithoutFileSystem(WinFspVolumeConfig config, WindowsDriveSupport driveSupport,
+        VolumeMountPointRepository mountPoints, IFileSystemHost host)
+    {
+        var volume = (WinFspVolume)RuntimeHelpers.GetUninitializedObject(typeof(WinFspVolume));
+        foreach (var (field, value) in new (string, object)[]
+                 {
+                     ("_logger", NullLogger<WinFspVolume>.Instance), ("_windowsDriveSupport", driveSupport),
+                     ("_volumeMountPointRepository", mountPoints), ("_teamMountPointLetter", config.TeamMountPointLetter),
+                     ("<Host>k__BackingField", host),
+                 })
+        {
+            typeof(WinFspVolume).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(volume, value);
+        }
+        return volume;
     }
 
     private sealed class LettersInUse : IVolumeInfoSupport

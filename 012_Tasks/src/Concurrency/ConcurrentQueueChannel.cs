@@ -84,27 +84,17 @@ public sealed class ConcurrentQueueChannel<T> : IDisposable
         var token = _disposeSource.Token;
         try
         {
-            while (await _channel.Reader.WaitToReadAsync(token))
+            await _channel.Reader.ConsumeUntilCancelledAsync(async item =>
             {
-                while (!token.IsCancellationRequested && _channel.Reader.TryRead(out var item))
+                try
                 {
-                    try
-                    {
-                        await _consumer(item, token);
-                    }
-                    catch (OperationCanceledException) when (token.IsCancellationRequested)
-                    {
-                    }
-                    catch (Exception e)
-                    {
-                        _logger.LogError(e, "Failure consuming queued item");
-                    }
-                    finally
-                    {
-                        CountDown();
-                    }
+                    await _consumer(item, token);
                 }
-            }
+                finally
+                {
+                    CountDown();
+                }
+            }, token, _logger);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

@@ -137,7 +137,7 @@ public record ExecuteContext(string RequestId) : IExecuteContext
 
     public ExecuteMetrics Metrics { get; } = new();
 
-    public Dictionary<string, object> Values { get; } = new();
+    private readonly Dictionary<string, object> _values = new();
 
-    public void AddValue(string key, object value) => Values[key] = value;
+    public void AddValue(string key, object value) => _values[key] = value;
 }

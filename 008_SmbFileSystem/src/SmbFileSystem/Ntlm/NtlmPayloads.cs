@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using DateTimeSupport;
+using SmbFileSystem.BinarySupport;
 
 namespace SmbFileSystem.Ntlm;
 
@@ -167,33 +168,32 @@ public static class NtlmPayloads
             var netBiosName = computerName.ToUpperInvariant()[..Math.Min(15, computerName.Length)];
             var dnsName = computerName.ToLowerInvariant();
             var targetName = Encoding.Unicode.GetBytes(netBiosName);
-            var targetInfo = new List<byte>();
-            AddAvPair(targetInfo, AvId.NbDomainName, Encoding.Unicode.GetBytes(netBiosName));
-            AddAvPair(targetInfo, AvId.NbComputerName, Encoding.Unicode.GetBytes(netBiosName));
-            AddAvPair(targetInfo, AvId.DnsDomainName, Encoding.Unicode.GetBytes(dnsName));
-            AddAvPair(targetInfo, AvId.DnsComputerName, Encoding.Unicode.GetBytes(dnsName));
-            var timestamp = new byte[8];
-            BinaryPrimitives.WriteUInt64LittleEndian(timestamp, timeSource.UtcNow().ToFileTimeUlong());
-            AddAvPair(targetInfo, AvId.Timestamp, timestamp);
-            AddAvPair(targetInfo, AvId.EndOfList, []);
+            var targetInfo = BinaryBuilder.LittleEndian();
+            void AddAvPair(AvId id, byte[] value) =>
+                targetInfo.Append16Bits((ushort)id).Append16Bits((ushort)value.Length).AppendRawBytes(value);
+            AddAvPair(AvId.NbDomainName, Encoding.Unicode.GetBytes(netBiosName));
+            AddAvPair(AvId.NbComputerName, Encoding.Unicode.GetBytes(netBiosName));
+            AddAvPair(AvId.DnsDomainName, Encoding.Unicode.GetBytes(dnsName));
+            AddAvPair(AvId.DnsComputerName, Encoding.Unicode.GetBytes(dnsName));
+            AddAvPair(AvId.Timestamp, BinaryBuilder.LittleEndian().Append64Bits(timeSource.UtcNow().ToFileTimeUlong()).Build());
+            AddAvPair(AvId.EndOfList, []);
+            var targetInfoBytes = targetInfo.Build();
 
-            const int payloadOffset = 56;
-            var message = new byte[payloadOffset + targetName.Length + targetInfo.Count];
-            var span = message.AsSpan();
-            Signature.CopyTo(span);
-            BinaryPrimitives.WriteUInt32LittleEndian(span[8..], (uint)MessageType.Challenge);
-            WriteField(span[12..], targetName.Length, payloadOffset);
-            BinaryPrimitives.WriteUInt32LittleEndian(span[20..], (uint)flags);
-            RandomNumberGenerator.Fill(span.Slice(24, 8)); // ServerChallenge; 8 reserved bytes follow
-            WriteField(span[40..], targetInfo.Count, payloadOffset + targetName.Length);
-            if (flags.HasFlag(NegotiateFlags.Version))
-            {
-                span[48] = 10; // ProductMajorVersion
-                span[55] = 0x0F; // NTLMSSP_REVISION_W2K3
-            }
-
-            targetName.CopyTo(span[payloadOffset..]);
-            targetInfo.ToArray().CopyTo(span[(payloadOffset + targetName.Length)..]);
+            const uint payloadOffset = 56;
+            var message = BinaryBuilder.LittleEndian()
+                .AppendRawBytes(Signature)
+                .Append32Bits((uint)MessageType.Challenge)
+                .Append16Bits((ushort)targetName.Length).Append16Bits((ushort)targetName.Length).Append32Bits(payloadOffset)
+                .Append32Bits((uint)flags)
+                .AppendRawBytes(RandomNumberGenerator.GetBytes(8)) // ServerChallenge
+                .AppendPadding(8) // Reserved
+                .Append16Bits((ushort)targetInfoBytes.Length).Append16Bits((ushort)targetInfoBytes.Length)
+                .Append32Bits(payloadOffset + (uint)targetName.Length)
+                // Version: ProductMajorVersion 10, NTLMSSP_REVISION_W2K3
+                .AppendRawBytes(flags.HasFlag(NegotiateFlags.Version) ? [10, 0, 0, 0, 0, 0, 0, 0x0F] : new byte[8])
+                .AppendRawBytes(targetName)
+                .AppendRawBytes(targetInfoBytes)
+                .Build();
             return new Response(message, request.IsSpnego);
         }
 
@@ -212,22 +212,6 @@ public static class NtlmPayloads
                 ..Der(0xA2, Der(OctetStringTag, _ntlmMessage)),
             ];
             return Der(NegTokenRespTag, Der(SequenceTag, fields));
-        }
-
-        private static void AddAvPair(List<byte> target, AvId id, byte[] value)
-        {
-            var header = new byte[4];
-            BinaryPrimitives.WriteUInt16LittleEndian(header, (ushort)id);
-            BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(2), (ushort)value.Length);
-            target.AddRange(header);
-            target.AddRange(value);
-        }
-
-        private static void WriteField(Span<byte> destination, int length, int offset)
-        {
-            BinaryPrimitives.WriteUInt16LittleEndian(destination, (ushort)length);
-            BinaryPrimitives.WriteUInt16LittleEndian(destination[2..], (ushort)length);
-            BinaryPrimitives.WriteUInt32LittleEndian(destination[4..], (uint)offset);
         }
     }
 

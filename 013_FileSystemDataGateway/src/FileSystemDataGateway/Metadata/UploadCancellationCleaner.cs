@@ -1,5 +1,5 @@
-using System.Collections.Concurrent;
 using System.Net;
+using Concurrency;
 using FileSystemDataGateway.Drives;
 using FrameApi;
 using Microsoft.Extensions.Logging;
@@ -13,15 +13,15 @@ namespace FileSystemDataGateway.Metadata;
 public class UploadCancellationCleaner(IFrameApiClient frameApiClient, DriveConfig driveConfig, ILogger<UploadCancellationCleaner> logger)
     : IUploadCancellationCleaner
 {
-    private readonly ConcurrentDictionary<IFileNodeIdentity, byte> _unfinished = new();
+    private readonly ConcurrentSet<IFileNodeIdentity> _unfinished = new();
 
-    public void Track(IFileNodeIdentity identity) => _unfinished.TryAdd(identity, 0);
+    public void Track(IFileNodeIdentity identity) => _unfinished.Add(identity);
 
-    public void Untrack(IFileNodeIdentity identity) => _unfinished.TryRemove(identity, out _);
+    public void Untrack(IFileNodeIdentity identity) => _unfinished.Remove(identity);
 
     public async Task CleanUpAsync(CancellationToken token)
     {
-        foreach (var identity in _unfinished.Keys.ToArray())
+        foreach (var identity in _unfinished.ToArray())
         {
             token.ThrowIfCancellationRequested();
             if (!identity.TryGetAssetId(out var assetId))

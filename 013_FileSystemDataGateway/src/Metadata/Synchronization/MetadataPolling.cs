@@ -1,3 +1,5 @@
+using System.Collections.Immutable;
+using Concurrency;
 using FileSystemDataGateway.Metadata.Cache;
 using Microsoft.Extensions.Logging;
 
@@ -7,89 +9,39 @@ namespace FileSystemDataGateway.Metadata.Synchronization;
 /// The polling half of metadata sync: at each tick it expires old cache entries, refreshes the cached folders
 /// (only the recently used ones while streaming pushes changes) and tells the observers which assets changed.
 /// </summary>
-public sealed class MetadataPolling(
-    IMetadataReadCache metadataReadCache,
-    IAssetCacheLifecycleConfig config,
-    ILogger<MetadataPolling> logger) : IMetadataPolling
+public sealed class MetadataPolling : IMetadataPolling
 {
-    private readonly object _lock = new();
-    private CancellationTokenSource? _stopSource;
-    private Task _loopTask = Task.CompletedTask;
+    private readonly IMetadataReadCache _metadataReadCache;
+    private readonly IAssetCacheLifecycleConfig _config;
+    private readonly ILogger<MetadataPolling> _logger;
+    private readonly BackgroundTaskRunner _runner;
     private volatile bool _streamingIsActive;
-    private volatile IMetadataPollingObserver[] _observers = [];
+    private ImmutableArray<IMetadataPollingObserver> _observers = [];
+
+    public MetadataPolling(IMetadataReadCache metadataReadCache, IAssetCacheLifecycleConfig config, ILogger<MetadataPolling> logger)
+    {
+        _metadataReadCache = metadataReadCache;
+        _config = config;
+        _logger = logger;
+        // The wait is part of each run: its length depends on whether streaming is active at that moment.
+        _runner = new BackgroundTaskRunner(WaitAndPollAsync, TimeSpan.Zero, logger);
+    }
 
     /// <summary>Starts the loop unless it is already running.</summary>
-    public void Start()
-    {
-        lock (_lock)
-        {
-            if (_stopSource is not null)
-            {
-                return;
-            }
+    public void Start() => _runner.TryStart();
 
-            var stopSource = new CancellationTokenSource();
-            _stopSource = stopSource;
-            _loopTask = Task.Run(() => RunLoopAsync(stopSource.Token));
-        }
-    }
+    public Task StopAsync() => _runner.TryStopAndWaitAsync();
 
-    public async Task StopAsync()
-    {
-        Task loopTask;
-        CancellationTokenSource? stopSource;
-        lock (_lock)
-        {
-            stopSource = _stopSource;
-            _stopSource = null;
-            stopSource?.Cancel();
-            loopTask = _loopTask;
-        }
-
-        await loopTask;
-        stopSource?.Dispose();
-    }
-
-    public void RegisterObserver(IMetadataPollingObserver observer)
-    {
-        lock (_lock)
-        {
-            _observers = [.. _observers, observer];
-        }
-    }
+    public void RegisterObserver(IMetadataPollingObserver observer) => ImmutableInterlocked.Update(ref _observers, o => o.Add(observer));
 
     public void UpdateStreamingIsActive(bool isActive) => _streamingIsActive = isActive;
 
-    public void Dispose()
-    {
-        lock (_lock)
-        {
-            _stopSource?.Cancel();
-            _stopSource = null;
-        }
-    }
+    public void Dispose() => _runner.Dispose();
 
-    private async Task RunLoopAsync(CancellationToken token)
+    private async Task WaitAndPollAsync(CancellationToken token)
     {
-        while (!token.IsCancellationRequested)
-        {
-            try
-            {
-                var interval = _streamingIsActive
-                    ? config.StreamingEnabledRefreshInterval
-                    : config.StreamingDisabledRefreshInterval;
-                await Task.Delay(interval, token);
-                await PollAsync(token);
-            }
-            catch (OperationCanceledException) when (token.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception e)
-            {
-                logger.LogError(e, "Metadata polling failed");
-            }
-        }
+        await Task.Delay(_streamingIsActive ? _config.StreamingEnabledRefreshInterval : _config.StreamingDisabledRefreshInterval, token);
+        await PollAsync(token);
     }
 
     private async Task PollAsync(CancellationToken token)
@@ -97,14 +49,14 @@ public sealed class MetadataPolling(
         HashSet<string> changedAssetIds;
         if (_streamingIsActive)
         {
-            metadataReadCache.ExpireOlderThan(config.StreamingEnabledMaxAge);
-            changedAssetIds = await metadataReadCache.RefreshForPollingAsync(
-                (config.StreamingEnabledLastAccessedCutoff, config.StreamingEnabledPollFolderLimit), token);
+            _metadataReadCache.ExpireOlderThan(_config.StreamingEnabledMaxAge);
+            changedAssetIds = await _metadataReadCache.RefreshForPollingAsync(
+                (_config.StreamingEnabledLastAccessedCutoff, _config.StreamingEnabledPollFolderLimit), token);
         }
         else
         {
-            metadataReadCache.ExpireOlderThan(config.StreamingDisabledMaxAge);
-            changedAssetIds = await metadataReadCache.RefreshForPollingAsync(null, token);
+            _metadataReadCache.ExpireOlderThan(_config.StreamingDisabledMaxAge);
+            changedAssetIds = await _metadataReadCache.RefreshForPollingAsync(null, token);
         }
 
         foreach (var observer in _observers)
@@ -115,7 +67,7 @@ public sealed class MetadataPolling(
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                logger.LogError(e, "Metadata polling observer {Observer} failed", observer.GetType().Name);
+                _logger.LogError(e, "Metadata polling observer {Observer} failed", observer.GetType().Name);
             }
         }
     }

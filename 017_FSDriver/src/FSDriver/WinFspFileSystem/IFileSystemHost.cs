@@ -1,4 +1,3 @@
-using WinFspFileSystem.WinFspSource.Interop;
 using FileInfo = WinFspFileSystem.WinFspSource.Interop.FileInfo;
 
 namespace WinFspFileSystem
