@@ -204,7 +204,8 @@ public sealed class ServiceTests
     public async Task LanleriofsServesTheMountedShareUntilItsParentExits()
     {
         var dir = Directory.CreateTempSubdirectory("lanleriofs-").FullName;
-        await using var frame = await FrameStandIn.StartAsync(0, new StandInOptions { ProjectName = "Svc" + Random.Shared.Next(100000, 999999) });
+        var project = "Svc" + Random.Shared.Next(100000, 999999);
+        await using var frame = await FrameStandIn.StartAsync(0, new StandInOptions { ProjectName = project });
         frame.Store.AddFile(frame.RootAssetId, "seeded.txt", "seeded"u8.ToArray());
         using var parent = System.Diagnostics.Process.Start("sleep", "120");
         var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
@@ -231,7 +232,7 @@ public sealed class ServiceTests
             AssertOk(await ui.SendAsync("mount", JsonSerializer.Serialize(new { accountId = frame.AccountId, projectId = frame.ProjectId }), timeout.Token), "booleanResponse");
         }
 
-        var url = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "mounts")).Single()).Trim();   // //guest@127.0.0.1:PORT/SHARE
+        var url = File.ReadAllText(Path.Combine(dir, "mounts", "_media_" + project)).Trim();   // recorded for /media/<project>: //guest@127.0.0.1:PORT/SHARE
         var smbclient = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("smbclient",
             [$"//127.0.0.1/{Uri.UnescapeDataString(url[(url.LastIndexOf('/') + 1)..])}", "-p", url.Split(':', '/')[^2], "-N", "-c", "ls"])
             { RedirectStandardOutput = true })!;
@@ -274,7 +275,7 @@ internal sealed class ServiceUnderTest : IAsyncDisposable
     public FrameStandIn Frame { get; private set; } = null!;
     public ServiceStart Start { get; private set; } = null!;
     public object Drive => new { accountId = Frame.AccountId, projectId = Frame.ProjectId };
-    public string MountPoint => "/Volumes/" + _project;
+    public string MountPoint => "/media/" + _project;
     public CancellationToken Timeout => _timeout.Token;
     private readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(90));
     private readonly string _key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));

@@ -8,14 +8,14 @@ using SmbFileSystem.SmbSession;
 
 namespace SmbFileSystem;
 
-public class MacOsSmbVolumeConfig(DriveConfig driveConfig)
+public class MacOsSmbVolumeConfig(DriveConfig driveConfig, IMountPointLocation mountPointLocation)
 {
     /// <summary>The server listens on IPv4 loopback only; the mount URL and the tree-connect path name it so.</summary>
     public string HostName => "127.0.0.1";
 
     public string MountName { get; } = driveConfig.MountPointName;
 
-    public string MountPoint { get; } = "/Volumes/" + driveConfig.MountPointName;
+    public string MountPoint { get; } = mountPointLocation.GetMountPoint(driveConfig);
 
     /// <summary>Where symlink targets rooted at the volume live on the client.</summary>
     public string SymlinksRoot => MountPoint;

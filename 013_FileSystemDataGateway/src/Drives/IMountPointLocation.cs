@@ -7,6 +7,7 @@ namespace FileSystemDataGateway.Drives;
 /// </summary>
 public interface IMountPointLocation
 {
+    public string GetMountPoint(DriveConfig config);
     public bool MatchingFrameDriveMount(IDrive drive, DriveConfig config);
     public bool MountInUse(IDiskOperations diskOperations, DriveConfig config);
 }
