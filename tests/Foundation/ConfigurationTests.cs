@@ -21,18 +21,40 @@ public sealed class ConfigurationTests : IDisposable
         var writer = NewProvider();
         writer.TrySetConfigValue(Settings.FrameWebUrl, "http://127.0.0.1:1");
         writer.TrySetConfigValue(Settings.ChunkPrefetchToMemoryCount, 5);
+        writer.TrySetConfigValue(Settings.MacOsSmbClientCaching, true);
 
         var reader = NewProvider();
         Assert.True(File.Exists(Path.Combine(_dir, ".config.json")));
         Assert.True(reader.TryLoadConfigFile());
         Assert.Equal("http://127.0.0.1:1", reader.TryGetConfigValueAsString(Settings.FrameWebUrl));
         Assert.Equal(5, reader.TryGetConfigValueAsInt(Settings.ChunkPrefetchToMemoryCount, validate: true));
+        Assert.True(reader.TryGetConfigValueAsBool(Settings.MacOsSmbClientCaching));
 
         _env.SetEnv(Settings.FrameWebUrl, "http://127.0.0.1:2");
         Assert.Equal("http://127.0.0.1:2", reader.TryGetConfigValueAsString(Settings.FrameWebUrl));
 
         writer.TrySetConfigValue<object?>(Settings.ChunkPrefetchToMemoryCount, null);
         Assert.Null(reader.TryGetConfigValueAsInt(Settings.ChunkPrefetchToMemoryCount));
+    }
+
+    [Fact]
+    public async Task SettingAValue_WhileAnotherWriterHasTheFileHalfWritten_KeepsTheOtherSettings()
+    {
+        var provider = NewProvider();
+        provider.TrySetConfigValue(Settings.FrameWebUrl, "http://127.0.0.1:1");
+        var whole = File.ReadAllText(provider.SettingsFilePath);
+        File.WriteAllText(provider.SettingsFilePath, whole[..whole.IndexOf("127.0.0.1")]);
+        var otherWriter = Task.Run(async () =>
+        {
+            await Task.Delay(300);
+            File.WriteAllText(provider.SettingsFilePath, whole);
+        });
+
+        provider.TrySetConfigValue(Settings.ChunkPrefetchToMemoryCount, 5);
+        await otherWriter;
+
+        Assert.Equal("http://127.0.0.1:1", provider.TryGetConfigValueAsString(Settings.FrameWebUrl));
+        Assert.Equal(5, provider.TryGetConfigValueAsInt(Settings.ChunkPrefetchToMemoryCount));
     }
 
     [Fact]

@@ -116,6 +116,11 @@ public class SettingsProvider : ISettingsProvider
             return null;
         }
 
+        if (bool.TryParse(stringValue, out var parsed))
+        {
+            return parsed;
+        }
+
         try
         {
             return JsonConvert.DeserializeObject<bool>(stringValue);
@@ -271,12 +276,10 @@ public class SettingsProvider : ISettingsProvider
             catch (IOException)
             {
                 // IOException not due to directory existing - file is being written.
-                return new Dictionary<string, object?>();
             }
             catch (JsonReaderException)
             {
                 // Deserialization failed - file is probably being written
-                return new Dictionary<string, object?>();
             }
             catch (Exception e)
             {
