@@ -26,7 +26,6 @@ public class ProxyHttpClientFactory(IHttpClientFactory inner, AppConfig appConfi
 
         await EnsureValidProxyAsync(handler, _appConfig.FrameApiUrl);
 
-        _proxyHandler?.Dispose();
         _proxyHandler = handler;
         _hasProxy = true;
     }
@@ -40,7 +39,6 @@ public class ProxyHttpClientFactory(IHttpClientFactory inner, AppConfig appConfi
 
     public void ClearProxy()
     {
-        _proxyHandler?.Dispose();
         _proxyHandler = null;
         _hasProxy = false;
     }
