@@ -87,6 +87,10 @@ public class IoCtl(MacOsSmbVolumeConfig volumeConfig, ISmbFileHandlesRepository 
                 {
                     fileIds.ConvertToPath(fileNodeIdentity, fileHandle.HandlePath);
                 }
+                else
+                {
+                    throw new SmbException(SmbStatus.STATUS_NOT_SUPPORTED);
+                }
                 break;
             case { Destination: SymLinkFileHandleDestination { TargetPath: var destinationPath } }:
                 if (await metadata.TryGetFileNodeByPathAsync(destinationPath, CancellationToken.None) is not { } node)
@@ -97,9 +101,13 @@ public class IoCtl(MacOsSmbVolumeConfig volumeConfig, ISmbFileHandlesRepository 
                 {
                     fileIds.ConvertToPath(node.FileNodeIdentity, fileHandle.HandlePath);
                 }
+                else
+                {
+                    throw new SmbException(SmbStatus.STATUS_NOT_SUPPORTED);
+                }
                 break;
             default:
-                break;
+                throw new SmbException(SmbStatus.STATUS_INVALID_HANDLE);
         };
         
         return new IoCtlResponse()
