@@ -38,6 +38,10 @@ public class SmbDriveTests(SmbDriveFixture fx) : IClassFixture<SmbDriveFixture>
         await SmbDriveFixture.EventuallyAsync(() => store.FindId("new.bin") == null && store.FindId("a.txt") == null
             && store.FindId("made/moved.txt") is { } id && store.ReadContent(id)?.SequenceEqual("overwritten"u8.ToArray()) == true,
             "new.bin deleted, a.txt moved");
+
+        // without replace-if-exists, a rename onto an existing name is refused
+        (_, output) = await fx.SmbclientAsync("put over.txt b.txt; rename b.txt made\\moved.txt");
+        Assert.Contains("NT_STATUS_OBJECT_NAME_COLLISION", output);
     }
 
     [Fact]

@@ -203,7 +203,7 @@ public class SetInfo
                     "RenameAsync path: {}, newPath: {}, can't overwrite existing!",
                     handle.HandlePath,
                     info.FileName);
-                return new SetInfoResponse();
+                throw new SmbException(SmbStatus.STATUS_OBJECT_NAME_COLLISION);
             }
         }
 
