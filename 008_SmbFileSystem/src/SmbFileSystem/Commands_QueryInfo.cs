@@ -62,7 +62,7 @@ public class QueryInfo(ISmbFileHandlesRepository fileHandles, IFileMetadata file
                     | FileSystemAttributes.FILE_SUPPORTS_REPARSE_POINTS,
                 FileSystemName = FileSystemName.NTFS,
             }),
-            FileSystemInformationClass.FileAllInformation => await OutputResponseAsync(await BuildFileAllInformationAsync(fileHandleId)),
+            FileSystemInformationClass.FileAllInformation => await OutputResponseAsync(await BuildFileAllInformationAsync(fileHandleId) ?? throw new SmbException(SmbStatus.STATUS_INVALID_HANDLE)),
             FileSystemInformationClass.FileInternalInformation => await OutputResponseAsync(BuildFileInternalInformation(fileHandleId)),
             FileSystemInformationClass.FileStreamInformation => await HandleFileStreamInfoAsync(fileHandleId),
             FileSystemInformationClass.SecurityInformation => await HandleSecurityInfoAsync(fileHandleId),
