@@ -58,7 +58,9 @@ public class ChangeNotifyMonitor : IChangeNotifyMonitor,
             : _fileHandles.RequireSmbFileHandle(fileHandleId);
 
         var existingSubscription =
-            _subscriptions.FirstOrDefault(it => it.FileHandle?.Id == fileHandleId);
+            _subscriptions.FirstOrDefault(it => fileHandle == null
+                ? it.FileHandle == null && it.ConnectionId == ctx.ConnectionId
+                : it.FileHandle?.Id == fileHandleId);
 
         if (existingSubscription != null)
         {
