@@ -166,7 +166,8 @@ public record CreateContexts
             .Append32Bits((uint)dataBytes.Length)
             .AppendRawBytes(nameBytes)
             .AppendPadding(namePadding)
-            .AppendRawBytes(dataBytes);
+            .AppendRawBytes(dataBytes)
+            .AppendPadding(hasNext ? dataPadding : 0);
     }
 
     public virtual bool Equals(CreateContexts? other)
