@@ -25,7 +25,7 @@ public record NegotiateResponse : ISmbCommandResponse
             throw new ArgumentOutOfRangeException(nameof(SecurityBuffer), "Security buffer is too big");
         }
         
-        var securityBufferOffset = SecurityBuffer.Length == 0 ? (ushort) 0 : (ushort) 64;
+        var securityBufferOffset = SecurityBuffer.Length == 0 ? (ushort) 0 : (ushort) 128;
         
         return BinaryBuilder.LittleEndian()
             .Append16Bits(65) // StructureSize must be 65
@@ -39,7 +39,7 @@ public record NegotiateResponse : ISmbCommandResponse
             .Append32Bits(MaxWriteSize)
             .Append64Bits(SystemTime)
             .Append64Bits(ServerStartTime)
-            .Append16Bits(securityBufferOffset) // 64 is how much we sent so far, that's where SecurityBuffer starts
+            .Append16Bits(securityBufferOffset) // 64-byte header plus the 64 bytes we sent so far, that's where SecurityBuffer starts
             .Append16Bits((ushort) SecurityBuffer.Length)
             .Append32Bits(0) // no support for context list
             .AppendRawBytes(SecurityBuffer)
