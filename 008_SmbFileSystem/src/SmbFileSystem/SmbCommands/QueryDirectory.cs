@@ -64,7 +64,7 @@ namespace SmbFileSystem.SmbCommands
 
             if (request.ShouldResetOffset)
             {
-                fileHandle = fileHandles.Update(fileHandle, it => it with { QueryDirectoryOffset = 0 });
+                fileHandle = fileHandles.Update(fileHandle, it => it with { QueryDirectoryOffset = 0, MemoizedFileNodes = null });
             }
 
             if (
