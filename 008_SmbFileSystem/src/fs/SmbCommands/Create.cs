@@ -423,7 +423,7 @@ public class Create : ISmbCommandParse<CreateRequest>
 
 	private static FileTargetType GetFileTargetType(CreateRequest request)
 	{
-		if (request.FileAttributes.HasFlag(FileAttributes.FILE_ATTRIBUTE_DIRECTORY))
+		if (request.FileAttributes.HasFlag(FileAttributes.FILE_ATTRIBUTE_DIRECTORY) || request.CreateOptions.HasFlag(CreateOptions.FILE_DIRECTORY_FILE))
 		{
 			return FileTargetType.Directory;
 		}
