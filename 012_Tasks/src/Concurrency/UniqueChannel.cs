@@ -71,6 +71,16 @@ public sealed class UniqueChannel<T> : Channel<T>
 
         public override bool TryComplete(Exception? error = null) => _parent._channel.Writer.TryComplete(error);
 
+        public override ValueTask WriteAsync(T item, CancellationToken cancellationToken = default)
+        {
+            if (cancellationToken.IsCancellationRequested) return ValueTask.FromCanceled(cancellationToken);
+            // An item already present in the channel is not written again.
+            if (!_parent._uniqueItemsInChannel.TryAdd(item, true)) return default;
+            if (_parent._channel.Writer.TryWrite(item)) return default;
+            _parent._uniqueItemsInChannel.TryRemove(item, out _);
+            return _parent._channel.Writer.WriteAsync(item, cancellationToken);
+        }
+
         public override ValueTask<bool> WaitToWriteAsync(CancellationToken cancellationToken = default) =>
             _parent._channel.Writer.WaitToWriteAsync(cancellationToken);
     }
