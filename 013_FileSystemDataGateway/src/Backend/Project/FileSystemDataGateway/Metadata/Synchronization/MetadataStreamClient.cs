@@ -94,7 +94,11 @@ public class MetadataStreamClient : IMetadataStreamClient
         _connectionTokenSource = messageCancellationTokenSource;
 
         // Start receiving messages on a background thread, so we don't hold the connect call
-        _ = Task.Run(() => ReceiveMessageLoop(messageCancellationToken), messageCancellationToken);
+        _ = Task.Run(() => ReceiveMessageLoop(messageCancellationToken), messageCancellationToken)
+            .ContinueWith(
+                t => _logger.LogError(t.Exception, "Metadata websocket receive loop failed"),
+                TaskContinuationOptions.OnlyOnFaulted
+            );
     }
 
     public async Task DisconnectAsync(CancellationToken token = default)
