@@ -38,7 +38,7 @@ public sealed class FlushablePart : IDisposable
 
     public string FileNodeId => PartKey.FileNodeIdentity.FileNodeId;
 
-    public bool HasOffloaded => _uploadTcs.Task.IsCompletedSuccessfully;
+    public bool HasOffloaded => _uploadTcs.Task.IsCompletedSuccessfully && _uploadTcs.Task.Result;
 
     public Task<bool> WaitForUploadAsync(CancellationToken token = default)
         => _uploadTcs.Task.WaitAsync(token);
