@@ -265,7 +265,7 @@ public class L1CacheConfigProvider : IL1CacheConfigProvider
             _logger.LogDebug("Cache config directory does not exist, persisting default config");
             return TryCreateNewConfig(out result, defaultSizeBytes);
         }
-        catch (JsonSerializationException e)
+        catch (JsonException e)
         {
             _logger.LogDebug(e, "Cache config json is invalid, persisting default config");
             return TryOverwriteConfig(out result, defaultSizeBytes);
