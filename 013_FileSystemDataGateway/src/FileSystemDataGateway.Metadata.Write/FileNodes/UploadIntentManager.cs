@@ -70,6 +70,8 @@ internal sealed class UploadIntentManager : IUploadIntentManager, IDisposable
         try
         {
             _intentRepo.DeleteIntent(fileNodeId);
+            _fileNodeIdsWithPendingIntent.Remove(fileNodeId);
+            _fileNodeIdsEnqueuedAsIntent.Remove(fileNodeId);
         }
         finally
         {
