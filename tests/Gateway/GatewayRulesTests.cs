@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using FileSystemDataGateway.Chunks;
+using FileSystemDataGateway.Chunks.DiskCache;
 using FileSystemDataGateway.Drives;
 using FileSystemDataGateway.Errors;
 using FileSystemDataGateway.Metadata;
@@ -102,6 +103,24 @@ public class GatewayRulesTests
         Assert.Same(newerOnA, PendingOperationsExtensions.FindAntecedent(newestFirst, [null, a]));
         Assert.Same(onB, PendingOperationsExtensions.FindAntecedent(newestFirst, [a, b]));
         Assert.Null(PendingOperationsExtensions.FindAntecedent(newestFirst, [null, identities.GetOrAddForAssetId("c")]));
+    }
+
+    [Fact]
+    public async Task DiskCache_OnlyAChunkReallyWrittenThere_CountsAsOnDisk()
+    {
+        var identities = new FileNodeIdentityRepository(NullLogger<FileNodeIdentityRepository>.Instance);
+        using var failedPart = new FlushablePart(null!, new PartKey(identities.CreateForUploadingFile(), 0), "p", [], 0, []);
+        failedPart.RecordUploadFailed();
+        Assert.False(failedPart.HasOffloaded);
+
+        // an offload canceled once is awaited again, until the chunk lands
+        using var tracker = new ChunkOnDiskTracker();
+        var key = new ChunkKey(identities.GetOrAddForAssetId("a"), 0);
+        tracker.Cancel(tracker.Register(key));
+        var wait = tracker.WaitForAllAsync([tracker.Register(key)], CancellationToken.None);
+        Assert.False(wait.IsCompleted);
+        tracker.MarkOnDisk(key);
+        await wait;
     }
 
     [Fact]

@@ -27,7 +27,7 @@ public sealed class ChunkOnDiskTracker : IChunkOnDiskTracker, IDisposable {
     }
 
     public void Cancel(ChunkKey chunkKey) {
-        if (_completions.TryGetValue(chunkKey, out TaskCompletionSource? completion))
+        if (_completions.TryRemove(chunkKey, out TaskCompletionSource? completion))
             completion.TrySetCanceled();
     }
 
