@@ -168,6 +168,7 @@ public sealed class WritablePartRepository : IWritablePartRepository
         {
             _logger.LogError(e, "Failed to hand part {PartId} of {FileNodeId} to the flush queue", part.PartId,
                 part.PartKey.FileNodeIdentity.FileNodeId);
+            return;
         }
 
         if (_parts.TryRemove(new KeyValuePair<string, WritablePart>(part.PartId, part)))
