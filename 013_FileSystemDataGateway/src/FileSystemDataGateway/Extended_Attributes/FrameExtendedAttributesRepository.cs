@@ -42,9 +42,14 @@ public class FrameExtendedAttributesRepository : IExtendedAttributesRepository
     public IDictionary<string, byte[]> GetEntriesByIdentity(
         IFileNodeIdentity identity, IFileNodeIdentity? parentIdentity)
     {
-        IEnumerable<KeyValuePair<string, byte[]>> entries = _userDefinedAttributesByFileNodeId
+        Dictionary<string, byte[]> userEntries = _userDefinedAttributesByFileNodeId
             .GetValueOrDefault(identity.FileNodeId, new ExtendedAttributesEntries())
             .Entries;
+        IEnumerable<KeyValuePair<string, byte[]>> entries;
+        lock (userEntries)
+        {
+            entries = userEntries.ToArray();
+        }
 
         byte[]? assetId = GetAssetId(identity);
         if (assetId is not null)
@@ -102,8 +107,13 @@ public class FrameExtendedAttributesRepository : IExtendedAttributesRepository
             return GetProjectId();
         }
 
-        return _userDefinedAttributesByFileNodeId.GetValueOrDefault(fileNode.FileNodeId, new ExtendedAttributesEntries())
-            .Entries.GetValueOrDefault(attributeName);
+        Dictionary<string, byte[]> userEntries = _userDefinedAttributesByFileNodeId
+            .GetValueOrDefault(fileNode.FileNodeId, new ExtendedAttributesEntries())
+            .Entries;
+        lock (userEntries)
+        {
+            return userEntries.GetValueOrDefault(attributeName);
+        }
     }
 
     private static byte[]? GetAssetId(IFileNodeIdentity identity)
@@ -163,7 +173,10 @@ public class FrameExtendedAttributesRepository : IExtendedAttributesRepository
                 return;
             }
 
-            attributes.Entries.Remove(attributeName, out _);
+            lock (attributes.Entries)
+            {
+                attributes.Entries.Remove(attributeName, out _);
+            }
         }
     }
 
@@ -226,7 +239,10 @@ public class FrameExtendedAttributesRepository : IExtendedAttributesRepository
         // Initialize a brand-new buffer if needed
         if (offset == 0 || !userDefinedAttributes.ContainsKey(attributeName))
         {
-            userDefinedAttributes[attributeName] = value;
+            lock (userDefinedAttributes)
+            {
+                userDefinedAttributes[attributeName] = value;
+            }
         }
 
         // Retrieve the existing buffer from user-defined attributes
@@ -242,7 +258,10 @@ public class FrameExtendedAttributesRepository : IExtendedAttributesRepository
         Array.Copy(value, 0, newBuffer, offset, value.Length);
 
         // Store the updated buffer back in the dictionary
-        userDefinedAttributes[attributeName] = newBuffer;
+        lock (userDefinedAttributes)
+        {
+            userDefinedAttributes[attributeName] = newBuffer;
+        }
     }
 
     private struct ExtendedAttributesEntries()
