@@ -40,7 +40,7 @@ public class EdgeCache(ITimeSource timeSource)
         }
 
         cacheEntry.LastAccessedAt = timeSource.Now();
-        childIds = cacheEntry.Value;
+        childIds = new List<string>(cacheEntry.Value);
         return true;
     }
     
@@ -54,7 +54,7 @@ public class EdgeCache(ITimeSource timeSource)
             return false;
         }
 
-        childIds = cacheEntry.Value;
+        childIds = new List<string>(cacheEntry.Value);
         return true;
     }
 
