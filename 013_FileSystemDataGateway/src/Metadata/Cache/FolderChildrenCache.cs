@@ -179,6 +179,7 @@ public class FolderChildrenCache(ITimeSource timeSource) : IFolderChildrenCache
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void BumpLastAccessedAt(string? parentFolderId)
     {
         if (parentFolderId == null || !_childrenByParentAssetId.TryGetValue(parentFolderId, out var cachedChildren))
