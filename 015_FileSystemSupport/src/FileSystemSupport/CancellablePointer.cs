@@ -1,3 +1,4 @@
+using System.Buffers;
 using Concurrency.ReferenceCounting;
 
 namespace FileSystemSupport;
@@ -8,6 +9,7 @@ public class CancellablePointer : IDisposable
     private readonly ReferenceCounter<nint> _referenceCounter;
     private readonly CancellationTokenSource _tokenSource = new();
     private readonly CancellationToken _token;
+    private MemoryHandle _pinHandle;
 
     public CancellationToken Token => _tokenSource.Token;
     public bool IsDisposed => _referenceCounter.IsValueDisposed;
@@ -26,12 +28,18 @@ public class CancellablePointer : IDisposable
 
     public static unsafe CancellablePointer From(Memory<byte> memory)
     {
-        return From((IntPtr)memory.Pin().Pointer);
+        var handle = memory.Pin();
+        var result = From((IntPtr)handle.Pointer);
+        result._pinHandle = handle;
+        return result;
     }
 
     public static unsafe CancellablePointer From(ReadOnlyMemory<byte> memory)
     {
-        return From((IntPtr)memory.Pin().Pointer);
+        var handle = memory.Pin();
+        var result = From((IntPtr)handle.Pointer);
+        result._pinHandle = handle;
+        return result;
     }
 
     private CancellablePointer(IntPtr pointer)
@@ -56,6 +64,7 @@ public class CancellablePointer : IDisposable
 
     private void OnFinalDisposed()
     {
+        _pinHandle.Dispose();
         try
         {
             _tokenSource.Cancel();
