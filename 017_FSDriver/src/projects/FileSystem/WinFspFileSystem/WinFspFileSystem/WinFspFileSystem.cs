@@ -565,6 +565,21 @@ public class WinFspFileSystem(
             logger.LogInformation("GetFileInfo \"{FilePath}\"; FileHandle: {FileHandle}", fileHandle.PathWhenOpened,
                 fileHandle.FileHandleId);
 
+            if (fileHandle is SymlinkFileHandle)
+            {
+                if (fileMetadata.TryGetFileNodeByPathAsync(fileHandle.PathWhenOpened).WaitForResult()
+                        is not { EdgeDestination: SymLinkEdgeDestination symLinkEdgeDestination })
+                {
+                    fileInfo = new FileInfo();
+                    return STATUS_NO_SUCH_FILE;
+                }
+
+                var sourceFileNode = TryResolveFinalSymlinkSourceAsync(fileHandle.PathWhenOpened).WaitForResult();
+                fileInfo = BuildFileInfo(symLinkEdgeDestination,
+                    sourceFileNode is not null && sourceFileNode.IsDirectory);
+                return STATUS_SUCCESS;
+            }
+
             if (fileHandle is not IHardFileHandle hardFileHandle)
             {
                 fileInfo = new FileInfo();
@@ -837,53 +852,62 @@ public class WinFspFileSystem(
 
             Run(async () =>
             {
-                if (writeToEndOfFile)
+                try
                 {
-                    offset = maybeFileNode.FileSize;
-                }
-
-                if (constrainedIo)
-                {
-                    if (offset >= maybeFileNode.FileSize)
+                    if (writeToEndOfFile)
                     {
-                        var currentFileInfo = BuildFileInfo(maybeFileNode);
-                        _host?.SendWriteResponse(operationRequestHint, STATUS_SUCCESS, 0, ref currentFileInfo);
-
-
-                        return;
+                        offset = maybeFileNode.FileSize;
                     }
 
-                    var remainingBytes = maybeFileNode.FileSize - offset;
-                    if (length > remainingBytes)
+                    if (constrainedIo)
                     {
-                        length = (uint)remainingBytes;
+                        if (offset >= maybeFileNode.FileSize)
+                        {
+                            var currentFileInfo = BuildFileInfo(maybeFileNode);
+                            _host?.SendWriteResponse(operationRequestHint, STATUS_SUCCESS, 0, ref currentFileInfo);
+
+
+                            return;
+                        }
+
+                        var remainingBytes = maybeFileNode.FileSize - offset;
+                        if (length > remainingBytes)
+                        {
+                            length = (uint)remainingBytes;
+                        }
+                    }
+
+                    var safeLength = (int)Min(int.MaxValue, length);
+                    using var pointer = CancellablePointer.From(buffer);
+
+                    var result = await fileWriter.WriteAsync(hardFileHandle, maybeFileNode, pointer, offset, safeLength);
+                    var returnFileInfo = new FileInfo();
+                    switch (result.Status)
+                    {
+                        case WriteStatus.Success:
+                            returnFileInfo = BuildFileInfo(result.FileNode);
+                            _host?.SendWriteResponse(operationRequestHint, STATUS_SUCCESS,
+                                (uint)result.BytesTransferred,
+                                ref returnFileInfo);
+                            break;
+                        case WriteStatus.AccessDenied:
+                            _host?.SendWriteResponse(operationRequestHint, STATUS_ACCESS_DENIED, 0, ref returnFileInfo);
+                            break;
+                        case WriteStatus.NotSupported:
+                            _host?.SendWriteResponse(operationRequestHint, STATUS_NOT_SUPPORTED, 0, ref returnFileInfo);
+                            break;
+                        case WriteStatus.FileHandleInFailedState:
+                        default:
+                            _host?.SendWriteResponse(operationRequestHint, STATUS_UNHANDLED_EXCEPTION, 0,
+                                ref returnFileInfo);
+                            break;
                     }
                 }
-
-                var safeLength = (int)Min(int.MaxValue, length);
-                using var pointer = CancellablePointer.From(buffer);
-
-                var result = await fileWriter.WriteAsync(hardFileHandle, maybeFileNode, pointer, offset, safeLength);
-                var returnFileInfo = new FileInfo();
-                switch (result.Status)
+                catch (Exception ex)
                 {
-                    case WriteStatus.Success:
-                        returnFileInfo = BuildFileInfo(result.FileNode);
-                        _host?.SendWriteResponse(operationRequestHint, STATUS_SUCCESS,
-                            (uint)result.BytesTransferred,
-                            ref returnFileInfo);
-                        break;
-                    case WriteStatus.AccessDenied:
-                        _host?.SendWriteResponse(operationRequestHint, STATUS_ACCESS_DENIED, 0, ref returnFileInfo);
-                        break;
-                    case WriteStatus.NotSupported:
-                        _host?.SendWriteResponse(operationRequestHint, STATUS_NOT_SUPPORTED, 0, ref returnFileInfo);
-                        break;
-                    case WriteStatus.FileHandleInFailedState:
-                    default:
-                        _host?.SendWriteResponse(operationRequestHint, STATUS_UNHANDLED_EXCEPTION, 0,
-                            ref returnFileInfo);
-                        break;
+                    logger.LogError(ex, "Write operation failed for FileHandle \"{FileHandleId}\"", fileHandleIdAsObject);
+                    var errorFileInfo = new FileInfo();
+                    _host?.SendWriteResponse(operationRequestHint, STATUS_UNHANDLED_EXCEPTION, 0, ref errorFileInfo);
                 }
             });
 
