@@ -14,9 +14,12 @@ internal class UnixSocket(string socketPath) : ITransport, IDisposable
     public void Dispose()
     {
         _isDisposed.TrySet();
+        var wasBound = _socket.IsBound;
         _socket.Dispose();
         try
         {
+            if (wasBound && File.Exists(socketPath))
+                File.Delete(socketPath);
             if (_createdDir != null && Directory.Exists(_createdDir) && Directory.GetFileSystemEntries(_createdDir).Length == 0) 
                 Directory.Delete(_createdDir);
         }
