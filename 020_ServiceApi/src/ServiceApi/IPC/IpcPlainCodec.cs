@@ -18,10 +18,10 @@ public class IpcPlainCodec : IIpcMessageCodec
     public async Task<IpcMessage> FromStreamAsync(Stream stream, CancellationToken token)
     {
         byte[] lenBuf = new byte[8];
-        await stream.ReadExactlyAsync(lenBuf, CancellationToken.None);
+        await stream.ReadExactlyAsync(lenBuf, token);
         var len = BinaryPrimitives.ReadUInt64BigEndian(lenBuf);
         logger.LogTrace("Length buffer read, length {Length}", len);
-        var jsonBuf = await ReadPayloadAsync(stream, len, CancellationToken.None);
+        var jsonBuf = await ReadPayloadAsync(stream, len, token);
         var msg = JsonSerializer.Deserialize<IpcMessage>(jsonBuf)
             ?? throw new JsonException();
         logger.LogTrace("Payload buffer read, message {IpcMessage}", msg);
