@@ -81,7 +81,11 @@ namespace ServiceApi
                 var combinedToken = CancellationTokenSource.CreateLinkedTokenSource(token, _lifecycleTokenSource.Token).Token;
                 _transport.Listen(resolvedSocketPath);
                 
-                StartListener(combinedToken);
+                _ = StartListener(combinedToken).ContinueWith(t =>
+                {
+                    logger.LogError(t.Exception, "Exception thrown while running IPC server at path {{{SocketPath}}}", resolvedSocketPath);
+                    ipcExceptionHandler.Handle(t.Exception!.GetBaseException());
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
