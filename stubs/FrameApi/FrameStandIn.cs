@@ -1,4 +1,4 @@
-// Stand-in for the remote Frame API that 007's FrameApiClient and 013's MetadataStreaming call: the mounted-storage
+// Stand-in for the remote Frame API that the FrameApiClient and FileSystemDataGateway's MetadataStreaming call: the mounted-storage
 // REST API, its S3-like part storage and copy URLs, the download CDN, the metadata websocket and the web pages that
 // share links open. A working server on 127.0.0.1 over a real in-memory store (Store.cs); routes, JSON names,
 // headers and statuses follow what the client sends and reads.

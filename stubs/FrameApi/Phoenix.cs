@@ -1,4 +1,4 @@
-// Stand-in for the Frame metadata websocket (a Phoenix channel server, protocol vsn 2.0.0) that 013's
+// Stand-in for the Frame metadata websocket (a Phoenix channel server, protocol vsn 2.0.0) that FileSystemDataGateway's
 // MetadataStreaming talks to: phx_join on "mounted_storage:<projectId>", assets_updated pushes, drain/bridge.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -99,7 +99,7 @@ public sealed class PhoenixHub(string topic)
         if (m.Length != 5 || m[2].ValueKind != JsonValueKind.String || m[3].ValueKind != JsonValueKind.String) return;
         string? Str(JsonElement e) => e.ValueKind == JsonValueKind.String ? e.GetString() : null;
         var (joinRef, msgRef, topic, ev, payload) = (Str(m[0]), Str(m[1]), m[2].GetString()!, m[3].GetString()!, m[4]);
-        // 013 sends its join payload as the JSON string "{}": accept a string holding JSON as well as an object.
+        // FileSystemDataGateway sends its join payload as the JSON string "{}": accept a string holding JSON as well as an object.
         if (payload.ValueKind == JsonValueKind.String)
             try { payload = JsonSerializer.Deserialize<JsonElement>(payload.GetString()!); } catch (JsonException) { }
         void Reply(string status, object response) =>

@@ -1,5 +1,5 @@
 // Stand-in for the remote Frame API (mounted-storage REST, S3-like part storage, CDN): the state it keeps.
-// One account/project in memory; content objects are files in a temp folder. Shapes follow 007's FrameApiClient.
+// One account/project in memory; content objects are files in a temp folder. Shapes follow the FrameApiClient.
 using System.Globalization;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.StaticFiles;

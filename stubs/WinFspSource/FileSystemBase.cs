@@ -1,5 +1,5 @@
 // Stand-in for WinFsp's .NET FileSystemBase (WinFsp can't be had here): the status codes, the callbacks that
-// 017's WinFspFileSystem overrides and the reparse-point helpers it calls. No driver calls these callbacks.
+// WinFspFileSystem overrides and the reparse-point helpers it calls. No driver calls these callbacks.
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using WinFspFileSystem.WinFspSource.Interop;

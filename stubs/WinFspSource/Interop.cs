@@ -1,5 +1,5 @@
 // Stand-in for WinFsp's .NET interop structs and directory-buffer helpers (WinFsp can't be had here): only the
-// members 017's WinFspFileSystem uses. The directory buffer layout is this stand-in's own.
+// members WinFspFileSystem uses. The directory buffer layout is this stand-in's own.
 using System.Runtime.InteropServices;
 
 namespace WinFspFileSystem.WinFspSource.Interop;

@@ -1,6 +1,6 @@
 // Stand-in for the desktop app (not in this tree) on its IPC side: sends ONE IPC message (type + JSON body) to the
 // service's socket and prints the reply (and any pushes that arrive before it). With a base64 AES key it speaks the
-// UI protocol (020's IpcEncryptedCodec), without one the extension protocol (020's IpcPlainCodec).
+// UI protocol (ServiceApi's IpcEncryptedCodec), without one the extension protocol (ServiceApi's IpcPlainCodec).
 // Usage: ipc-client <socket path | \\.\pipe\name> <type> [body-json={}] [base64-key] [timeout-seconds=60]
 using System.IO.Pipes;
 using System.Net.Sockets;

@@ -19,9 +19,9 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The service's 013 wiring over the Frame stand-in: global scope (AddGlobalFileSystemDataGatewayService +
-/// 020's GlobalServicesModule), drives mounted through DriveRepository into a drive scope from
-/// <see cref="DriveServices"/>, as 020's setAuthSession/mount handlers run them. By default the drive scope is
+/// The service's FileSystemDataGateway wiring over the Frame stand-in: global scope (AddGlobalFileSystemDataGatewayService +
+/// ServiceApi's GlobalServicesModule), drives mounted through DriveRepository into a drive scope from
+/// <see cref="DriveServices"/>, as ServiceApi's setAuthSession/mount handlers run them. By default the drive scope is
 /// AddDriveScopedFrameFileSystemServices and the volume a folder (no OS mount here); without <paramref name="mount"/>
 /// the drive scope is only begun (no volume, no synchronization). <see cref="RestartAsync"/> quits and starts again
 /// on the same folders.
@@ -62,12 +62,12 @@ public class DriveHarness(bool mount = true) : StandInHarness
         builder.RegisterModule(new GlobalServicesModule(AppConfig, new LinuxMountPointLocation(), DriveServices ?? new FolderDriveConfiguration(Path.Combine(Dir, "mnt"), DriveScope)));
         _container = builder.Build();
 
-        // 020 setAuthSession, then mount.
+        // ServiceApi's setAuthSession, then mount.
         Global<IL1CacheOrchestrator>().OnAuthenticated();
         await MountAsync();
     }
 
-    /// <summary>020's mount: config from Frame, DriveRepository.MountDriveAsync, cache orchestrator, upload resume.</summary>
+    /// <summary>ServiceApi's mount: config from Frame, DriveRepository.MountDriveAsync, cache orchestrator, upload resume.</summary>
     public async Task MountAsync()
     {
         var config = await Global<IDriveConfigFactory>().GetDriveConfigAsync(Frame.AccountId, Frame.ProjectId);

@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Tests.FrameApi;
 
 /// <summary>
-/// The Frame stand-in on an ephemeral loopback port, and 007's client wired as 013 wires it
+/// The Frame stand-in on an ephemeral loopback port, and the FrameApi client wired as FileSystemDataGateway wires it
 /// (AddFrameApiServices, RateLimiters, IHttpClientFactory decorated by ProxyHttpClientFactory).
 /// Every request the client sends passes <see cref="Requests"/>, which records it and can fail it once.
 /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.Gateway;
 
-/// <summary>One drive's 013 services as the program wires them, over the Frame stand-in; no volume is mounted.</summary>
+/// <summary>One drive's FileSystemDataGateway services as the program wires them, over the Frame stand-in; no volume is mounted.</summary>
 public sealed class GatewayDriveFixture() : DriveHarness(mount: false);
 
 public class GatewayDriveTests(GatewayDriveFixture fx) : IClassFixture<GatewayDriveFixture>

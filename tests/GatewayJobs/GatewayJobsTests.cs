@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests.GatewayJobs;
 
-/// <summary>One test per 013 job, each on its own drive over its own Frame stand-in (see <see cref="DriveHarness"/>).</summary>
+/// <summary>One test per FileSystemDataGateway job, each on its own drive over its own Frame stand-in (see <see cref="DriveHarness"/>).</summary>
 public class GatewayJobsTests
 {
     private const int Chunk = 5 * 1024 * 1024;
@@ -268,7 +268,7 @@ public class GatewayJobsTests
         await DriveHarness.EventuallyAsync(() => Journals(h, "resume_manifest_") == 1, "the resume manifest");
         Assert.Equal(2, Journals(h, "upload_intent_"));
 
-        // 020's cancelUploads
+        // ServiceApi's cancelUploads
         var drive = h.Drive;
         drive.FileSystemStatusCheck.SuppressErrors();
         await drive.CancelResumableUploadsAsync();

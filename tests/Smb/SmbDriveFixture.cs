@@ -6,7 +6,7 @@ using SmbFileSystem;
 namespace Tests.Smb;
 
 /// <summary>
-/// A drive as the macOS/Linux start wires it (global 013 services, drive scope = lanleriofs' SmbDriveServiceConfiguration)
+/// A drive as the macOS/Linux start wires it (global FileSystemDataGateway services, drive scope = lanleriofs' SmbDriveServiceConfiguration)
 /// over the Frame stand-in, mounted with the stubs/mount stand-ins first on PATH; smbclient is the client.
 /// </summary>
 public sealed class SmbDriveFixture : DriveHarness
