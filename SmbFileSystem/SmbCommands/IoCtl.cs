@@ -122,13 +122,13 @@ public class IoCtl(MacOsSmbVolumeConfig volumeConfig, ISmbFileHandlesRepository 
     {
         SymlinkFileHandle fileHandle = fileHandles.RequireSymlinkFileHandle(fileHandleId);
         
-        if (await metadata.TryGetFileNodeByPathAsync(fileHandle.Destination.TargetPath) is not { EdgeDestination: SymLinkEdgeDestination tapeDataFileDestination})
+        if (await metadata.TryGetFileNodeByPathAsync(fileHandle.Destination.TargetPath) is not { EdgeDestination: SymLinkEdgeDestination symLinkEdgeDestination})
         {
             throw new SmbException(SmbStatus.STATUS_INVALID_HANDLE);
         }
 
-        bool isRooted = Path.IsPathRooted(tapeDataFileDestination.SourcePath);
-        string substituteName = isRooted ? Path.Join(volumeConfig.SymlinksRoot, tapeDataFileDestination.SourcePath) : tapeDataFileDestination.SourcePath;
+        bool isRooted = Path.IsPathRooted(symLinkEdgeDestination.SourcePath);
+        string substituteName = isRooted ? Path.Join(volumeConfig.SymlinksRoot, symLinkEdgeDestination.SourcePath) : symLinkEdgeDestination.SourcePath;
         
         return new IoCtlResponse()
         {
@@ -137,7 +137,7 @@ public class IoCtl(MacOsSmbVolumeConfig volumeConfig, ISmbFileHandlesRepository 
             Data = new SymbolicLinkReparseData
             {
                 IsRelative = !isRooted,
-                PrintName = SmbPath.FromSystemPath(tapeDataFileDestination.SourcePath),
+                PrintName = SmbPath.FromSystemPath(symLinkEdgeDestination.SourcePath),
                 SubstituteName = SmbPath.FromSystemPath(substituteName),
             }
         };
