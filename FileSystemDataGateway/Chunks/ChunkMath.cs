@@ -25,10 +25,10 @@ public static class ChunkMath
 
         if (chunkIndex != chunks - 1)
         {
-            return (int)chunkConfig.MaxByteSize;
+            return chunkConfig.MaxByteSize;
         }
 
         var lastChunkSize = (int)(fileSize % (ulong)chunkConfig.MaxByteSize);
-        return lastChunkSize != 0 ? lastChunkSize : (int)chunkConfig.MaxByteSize;
+        return lastChunkSize != 0 ? lastChunkSize : chunkConfig.MaxByteSize;
     }
 }

@@ -10,11 +10,11 @@ public record ChunkMemoryCacheConfig
 
     public ChunkMemoryCacheConfig()
     {
-        var min = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+        var totalAvailableMemory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
 
         MemoryReadCacheChunksRemainingUntilCacheFilledToStartCleanup = 50;
-        MemoryReadCacheMaxSizeInBytes = min / 4;
-        MemoryWriteCacheMaxSizeInBytes = min / 16;
+        MemoryReadCacheMaxSizeInBytes = totalAvailableMemory / 4;
+        MemoryWriteCacheMaxSizeInBytes = totalAvailableMemory / 16;
     }
 
     public static ChunkMemoryCacheConfig Defaults()

@@ -199,8 +199,8 @@ public class MultipartUploadCompleter : IMultipartUploadCompleter, IDisposable
             }
 
             var fileOffset = _partMath.GetFileOffsetBytes(partIndex);
-            var rangeEndInclusive = fileOffset + (ulong)partByteLength;
-            var sourceRange = CreateUrlBatchRequest.Range.Of(fileOffset, rangeEndInclusive - 1);
+            var rangeEndExclusive = fileOffset + (ulong)partByteLength;
+            var sourceRange = CreateUrlBatchRequest.Range.Of(fileOffset, rangeEndExclusive - 1);
             var partNumber = partIndex + 1;
             return new PartPlan.CopyFromExisting(partNumber, new CopyPartSpec { OriginalAssetId = assetIdForPart, PartNumber = partNumber, Range = sourceRange });
         }

@@ -197,20 +197,19 @@ public class PartWriter(
 			existingPartId != null
 			&& writablePartRepo.TryGetPart(existingPartId, out var part)
 			&& part.IsWritable
-			&& part.FileHandle is { } fileNode
-			&& fileNode.IsFileNodeVersionActive()
+			&& part.FileHandle is { } partFileHandle
+			&& partFileHandle.IsFileNodeVersionActive()
 		)
 		{
 			return part;
 		}
 
 		var range = existingManifest.GetRange(partMath, partKey);
-		var result = await writablePartRepo.CreateAsync(
+		return await writablePartRepo.CreateAsync(
 			fileHandle,
 			partKey,
 			range,
 			new ChunkReader(chunkReaderRepo.GetChunkAsync)
 		);
-		return result;
 	}
 }

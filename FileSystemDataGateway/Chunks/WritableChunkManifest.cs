@@ -25,8 +25,7 @@ public record WritableChunkManifest
 		var fileStartIndex = partMath.GetChunkIndexInFile(partKey.PartIndex, 0);
 		var expectedChunkCount = partMath.GetChunkCount(partKey.PartIndex);
 		var rangeCount = Math.Min(Count - fileStartIndex, expectedChunkCount);
-		var chunkIds = ChunkKeys.GetRange(fileStartIndex, rangeCount).ToArray();
-		return chunkIds;
+		return ChunkKeys.GetRange(fileStartIndex, rangeCount).ToArray();
 	}
 
 	public static WritableChunkManifest Empty()

@@ -109,19 +109,19 @@ public class FileWriter
 
             while (bytesProcessed < length)
             {
-                var (newPartIndex, oldPartIndex, chunkStartIndex) = _partMath.GetByteOffsetIntoPart(offset + (ulong) bytesProcessed);
-                var newPartChunkIndex = _partMath.GetChunkIndexInFile(newPartIndex, 0);
+                var (partIndex, byteOffsetIntoPart, partSizeToUpload) = _partMath.GetByteOffsetIntoPart(offset + (ulong) bytesProcessed);
+                var partStartChunkIndex = _partMath.GetChunkIndexInFile(partIndex, 0);
                 
                 var remainingLength = length - bytesProcessed;
                 
                 
-                var lengthToWrite = Math.Min(chunkStartIndex - oldPartIndex, remainingLength);
+                var lengthToWrite = Math.Min(partSizeToUpload - byteOffsetIntoPart, remainingLength);
                 
-                var partKey = new PartKey(assetContentUpdates.FileNodeIdentity, newPartIndex);
+                var partKey = new PartKey(assetContentUpdates.FileNodeIdentity, partIndex);
 
-                var oldByteContent = newPartChunkIndex < manifest.Count ? manifest.ChunkKeys[newPartChunkIndex].PartId : null;
+                var existingPartId = partStartChunkIndex < manifest.Count ? manifest.ChunkKeys[partStartChunkIndex].PartId : null;
                 
-                var writeResult = await _partWriter.WriteAsync(fileHandle, partKey, manifest, oldByteContent, cancellablePointer, bytesProcessed, oldPartIndex, lengthToWrite);
+                var writeResult = await _partWriter.WriteAsync(fileHandle, partKey, manifest, existingPartId, cancellablePointer, bytesProcessed, byteOffsetIntoPart, lengthToWrite);
 
                 foreach (var chunkKey in writeResult.ChunkKeys)
                 {
@@ -282,10 +282,10 @@ public class FileWriter
             var partKey = new PartKey(assetContentUpdates.FileNodeIdentity, partIndexForByteOffset);
             var partIndexForMaxChunkSize = (int)maxChunkIndex;
             
-            var oldByteContent = partIndexForMaxChunkSize < manifest.Count ? manifest.ChunkKeys[partIndexForMaxChunkSize].PartId : null;
+            var existingPartId = partIndexForMaxChunkSize < manifest.Count ? manifest.ChunkKeys[partIndexForMaxChunkSize].PartId : null;
 
             
-            var writeResult = await _partWriter.TruncateAsync(fileHandle, partKey, manifest, oldByteContent,
+            var writeResult = await _partWriter.TruncateAsync(fileHandle, partKey, manifest, existingPartId,
                 byteOffsetIntoPart);
 
             manifest = manifest.Truncate(totalRequired);

@@ -384,7 +384,7 @@ public sealed partial class InMemoryChunk : IChunk
         )
     {
         InMemoryChunkDisposedException.ThrowIf(IsDisposed);
-        var destinationCiphertext = new Span<byte>(
+        var destinationPlaintext = new Span<byte>(
             _memory.Pointer.ToPointer(),
             sourceCiphertext.Length
             );
@@ -394,7 +394,7 @@ public sealed partial class InMemoryChunk : IChunk
             sourceNonce,
             sourceCiphertext,
             sourceTag,
-            destinationCiphertext
+            destinationPlaintext
             );
     }
     
@@ -491,7 +491,7 @@ public sealed partial class InMemoryChunk : IChunk
     {
         InMemoryChunkDisposedException.ThrowIf(IsDisposed);
         var nonce = AesGcmSupport.GenerateRandomNonce();
-        var sourceCiphertext = new ReadOnlySpan<byte>(
+        var sourcePlaintext = new ReadOnlySpan<byte>(
             _memory.Pointer.ToPointer(),
             destinationCiphertext.Length
             );
@@ -499,7 +499,7 @@ public sealed partial class InMemoryChunk : IChunk
         using var aes = new System.Security.Cryptography.AesGcm(key, AesGcmSupport.TagLengthBytes);
         aes.Encrypt(
             nonce,
-            sourceCiphertext,
+            sourcePlaintext,
             destinationCiphertext,
             destinationTag
             );

@@ -4,8 +4,8 @@ public class StreamReadMonitor
 {
     public long TotalBytesRead { get;  private  set;}
 
-    public void RecordRead(long totalBytesRead)
+    public void RecordRead(long bytesRead)
     {
-        TotalBytesRead += totalBytesRead;
+        TotalBytesRead += bytesRead;
     }
 }

@@ -162,7 +162,7 @@ public class TieredPartMath : IPartMath
     public int GetPartCountInFileSize(ulong fileSize)
     {
         if (fileSize == 0UL) return 0;
-        var maxByteSizeInFile = (ulong)(fileSize-1) / (ulong)_chunkConfig.MaxByteSize;
-        return GetChunkIndexInPart((int)maxByteSizeInFile).partIndex + 1;
+        var lastChunkIndexInFile = (fileSize-1) / (ulong)_chunkConfig.MaxByteSize;
+        return GetChunkIndexInPart((int)lastChunkIndexInFile).partIndex + 1;
     }
 }

@@ -80,15 +80,15 @@ public class L1CacheUtilization : IL1CacheUtilization
         if (_volumeInfoSupport.TryGetFreeSpace(_cacheConfigProvider.DiskCacheDataLocation, out var freeSpaceBytes))
         {
             _logger.LogTrace("FreeSpace (bytes): {FreeSpaceBytes}", freeSpaceBytes);
-            var totalOnAssetSpaceBytes = CurrentOnDemandUsageBytes() + CurrentPreCacheUsageBytes() + freeSpaceBytes.Value;
-            var maxSafeUsage = (long)(0.9 * totalOnAssetSpaceBytes);
+            var totalOnDiskSpaceBytes = CurrentOnDemandUsageBytes() + CurrentPreCacheUsageBytes() + freeSpaceBytes.Value;
+            var maxSafeUsage = (long)(0.9 * totalOnDiskSpaceBytes);
             var safelyMaxCacheSize = Math.Min(maxCacheSizeBytes.Value, maxSafeUsage);
             result = safelyMaxCacheSize;
             return true;
         }
 
-        var assetMaxCacheSize = maxCacheSizeBytes.Value;
-        result = assetMaxCacheSize;
+        var configuredMaxCacheSize = maxCacheSizeBytes.Value;
+        result = configuredMaxCacheSize;
         return true;
     }
 

@@ -96,8 +96,8 @@ public class PrefetchMarker {
             return false;
         }
 
-        ulong diskDiskReadAheadMaxIndex = ReadChunkOffset + readAheadMaxChunks;
-        if (PrefetchToDiskChunkOffset > diskDiskReadAheadMaxIndex) {
+        ulong diskReadAheadMaxIndex = ReadChunkOffset + readAheadMaxChunks;
+        if (PrefetchToDiskChunkOffset > diskReadAheadMaxIndex) {
             prefetchChunk = null;
             return false;
         }
