@@ -222,13 +222,13 @@ public class FrameExtendedAttributesRepository : IExtendedAttributesRepository
             return;
         }
 
-        var attributes = await _fileMetadata.TryGetFileNodeByPathAsync(path);
-        if (attributes is null)
+        var fileNode = await _fileMetadata.TryGetFileNodeByPathAsync(path);
+        if (fileNode is null)
         {
             return;
         }
 
-        string fileNodeId = attributes.FileNodeId;
+        string fileNodeId = fileNode.FileNodeId;
         if (!_userDefinedAttributesByFileNodeId.ContainsKey(fileNodeId))
         {
             _userDefinedAttributesByFileNodeId[fileNodeId] = new ExtendedAttributesEntries();

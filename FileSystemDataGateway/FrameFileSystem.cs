@@ -67,17 +67,17 @@ public class FrameFileSystem(
     public Task<WriteResult> WriteAsync(IHardFileHandle fileHandle, FileNode fileNode,
         CancellablePointer cancellablePointer, ulong offset, int length)
     {
-        var localManifest = GetLocalWritableChunkManifestAsync(fileNode.FileNodeIdentity);
+        var localManifest = GetLocalWritableChunkManifest(fileNode.FileNodeIdentity);
         return fileWriter.WriteAsync(fileHandle, fileNode, localManifest, cancellablePointer, offset, length);
     }
 
     public Task<WriteResult> TruncateAsync(IHardFileHandle fileHandle, FileNode fileNode, ulong size)
     {
-        var localManifest = GetLocalWritableChunkManifestAsync(fileNode.FileNodeIdentity);
+        var localManifest = GetLocalWritableChunkManifest(fileNode.FileNodeIdentity);
         return fileWriter.TruncateAsync(fileHandle, fileNode, localManifest, size);
     }
 
-    private WritableChunkManifest GetLocalWritableChunkManifestAsync(IFileNodeIdentity fileNodeIdentity)
+    private WritableChunkManifest GetLocalWritableChunkManifest(IFileNodeIdentity fileNodeIdentity)
     {
         if (fileNodeChangeQueueRepository.TryGetAssetContentUpdates(fileNodeIdentity, out var assetContentUpdates))
         {
@@ -192,12 +192,10 @@ public class FrameFileSystem(
             return null;
         }
 
-        var frameAsset = visibleFileNode with
+        return visibleFileNode with
         {
             FileName = allFileNodes.First().FileName
         };
-
-        return frameAsset;
     }
 
     private static bool ShouldHideFileNode(FileNode fileNode)
@@ -386,8 +384,7 @@ public class FrameFileSystem(
         }
 
         var children = await ListDirectoryChildrenAsync(parentFileNodeIdentity, token);
-        var child = children.FirstOrDefault(it => it.FileName == fileName);
-        return child;
+        return children.FirstOrDefault(it => it.FileName == fileName);
     }
 
     public async Task<(MetadataOperationResult, FileNode)> SetModifiedTimeAsync(IHardFileHandle fileHandle,
@@ -623,7 +620,7 @@ public class FrameFileSystem(
             encryptionKeyRepository.SetOrEnqueueGenerationForIdentity(selfNodeIdentity, asset.EncryptionMetadata?.Key);
         }
 
-        var fileNode = new FileNode
+        return new FileNode
         {
             ParentFileNodeIdentity = parentNodeIdentity,
             FileNodeIdentity = selfNodeIdentity,
@@ -641,8 +638,6 @@ public class FrameFileSystem(
             },
             IsDirectory = false
         };
-
-        return fileNode;
     }
 
 }

@@ -70,13 +70,12 @@ public static class TimedRequestRate
             currentParams.MaxInflightRequestsRunningAverage +
             newMaxInFlightRequests) / (currentParams.MaxInflightRequestsRunningAverageWindowSize + 1);
 
-        var result = currentParams with
+        return currentParams with
         {
             MaxInFlightRequests = newMaxInFlightRequests,
             MaxInflightRequestsRunningAverage = newMaxInflightRequestsRunningAverage,
             RequestTimeMillisRunningAverage = newRequestTimeMillisRunningAverage
         };
-        return result;
     }
 
     internal static double NextMaxInflightRequestsForCurrentSample(

@@ -60,9 +60,8 @@ public class AssetVersionStackRetriever : IAssetVersionStackRetriever
                 _frameApiClient.GetAssetByIdAsync(_driveConfig.AccountId, _driveConfig.ProjectId, assetId, token));
             if (asset.Type != FrameAssetTypes.VersionStack)
                 return [asset];
-            var stack = await _getVersionStackInFlight.GetOrAddAsync(asset.Id, () => 
+            return await _getVersionStackInFlight.GetOrAddAsync(asset.Id, () => 
                 _frameApiClient.GetVersionStackAsync(_driveConfig.AccountId, _driveConfig.ProjectId, assetId, token));
-            return stack;
         }
         catch { return null; }
     }

@@ -47,7 +47,7 @@ internal class ResumablePartFactory
             // or no disk backups at all. In case none have backups, uploading from remote only
             // is viable.
             var hasFlushCacheBackup = false;
-            var hasReadCacheBackup = false;
+            var hasMissingBackup = false;
 
             for (var i = 0; i < part.Chunks.Length; i++)
             {
@@ -72,11 +72,11 @@ internal class ResumablePartFactory
                 }
                 else
                 {
-                    hasReadCacheBackup = true;
+                    hasMissingBackup = true;
                 }
             }
 
-            if (hasFlushCacheBackup && hasReadCacheBackup)
+            if (hasFlushCacheBackup && hasMissingBackup)
             {
                 _logger.LogWarning("Cannot resume {PathWhenOpen}: part {PartIndex} has partial chunks on disk",
                     manifest.PathWhenOpened, part.PartIndex);
@@ -87,7 +87,7 @@ internal class ResumablePartFactory
                 manifestChunks = manifestChunks.Add(key);
             }
 
-            if (hasReadCacheBackup && !hasFlushCacheBackup)
+            if (hasMissingBackup && !hasFlushCacheBackup)
             {
                 // Create a remote upload part with missing data
                 var chunks = new List<RemoteOnlyChunk>(part.Chunks.Length);

@@ -15,7 +15,7 @@ public interface IMetadataReadCache
     
     void RegisterFolderObserver(IMetadataReadCacheFolderObserver folderObserver);
     
-    void RegisterFileObserver(IMetadataReadCacheFileObserver folderObserver);
+    void RegisterFileObserver(IMetadataReadCacheFileObserver fileObserver);
     
     void UpdateFromLocal(FrameAsset asset);
 

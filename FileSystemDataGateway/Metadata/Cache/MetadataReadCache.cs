@@ -96,7 +96,7 @@ public class MetadataReadCache : IMetadataReadCache
     }
 
     var parents = new HashSet<string>();
-    var isLatestUploading = false;
+    var isLatestUploaded = false;
     for (var i = 0; i < assets.Count; i++)
     {
       var asset = assets[i];
@@ -108,14 +108,14 @@ public class MetadataReadCache : IMetadataReadCache
 
       if (i == 0 && !asset.IsUploading() && (existing == null || existing.IsUploading()))
       {
-        isLatestUploading = true;
+        isLatestUploaded = true;
       }
 
       // Assign here to avoid carrying around the old assets reference for memory.
       assets[i] = stored;
     }
 
-    if (notifyObservers && isLatestUploading)
+    if (notifyObservers && isLatestUploaded)
     {
       NotifyAllNonHeadAssets(assets);
     }

@@ -489,12 +489,12 @@ public class FileNodeChangeQueue : IFileNodeChangeQueue
     {
         try
         {
-            var fileNodeId = await pending.Updates.LastModifiedAtUpdates.FileNodeIdentity.WaitForAssetId(token);
+            var assetId = await pending.Updates.LastModifiedAtUpdates.FileNodeIdentity.WaitForAssetId(token);
             var frameAsset = await _frameApiClient.SetLastModifiedAtAsync(new SetLastModifiedAtRequest
             {
                 AssetAddress = new AssetAddress()
                 {
-                    AssetId = fileNodeId,
+                    AssetId = assetId,
                     AccountId = _driveConfig.AccountId,
                     ProjectId = _driveConfig.ProjectId,
                 },

@@ -103,8 +103,8 @@ public sealed class MetadataStreamingMessageRouter : IMetadataStreamingMessageRo
     private void ConsumeBatches(CancellationToken cancellationToken)
     {
         var batches = new List<List<string>>();
-        var unexpired = new List<string>();
-        var expired = new List<BatchItem>();
+        var expired = new List<string>();
+        var unexpired = new List<BatchItem>();
 
         while (true)
         {
@@ -115,29 +115,29 @@ public sealed class MetadataStreamingMessageRouter : IMetadataStreamingMessageRo
 
             if (item.Timestamp + _refreshDelay <= _timeSource.Now())
             {
-                unexpired.Add(item.AssetId);
+                expired.Add(item.AssetId);
                 _activeUpdates.Decrement();
             }
             else
             {
-                expired.Add(item);
+                unexpired.Add(item);
             }
 
-            if (unexpired.Count == _maxBatchSize)
+            if (expired.Count == _maxBatchSize)
             {
-                batches.Add(unexpired);
-                unexpired = [];
+                batches.Add(expired);
+                expired = [];
             }
         }
 
-        if (unexpired.Count != 0)
+        if (expired.Count != 0)
         {
-            batches.Add(unexpired);
+            batches.Add(expired);
         }
 
         // Re-queue assets that were dequeued before their refresh delay
         // elapsed, so they are evaluated again on the next cycle.
-        foreach (var item in expired)
+        foreach (var item in unexpired)
         {
             _ = _queuedUpdates.Writer.TryWrite(item);
         }
