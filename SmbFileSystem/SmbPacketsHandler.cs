@@ -71,7 +71,7 @@ public sealed class SmbPacketsHandler : ISmbPacketsHandler, ILogoffObservable, I
 
     public static void WriteResponseHeaderAndSetPadding(SmbHeader requestHeader, bool hasNextCommand, SmbResponseMessage response)
     {
-        if (response.Length == 64)
+        if (response.Length == SmbHeader.Length)
         {
             throw new Exception("Make sure you write the payload on the response before calling this function");
         }
@@ -93,7 +93,7 @@ public sealed class SmbPacketsHandler : ISmbPacketsHandler, ILogoffObservable, I
             subscription.FileHandle.Id.StringValue);
 
         var responseBytes = response.ToBytes();
-        var messageSize = responseBytes.Length + 64;
+        var messageSize = responseBytes.Length + SmbHeader.Length;
         var responseMessage = AllocateResponseMessage(messageSize);
         responseMessage.Status = SmbStatus.STATUS_SUCCESS;
         responseMessage.WritePayload(response.ToBytes());
@@ -116,7 +116,7 @@ public sealed class SmbPacketsHandler : ISmbPacketsHandler, ILogoffObservable, I
         _logger.LogInformation("[#{}] ChangeNotify notification ({}, {})", subscription.RequestHeader.MessageId,
             response.SmbStatus, response.Log);
         var responseBytes = response.ToBytes();
-        var messageSize = responseBytes.Length + 64;
+        var messageSize = responseBytes.Length + SmbHeader.Length;
         var responseMessage = AllocateResponseMessage(messageSize);
         responseMessage.AsyncId = subscription.AsyncId;
         responseMessage.Status = response.SmbStatus;
@@ -186,14 +186,14 @@ public sealed class SmbPacketsHandler : ISmbPacketsHandler, ILogoffObservable, I
             }
 
             var nextOffset = (int)header.NextCommand;
-            if (nextOffset != 0 && (nextOffset < 64 || nextOffset > requestMemory.Length))
+            if (nextOffset != 0 && (nextOffset < SmbHeader.Length || nextOffset > requestMemory.Length))
             {
                 _logger.LogError("Got next command offset outside of request bounds");
                 throw new Exception("Invalid request header");
             }
 
             hasMore = nextOffset > 0;
-            var requestBytes = hasMore ? requestMemory[64..nextOffset] : requestMemory[64..];
+            var requestBytes = hasMore ? requestMemory[SmbHeader.Length..nextOffset] : requestMemory[SmbHeader.Length..];
             requestMemory = requestMemory[nextOffset..];
 
             var command = _smbCommandFactory.BuildCommand(header, requestBytes, AllocateResponseMessage);
@@ -280,7 +280,7 @@ public sealed class SmbPacketsHandler : ISmbPacketsHandler, ILogoffObservable, I
 
     private void AppendErrorResponseMessage(SmbCommandContext context, SmbResponsePacket responsePacket, SmbHeader requestHeader, SmbStatus status, bool hasNextCommand = false)
     {
-        var responseMessage = AllocateResponseMessage(SmbErrorResponse.Bytes.Length + 64);
+        var responseMessage = AllocateResponseMessage(SmbErrorResponse.Bytes.Length + SmbHeader.Length);
         responseMessage.UpdatedContext = context;
         responseMessage.Status = status;
         responseMessage.WritePayload(SmbErrorResponse.Bytes);

@@ -89,7 +89,7 @@ public sealed class SmbRequest : ISmbRequest, IDisposable
             for (var i = 0; i < _headers.Count; i++)
             {
                 var requestHeader = _headers[i];
-                var responseMessage = _allocateResponseMessage(64 + SmbErrorResponse.Bytes.Length);
+                var responseMessage = _allocateResponseMessage(SmbHeader.Length + SmbErrorResponse.Bytes.Length);
                 responsePacket.Messages.Add(responseMessage);
                 responseMessage.Status = SmbStatus.STATUS_PENDING;
                 responseMessage.AsyncId = _messageAsyncIds[i];
@@ -149,7 +149,7 @@ public sealed class SmbRequest : ISmbRequest, IDisposable
                 throw new Exception("Received non-SMB2 request header");
             }
 
-            if (header.NextCommand != 0 && (header.NextCommand < 64 || header.NextCommand > requestMemory.Length))
+            if (header.NextCommand != 0 && (header.NextCommand < SmbHeader.Length || header.NextCommand > requestMemory.Length))
             {
                 throw new Exception("Invalid request header");
             }

@@ -28,7 +28,7 @@ public sealed record SmbResponseMessage : IDisposable
     }
 
     public void WritePayload(ReadOnlyMemory<byte> payload) {
-        payload.CopyTo(Bytes.AsMemory(64));
+        payload.CopyTo(Bytes.AsMemory(SmbHeader.Length));
     }
 
     public void Dispose() => OnDispose();

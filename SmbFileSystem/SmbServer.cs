@@ -186,7 +186,7 @@ public sealed class SmbServer : IDisposable
         while (stream.CanRead && _serverCancellationTokenSource.IsCancellationRequested == false) {
             byte[]? smbRequestPacketBytes = null;
             try {
-                var directTcpHeaderBytes = await stream.TryReadBytesAsync(4, null, connectionCancellationTokenSource.Token);
+                var directTcpHeaderBytes = await stream.TryReadBytesAsync(DirectTcpHeader.HeaderLength, null, connectionCancellationTokenSource.Token);
                 if (directTcpHeaderBytes == null) return;
 
                 if (DirectTcpHeader.TryParse(directTcpHeaderBytes, out var directTcpHeader) == false) continue;

@@ -58,7 +58,7 @@ public class Create : ISmbCommandParse<CreateRequest>
 		var createContextOffset = BinaryPrimitives.ReadUInt32LittleEndian(requestSpan.Slice(48));
 		var createContextLength = BinaryPrimitives.ReadUInt32LittleEndian(requestSpan.Slice(52));
 		var createContextsBytes = createContextOffset > 0
-			? requestPayload.Slice((int)createContextOffset - 64, (int)createContextLength)
+			? requestPayload.Slice((int)createContextOffset - SmbHeader.Length, (int)createContextLength)
 			: ReadOnlyMemory<byte>.Empty;
 
 		var (decodedName, attributeName) = SplitFileNameFromAttributeName(fileName);
@@ -162,7 +162,7 @@ public class Create : ISmbCommandParse<CreateRequest>
 		}
 
 		var newHandle = _fileHandlesRepo.CreateForExistingFile(fileNode.FileNodeIdentity, "/" + request.FileName, request.AttributeName);
-		var fileAttributes = (FileAttributes)(fileNode.IsDirectory ? FileAttributes.FILE_ATTRIBUTE_DIRECTORY : FileAttributes.FILE_ATTRIBUTE_NORMAL);
+		var fileAttributes = fileNode.IsDirectory ? FileAttributes.FILE_ATTRIBUTE_DIRECTORY : FileAttributes.FILE_ATTRIBUTE_NORMAL;
 		var xattr = await _extendedAttributesRepo.TryGetXAttrAsync(request.FileName, attributeName);
 		return BuildResponse(action, newHandle, request, fileNode.CreatedAtFileTime(), fileNode.LastModifiedFileTime(), (ulong?)xattr?.Length ?? 0, fileAttributes);
 	}
@@ -366,7 +366,7 @@ public class Create : ISmbCommandParse<CreateRequest>
 		var updatedAtFileTime = isRoot ? 0 : fileNode.LastModifiedFileTime();
 		var createdAtFileTime = isRoot ? 0 : fileNode.CreatedAtFileTime();
 		var fileSize = fileNode.FileSize;
-		var fileAttributes = (FileAttributes)(fileNode.IsDirectory ? FileAttributes.FILE_ATTRIBUTE_DIRECTORY : FileAttributes.FILE_ATTRIBUTE_NORMAL);
+		var fileAttributes = fileNode.IsDirectory ? FileAttributes.FILE_ATTRIBUTE_DIRECTORY : FileAttributes.FILE_ATTRIBUTE_NORMAL;
 		return BuildResponse(action, fileHandle, request, createdAtFileTime, updatedAtFileTime, fileSize, fileAttributes, fileNode.FileNodeId);
 	}
 

@@ -34,11 +34,10 @@ public class Negotiate : ISmbCommandExecutor<NegotiateRequest>
 		var span = requestPayload.Span;
 		var dialectCount = BinaryPrimitives.ReadUInt16LittleEndian(span[2..]);
 		var dialects = ExtractDialects(span, dialectCount);
-		var request = new NegotiateRequest
+		return new NegotiateRequest
 		{
 			Dialects = dialects,
 		};
-		return request;
 	}
 
 	static private List<ushort> ExtractDialects(ReadOnlySpan<byte> payload, ushort dialectCount)

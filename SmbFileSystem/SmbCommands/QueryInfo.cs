@@ -124,7 +124,7 @@ public class QueryInfo(ISmbFileHandlesRepository fileHandles, IFileMetadata file
         {
             BasicInformation = new FileBasicInformation
             {
-                FileAttributes = (FileAttributes)(uint)(fileNode.IsDirectory ? FileAttributes.FILE_ATTRIBUTE_DIRECTORY : FileAttributes.FILE_ATTRIBUTE_NORMAL),
+                FileAttributes = fileNode.IsDirectory ? FileAttributes.FILE_ATTRIBUTE_DIRECTORY : FileAttributes.FILE_ATTRIBUTE_NORMAL,
                 CreationTime = createdAtFileTime,
                 ChangeTime = updatedAtFileTime,
                 LastAccessTime = updatedAtFileTime,

@@ -47,7 +47,7 @@ public class Read(
 
     public async Task HandleAsync(SmbCommandContext ctx, ReadRequest request, SmbResponseMessage response)
     {
-        response.Length = 64;
+        response.Length = SmbHeader.Length;
 
         var fileHandleId = ctx.FileHandleId ?? request.FileHandleId;
         var smbFileHandle = fileHandles.RequireSmbFileHandle(fileHandleId);
@@ -115,7 +115,7 @@ public class Read(
 
     private static void WriteBaseFieldsForResponse(SmbResponseMessage response, uint dataLength)
     {
-        var responseSpan = response.Bytes.AsSpan(64);
+        var responseSpan = response.Bytes.AsSpan(SmbHeader.Length);
         BinaryWriter.LittleEndian.WriteUInt16(Read.ResponseStructureSize)
             .CopyTo(responseSpan);
         BinaryWriter.LittleEndian.WriteUInt16(Read.ResponseDataOffset)

@@ -19,7 +19,7 @@ public class SessionSetup(ITimeSource timeSource, IRandomIdGenerator generator)
         Request? ntlmRequest = null;
         if (ntlmRequestLength > 0)
         {
-            var ntlmRequestBytes = requestPayloadSpan.Slice(ntlmRequestOffset - 64, ntlmRequestLength)
+            var ntlmRequestBytes = requestPayloadSpan.Slice(ntlmRequestOffset - SmbHeader.Length, ntlmRequestLength)
                 .ToArray();
             ntlmRequest = Request.Parse(ntlmRequestBytes);
         }

@@ -28,11 +28,9 @@ public record TreeDisconnectResponse : ISmbCommandResponse
 
     public ReadOnlyMemory<byte> ToBytes()
     {
-        var bytes = BinaryBuilder.LittleEndian()
+        return BinaryBuilder.LittleEndian()
             .Append16Bits(StructureSize) // structure size
             .Append16Bits(0) // reserved
             .Build();
-
-        return bytes;
     }
 }

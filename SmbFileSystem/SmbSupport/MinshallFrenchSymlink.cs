@@ -62,10 +62,10 @@ public record MinshallFrenchSymlink
 
     private static byte[] AddPadding(byte[] content)
     {
-        var middle = new byte[Length];
-        Array.Copy(content, middle, content.Length);
-        Array.Fill(middle, SpaceCharacter, content.Length, Length - content.Length);
-        return middle;
+        var padded = new byte[Length];
+        Array.Copy(content, padded, content.Length);
+        Array.Fill(padded, SpaceCharacter, content.Length, Length - content.Length);
+        return padded;
     }
 
     private static string Md5Sum(string value) =>

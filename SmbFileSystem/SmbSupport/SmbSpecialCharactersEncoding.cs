@@ -21,8 +21,7 @@ public static class SmbSpecialCharactersEncoding
     {
         var bytes = Encoding.Unicode.GetBytes(fileName);
         var characters = Encoding.Unicode.GetChars(bytes);
-        var contains = characters.Contains(EncodedBackslash);
-        return contains;
+        return characters.Contains(EncodedBackslash);
     }
     
     private static readonly char[] BaseMacCharacters =
