@@ -351,7 +351,7 @@ public class ExtensionMessageHandler : IMessageHandler
         
         PreCacheEntryStatus ToPreCacheEntryStatus(string path)
         {            
-            _cacheUtilization.TryGetPreCachePercentOnDisk(path, out var isInCompleteOnDisk, out var percentOnDisk);
+            _cacheUtilization.TryGetPreCachePercentOnDisk(path, out var isResolutionComplete, out var percentOnDisk);
             return new PreCacheEntryStatus
             {
                 Path = path,

@@ -6,7 +6,7 @@ namespace ServiceApi.IPC;
 public interface ITransport : IDisposable
 {
     void Listen(string transportPath);
-    Task<TransportHandler> AcceptAsync(IMessageHandler messageHandler, IIpcMessageCodec transportMessageCode, ILogger<SuiteIpcServer> logger, CancellationToken token);
+    Task<TransportHandler> AcceptAsync(IMessageHandler messageHandler, IIpcMessageCodec transportMessageCodec, ILogger<SuiteIpcServer> logger, CancellationToken token);
     bool Bound();
 }
 

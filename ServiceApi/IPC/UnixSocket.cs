@@ -52,13 +52,13 @@ internal class UnixSocket(string socketPath) : ITransport, IDisposable
         _socket.Listen();
     }
     
-    public async Task<TransportHandler> AcceptAsync(IMessageHandler messageHandler, IIpcMessageCodec transportMessageCode, ILogger<SuiteIpcServer> logger, CancellationToken token)
+    public async Task<TransportHandler> AcceptAsync(IMessageHandler messageHandler, IIpcMessageCodec transportMessageCodec, ILogger<SuiteIpcServer> logger, CancellationToken token)
     {
         ObjectDisposedException.ThrowIf(_isDisposed.Value, this);
             
         logger.LogTrace("Waiting for connection on socket {}", socketPath);
         var clientSocket = await _socket.AcceptAsync(token);
-        return new TransportHandler(new UnixSocketConnection(clientSocket), messageHandler, transportMessageCode, logger);
+        return new TransportHandler(new UnixSocketConnection(clientSocket), messageHandler, transportMessageCodec, logger);
     }
 
     public bool Bound() => _socket.IsBound;

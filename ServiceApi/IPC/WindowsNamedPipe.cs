@@ -20,13 +20,13 @@ internal class WindowsNamedPipe : ITransport, IDisposable
     }
     
     public async Task<TransportHandler> AcceptAsync(IMessageHandler messageHandler, 
-        IIpcMessageCodec transportMessageCode, ILogger<SuiteIpcServer> logger, CancellationToken token)
+        IIpcMessageCodec transportMessageCodec, ILogger<SuiteIpcServer> logger, CancellationToken token)
     {
         logger.LogInformation("Waiting for connection on named pipe {}", _pipeName);
         var server = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         await server.WaitForConnectionAsync(token);
         
-        return new TransportHandler(new NamedPipeConnection(server), messageHandler, transportMessageCode, logger);
+        return new TransportHandler(new NamedPipeConnection(server), messageHandler, transportMessageCodec, logger);
     }
 
     public bool Bound() => false; // Accept function will always create a listening pipe
