@@ -78,9 +78,9 @@ public record AppConfig
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
-    private void NotifyObservers(Setting settings)
+    private void NotifyObservers(Setting setting)
     {
-        if (!_observersForSetting.TryGetValue(settings, out var callbacks)) return;
+        if (!_observersForSetting.TryGetValue(setting, out var callbacks)) return;
 
         foreach (var callback in callbacks)
         {
@@ -204,7 +204,7 @@ public class AppConfigFactory
 
     private bool? TryGetFromEnvAsBool(Setting setting)
     {
-        return bool.TryParse(_envDict.GetEnv(setting), out var intValue) ? intValue : null;
+        return bool.TryParse(_envDict.GetEnv(setting), out var boolValue) ? boolValue : null;
     }
 
     private (string? macOsVersion, int? majorProductVersion, int? majorBuildVersion) GetMacOsVersion()

@@ -84,7 +84,7 @@ public class LaunchCtlArgSerializer
         try
         {
             var buf = new char[256];
-            var writeResult = console.Read(buf);
+            var charsRead = console.Read(buf);
             if (cliFlags.Length < 4)
             {
                 var argumentException = new ArgumentException(
@@ -97,7 +97,7 @@ public class LaunchCtlArgSerializer
             var safeArg = cliFlags[2];
             var secretArgFilePath = cliFlags[3];
             var safeArgType = DeserializeSafe(safeArg);
-            var consoleReadResult = new string(buf[..writeResult]);
+            var consoleReadResult = new string(buf[..charsRead]);
             var decryptedSecret = LaunchCtlCrypto.DecryptSecret(
                 secretArgFilePath,
                 consoleReadResult

@@ -19,7 +19,7 @@ public static class Program
 
         if (args.Contains("--version") || args.Contains("-v"))
         {
-            console.Out.WriteLine("1.219.0");
+            console.Out.WriteLine(VoyagerVersion.Current);
             return 0;
         }
 

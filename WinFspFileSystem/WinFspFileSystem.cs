@@ -634,8 +634,8 @@ public class WinFspFileSystem(
         out ulong streamSize,
         out ulong streamAllocationSize)
     {
-        var pathOfFileNode = (string)fileNode;
-        var fileHandle = fileHandlesRepository.Get(pathOfFileNode);
+        var fileHandleId = (string)fileNode;
+        var fileHandle = fileHandlesRepository.Get(fileHandleId);
 
         logger.LogTrace(
             "GetStreamEntry \"{FilePath}\"; FileHandle: {FileHandle}",
@@ -1644,14 +1644,14 @@ public class WinFspFileSystem(
     {
         var sourcePath = edgeDestination.SourcePath;
         var isRootedInSuiteVolume = IsPathRooted(sourcePath);
-        var windowsDirectorySeparator = sourcePath.Replace(AltDirectorySeparatorChar, DirectorySeparatorChar);
-        var targetPath = windowsDirectorySeparator;
-        var printName = windowsDirectorySeparator;
+        var windowsSourcePath = sourcePath.Replace(AltDirectorySeparatorChar, DirectorySeparatorChar);
+        var targetPath = windowsSourcePath;
+        var printName = windowsSourcePath;
         if (isRootedInSuiteVolume)
         {
-            if (windowsDirectorySeparator.StartsWith(DirectorySeparatorChar))
+            if (windowsSourcePath.StartsWith(DirectorySeparatorChar))
             {
-                targetPath = GetReadWriteVolumeMountPoint() + windowsDirectorySeparator;
+                targetPath = GetReadWriteVolumeMountPoint() + windowsSourcePath;
             }
 
             // Full path of volume mount point
@@ -1660,8 +1660,6 @@ public class WinFspFileSystem(
             printName = @"\??\" + fullVolumeMountPoint;
         }
 
-        var reparseData = new ReparseData(printName, targetPath, !isRootedInSuiteVolume).ToByteArray();
-        
-        return reparseData;
+        return new ReparseData(printName, targetPath, !isRootedInSuiteVolume).ToByteArray();
     }
 }
