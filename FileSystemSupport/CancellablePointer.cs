@@ -26,12 +26,9 @@ public class CancellablePointer : IDisposable
         return new CancellablePointer(ptr);
     }
 
-    public static unsafe CancellablePointer From(Memory<byte> memory)
+    public static CancellablePointer From(Memory<byte> memory)
     {
-        var handle = memory.Pin();
-        var result = From((IntPtr)handle.Pointer);
-        result._pinHandle = handle;
-        return result;
+        return From((ReadOnlyMemory<byte>)memory);
     }
 
     public static unsafe CancellablePointer From(ReadOnlyMemory<byte> memory)

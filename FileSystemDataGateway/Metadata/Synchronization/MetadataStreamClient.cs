@@ -1,6 +1,7 @@
 using System.Net.WebSockets;
 using System.Text;
 using Microsoft.Extensions.Logging;
+using Concurrency;
 using Prelude;
 
 namespace FileSystemDataGateway.Metadata.Synchronization;
@@ -95,10 +96,7 @@ public class MetadataStreamClient : IMetadataStreamClient
 
         // Start receiving messages on a background thread, so we don't hold the connect call
         _ = Task.Run(() => ReceiveMessageLoop(messageCancellationToken), messageCancellationToken)
-            .ContinueWith(
-                t => _logger.LogError(t.Exception, "Metadata websocket receive loop failed"),
-                TaskContinuationOptions.OnlyOnFaulted
-            );
+            .LogFaultedAsync(_logger, "Metadata websocket receive loop failed");
     }
 
     public async Task DisconnectAsync(CancellationToken token = default)
