@@ -96,7 +96,7 @@ public class ChunkStream : Stream
         while (amountLeftToRead > 0 && cancellationToken.IsCancellationRequested is false)
         {
             var bytesLeftInChunk = _chunkCapacity - CurrentPositionInChunk;
-            var currentChunk = await GetCurrentChunk();
+            using var currentChunk = await GetCurrentChunk();
 
             if (currentChunk is not null)
             {

@@ -3,10 +3,13 @@ using System.Net;
 using System.Net.Http.Headers;
 using ConfigurationSupport;
 using DateTimeSupport;
+using FileSystemDataGateway.Drives;
+using FileSystemDataGateway.Metadata.FileNodes;
 using FrameApi;
 using FrameApi.Client;
 using FrameApi.RateLimiting;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Tests.FrameApi;
@@ -175,6 +178,20 @@ public sealed class FrameApiClientTests(FrameApiFixture fx) : IClassFixture<Fram
         fx.Requests.Clear();
         var missing = await Assert.ThrowsAsync<HttpRequestException>(() => C.GetAssetByIdAsync(Account, Project, "missing"));
         Assert.Equal((HttpStatusCode.NotFound, 2), (missing.StatusCode, fx.Requests.Count("GET "))); // FRAME_API_MAX_RETRIES=1
+
+        // AssetStatusWatcher polls on past a failed read: here a token refreshed between two polls.
+        var polled = fx.Frame.Store.AddFile(Root, "polled.txt", "abc"u8.ToArray());
+        var drive = new DriveConfig { AccountId = Account, ProjectId = Project, MountPointName = "p", RootAssetId = Root, IsWindowsCompatabilityEnabled = false };
+        var watcher = new AssetStatusWatcher(C, drive, NullLogger<AssetStatusWatcher>.Instance, (_, _) => { fx.SetToken("test-token"); return Task.CompletedTask; });
+        fx.SetToken("wrong");
+        try
+        {
+            Assert.Equal(polled, (await watcher.WaitForAssetStatus(polled, 3))?.Id);
+        }
+        finally
+        {
+            fx.SetToken("test-token");
+        }
     }
 
     [Fact]

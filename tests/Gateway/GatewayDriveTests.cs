@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Autofac;
 using FileSystemDataGateway;
+using FileSystemDataGateway.Chunks;
 using FileSystemDataGateway.Metadata;
 using FileSystemDataGateway.Metadata.Cache;
 using FileSystemSupport;
@@ -97,5 +98,22 @@ public class GatewayDriveTests(GatewayDriveFixture fx) : IClassFixture<GatewayDr
         Assert.Empty(await fetcher.ListDirectoryChildrenAsync(folderId, CancellationToken.None));
         Assert.Empty(await fetcher.TryGetAssetsByNameAsync(folderId, "doomed.txt", CancellationToken.None));
         Assert.IsType<VersionStackResult.Deleted>(await fetcher.TryGetVersionStackAsync(fileId, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ChunkStream_ReadsAFile_AndReleasesTheChunksItRead()
+    {
+        var content = Encoding.ASCII.GetBytes("streamed through the chunk reader");
+        fx.Frame.Store.AddFile(fx.Frame.RootAssetId, "streamed.txt", content);
+        var key = new ChunkKey((await fx.CacheableNodeAsync("streamed.txt")).FileNodeIdentity, 0);
+        await using var stream = new ChunkStream(fx.Scope.Resolve<IChunkReaderRepository>(), WritableChunkManifest.Initialize([key]),
+            ChunkConfig.Default.MaxByteSize, (ulong)content.Length);
+
+        var read = new byte[content.Length];
+        await stream.ReadExactlyAsync(read);
+        Assert.Equal(content, read);
+        var cached = ((ChunkMemoryCache)fx.Scope.Resolve<IChunkMemoryCache>()).Entries.Single(e => e.Content.Key == key).Content;
+        // Once the disk cache's write is done, only the memory cache's own reference is left.
+        await GatewayDriveFixture.EventuallyAsync(() => cached.ReferenceCount == 1, "the chunk's references to be released", seconds: 5);
     }
 }

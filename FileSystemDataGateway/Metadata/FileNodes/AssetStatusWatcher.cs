@@ -30,24 +30,24 @@ public sealed class AssetStatusWatcher(
   /// </summary>
   public async Task<FrameAsset?> WaitForAssetStatus(string assetId, ulong size)
   {
-    try
+    for (var i = 0; i < _maxRetryAttempts; i++)
     {
-      for (var i = 0; i < _maxRetryAttempts; i++)
+      try
       {
         var frameAsset = await _frameApiClient.GetAssetByIdAsync(_driveConfig.AccountId, _driveConfig.ProjectId,
           assetId);
         if (DesiredStatuses.Contains(frameAsset.Status) && frameAsset.Size == size)
           return frameAsset;
-        await _retryDelay(i, CancellationToken.None);
+      }
+      catch (Exception e)
+      {
+        _logger.LogError(e, "Failed to wait for asset status to update (id {})", assetId);
       }
 
-      _logger.LogError("Timed out confirming asset was uploaded (id {})", assetId);
-    }
-    catch (Exception e)
-    {
-      _logger.LogError(e, "Failed to wait for asset status to update (id {})", assetId);
+      await _retryDelay(i, CancellationToken.None);
     }
 
+    _logger.LogError("Timed out confirming asset was uploaded (id {})", assetId);
     return null;
   }
 }
